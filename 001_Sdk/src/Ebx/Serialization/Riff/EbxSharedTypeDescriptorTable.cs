@@ -1,0 +1,346 @@
+/*
+ * Parses one or two RIFF-wrapped type description files into process-wide tables that only grow by
+ * appending, so every index a later file stores is shifted past the entries already loaded.
+ * Initialize reads the base file and then the patch file once, under a lock. Read merges types
+ * that share a GUID and signature, rebases field and type indices, and fills a trie that maps runs
+ * of path steps to hashes. The Get and TryGet methods look up these tables, and Reset empties them
+ * so Initialize can load again.
+ */
+using System.Runtime.CompilerServices;
+using Sdk.IO;
+using Sdk.Ebx.Serialization.Legacy;
+using Sdk.Ebx.Serialization.Pool;
+using Sdk.Memory;
+using Lock = System.Threading.Lock;
+
+namespace Sdk.Ebx.Serialization.Riff;
+
+internal static class EbxSharedTypeDescriptorTable
+{
+	private static readonly Lock _lock = new Lock();
+	/// <summary>
+	/// Maps a (GUID, signature) pair to the index of the first type descriptor loaded with that
+	/// key; later duplicates resolve to that same index.
+	/// </summary>
+	private static readonly Dictionary<(Guid, uint), int> _mapping = new Dictionary<(Guid, uint), int>();
+	/// <summary>
+	/// Keeps the signature last read for each GUID, so a patch entry replaces the base entry.
+	/// </summary>
+	private static readonly Dictionary<Guid, uint> _signatureByGuid = new Dictionary<Guid, uint>();
+	private static readonly List<EbxPartitionFieldDescriptor> _fieldDescriptors = new List<EbxPartitionFieldDescriptor>();
+	private static readonly List<EbxPartitionTypeDescriptor> _typeDescriptors = new List<EbxPartitionTypeDescriptor>();
+	private static readonly PathHashTrieNode _pathHashTrieRoot = new PathHashTrieNode();
+	private static bool _isInitialized;
+	private static bool _pathHashTrieBuilt;
+
+	public static void Initialize(FileSystem.FileSystem fs)
+	{
+		// Quick exit before taking the lock; the check is repeated inside so two callers never
+		// both read the files.
+		if (_isInitialized)
+		{
+			return;
+		}
+		Lock @lock = _lock;
+		Lock.Scope scope = @lock.EnterScope();
+		try
+		{
+			if (!_isInitialized)
+			{
+				// The base file is read before the patch, so the patch's indices land after the
+				// base entries and its duplicate keys resolve to base types.
+				if (fs.HasInitFsFile("SharedTypeDescriptors.ebx"))
+				{
+					Read(fs.GetInitFsFile("SharedTypeDescriptors.ebx")!);
+				}
+				if (fs.HasInitFsFile("SharedTypeDescriptors_patch.ebx"))
+				{
+					Read(fs.GetInitFsFile("SharedTypeDescriptors_patch.ebx")!);
+				}
+				_isInitialized = true;
+			}
+		}
+		finally
+		{
+			scope.Dispose();
+		}
+	}
+
+	private static void Read(byte[] file)
+	{
+		using MemoryStream memoryStream = new MemoryStream(file);
+		using FileReader fileReader = new FileReader(memoryStream, false, false);
+		// Rejects the input unless the first tag is the one the exception names; the value after
+		// it is read and ignored.
+		if (fileReader.ReadUInt32LittleEndian() != 1179011410)
+		{
+			throw new InvalidDataException("Not a valid RIFF format");
+		}
+		fileReader.ReadUInt32LittleEndian();
+		if (fileReader.ReadUInt32LittleEndian() != 1415070277)
+		{
+			throw new InvalidDataException("Not a valid EBXT chunk");
+		}
+		// flag records which of the two reflection chunk kinds was found; only the second has a
+		// trailing value, read at the end of this method.
+		uint num = fileReader.ReadUInt32LittleEndian();
+		bool flag;
+		switch (num)
+		{
+		case 1279673682u:
+			flag = false;
+			break;
+		case 843859538u:
+			flag = true;
+			break;
+		default:
+			throw new InvalidDataException("Expected REFL or RFL2 chunk");
+		}
+		fileReader.ReadUInt32LittleEndian();
+		// These counts are taken before this file's entries are appended; every index the file
+		// stores is local and gets shifted by them.
+		int count = _fieldDescriptors.Count;
+		int count2 = _typeDescriptors.Count;
+		int num2 = fileReader.ReadInt32LittleEndian();
+		// Maps a local type index whose key was already known to the global index of the earlier
+		// type. Example: with 100 types loaded, local 3 with a new key becomes 103, while local 3
+		// whose key sits at 7 maps to 7.
+		Dictionary<int, int> dictionary = new Dictionary<int, int>();
+		for (int i = 0; i < num2; i++)
+		{
+			Guid guid = fileReader.ReadGuid(Endian.Little);
+			uint num3 = fileReader.ReadUInt32LittleEndian();
+			(Guid, uint) key = (guid, num3);
+			if (!_mapping.TryAdd(key, i + count2))
+			{
+				dictionary.Add(i, _mapping[key]);
+			}
+			_signatureByGuid[guid] = num3;
+		}
+		int num4 = fileReader.ReadInt32LittleEndian();
+		_typeDescriptors.Capacity = num4 + _typeDescriptors.Count;
+		for (int j = 0; j < num4; j++)
+		{
+			EbxPartitionTypeDescriptor item = new EbxPartitionTypeDescriptor
+			{
+				NameHash = fileReader.ReadUInt32LittleEndian(),
+				FieldIndex = fileReader.ReadInt32LittleEndian() + count,
+				FieldCount = fileReader.ReadUInt16LittleEndian(),
+				Flags = (Sdk.Reflection.MemberInfoFlags)fileReader.ReadUInt16LittleEndian(),
+				InstanceSize = fileReader.ReadUInt16LittleEndian(),
+				Alignment = fileReader.ReadUInt16LittleEndian()
+			};
+			// Every type record is appended, duplicates included, so the position of local type j
+			// stays at j + count2.
+			_typeDescriptors.Add(item);
+		}
+		int num5 = fileReader.ReadInt32LittleEndian();
+		_fieldDescriptors.Capacity = num5 + _fieldDescriptors.Count;
+		for (int k = 0; k < num5; k++)
+		{
+			EbxPartitionFieldDescriptor item2 = new EbxPartitionFieldDescriptor
+			{
+				NameHash = fileReader.ReadUInt32LittleEndian(),
+				DataOffset = fileReader.ReadUInt32LittleEndian(),
+				Flags = (Sdk.Reflection.MemberInfoFlags)fileReader.ReadUInt16LittleEndian(),
+				TypeDescriptorRef = fileReader.ReadUInt16LittleEndian()
+			};
+			// ushort.MaxValue means the field has no type reference and is kept unchanged; any
+			// other value goes to the earlier duplicate or is shifted by count2.
+			if (item2.TypeDescriptorRef != ushort.MaxValue)
+			{
+				if (dictionary.TryGetValue(item2.TypeDescriptorRef, out var value))
+				{
+					item2.TypeDescriptorRef = (ushort)value;
+				}
+				else
+				{
+					item2.TypeDescriptorRef += (ushort)count2;
+				}
+			}
+			_fieldDescriptors.Add(item2);
+		}
+		// Each record names a hash and a run of Count consecutive path steps starting at
+		// RangeStart.
+		int num6 = fileReader.ReadInt32LittleEndian();
+		(uint Hash, int Count, uint RangeStart)[] array = new(uint, int, uint)[num6];
+		for (int l = 0; l < num6; l++)
+		{
+			uint item3 = fileReader.ReadUInt32LittleEndian();
+			int item4 = fileReader.ReadInt32LittleEndian();
+			uint item5 = fileReader.ReadUInt32LittleEndian();
+			array[l] = (item3, item4, item5);
+		}
+		int num7 = fileReader.ReadInt32LittleEndian();
+		int num8 = 0;
+		var pathSubpaths = new PathHashStep[num7];
+		for (int m = 0; m < num7; m++)
+		{
+			uint fieldOrString = fileReader.ReadUInt32LittleEndian();
+			int num9 = fileReader.ReadInt32LittleEndian();
+			int typeIndex = num9;
+			// Only values inside this file's type table are remapped; anything else, such as a
+			// negative value, is stored unchanged.
+			if (num9 >= 0 && num9 < num2)
+			{
+				typeIndex = (dictionary.TryGetValue(num9, out var value2) ? value2 : (num9 + count2));
+			}
+			pathSubpaths[m] = new PathHashStep(fieldOrString, typeIndex);
+		}
+		foreach (var record in array)
+		{
+			uint inHash = record.Hash;
+			int inCount = record.Count;
+			uint inRangeStart = record.RangeStart;
+			// Empty runs and runs that would reach past the step array are skipped, so one bad
+			// record does not stop the rest of the load.
+			if (inCount <= 0 || inRangeStart > int.MaxValue)
+			{
+				continue;
+			}
+			int num11 = (int)inRangeStart + num8;
+			if ((uint)num11 >= (uint)pathSubpaths.Length || (uint)(num11 + inCount) > (uint)pathSubpaths.Length)
+			{
+				continue;
+			}
+			PathHashTrieNode pathHashTrieNode = _pathHashTrieRoot;
+			for (int k = 0; k < inCount; k++)
+			{
+				var num12 = pathSubpaths[num11 + k];
+				var key2 = (num12.FieldOrString, num12.TypeIndex);
+				if (!pathHashTrieNode.Children.TryGetValue(key2, out var value3))
+				{
+					value3 = new PathHashTrieNode();
+					pathHashTrieNode.Children.Add(key2, value3);
+				}
+				pathHashTrieNode = value3;
+			}
+			// When two runs describe the same path, the hash loaded first is kept.
+			if (!pathHashTrieNode.HasValue)
+			{
+				pathHashTrieNode.HasValue = true;
+				pathHashTrieNode.Value = inHash;
+			}
+		}
+		_pathHashTrieBuilt = true;
+		if (flag)
+		{
+			fileReader.ReadInt32LittleEndian();
+		}
+	}
+
+	/// <summary>
+	/// Empties every table and clears both flags under the lock, so the next Initialize reads the
+	/// files again.
+	/// </summary>
+	public static void Reset()
+	{
+		Lock @lock = _lock;
+		Lock.Scope scope = @lock.EnterScope();
+		try
+		{
+			_mapping.Clear();
+			_signatureByGuid.Clear();
+			_fieldDescriptors.Clear();
+			_typeDescriptors.Clear();
+			_pathHashTrieRoot.Children.Clear();
+			_pathHashTrieRoot.HasValue = false;
+			_pathHashTrieRoot.Value = 0u;
+			_pathHashTrieBuilt = false;
+			_isInitialized = false;
+		}
+		finally
+		{
+			scope.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// Throws KeyNotFoundException if the pair was never loaded; TryGetTypeDescriptorIndex is the
+	/// form that does not throw.
+	/// </summary>
+	public static EbxPartitionTypeDescriptor GetTypeDescriptor(Guid inGuid, uint inSignature)
+	{
+		return _typeDescriptors[_mapping[(inGuid, inSignature)]];
+	}
+
+	public static EbxPartitionTypeDescriptor GetTypeDescriptor(ushort inIndex)
+	{
+		return _typeDescriptors[inIndex];
+	}
+
+	public static EbxPartitionFieldDescriptor GetFieldDescriptor(int inIndex)
+	{
+		return _fieldDescriptors[inIndex];
+	}
+
+	public static bool TryGetSignatureForGuid(Guid inGuid, out uint outSignature)
+	{
+		if (_signatureByGuid.TryGetValue(inGuid, out var value))
+		{
+			outSignature = value;
+			return true;
+		}
+		outSignature = 0u;
+		return false;
+	}
+
+	public static bool TryGetTypeDescriptorIndex(Guid inGuid, uint inSignature, out int outIndex)
+	{
+		return _mapping.TryGetValue((inGuid, inSignature), out outIndex);
+	}
+
+	/// <summary>
+	/// Walks the trie one step at a time. The whole path must match a stored run, since a node
+	/// reached by only part of a run holds no value.
+	/// </summary>
+	public static bool TryGetPathHash(ReadOnlySpan<PathHashStep> path, out uint outHash)
+	{
+		if (!_pathHashTrieBuilt)
+		{
+			outHash = 0u;
+			return false;
+		}
+		PathHashTrieNode pathHashTrieNode = _pathHashTrieRoot;
+		for (int i = 0; i < path.Length; i++)
+		{
+			PathHashStep pathHashStep = path[i];
+			if (!pathHashTrieNode.Children.TryGetValue((pathHashStep.FieldOrString, pathHashStep.TypeIndex), out var value))
+			{
+				outHash = 0u;
+				return false;
+			}
+			pathHashTrieNode = value;
+		}
+		if (pathHashTrieNode.HasValue)
+		{
+			outHash = pathHashTrieNode.Value;
+			return true;
+		}
+		outHash = 0u;
+		return false;
+	}
+
+	internal readonly struct PathHashStep
+	{
+		public PathHashStep(uint fieldOrString, int typeIndex)
+		{
+			FieldOrString = fieldOrString;
+			TypeIndex = typeIndex;
+		}
+
+		public uint FieldOrString { get; }
+
+		public int TypeIndex { get; }
+	}
+
+	private sealed class PathHashTrieNode
+	{
+		/// <summary>
+		/// HasValue tells a stored hash of zero apart from a node that ends no run.
+		/// </summary>
+		public bool HasValue;
+		public uint Value;
+		public readonly Dictionary<(uint, int), PathHashTrieNode> Children = new Dictionary<(uint, int), PathHashTrieNode>();
+	}
+}

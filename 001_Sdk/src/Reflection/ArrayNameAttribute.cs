@@ -1,0 +1,18 @@
+namespace Sdk.Reflection;
+
+/// <summary>
+/// Specifies the original Frostbite type's name.
+/// </summary>
+/// <remarks>
+/// Can only target <see cref="UndefinedType"/> because it is not known ahead of time at which GUID an existing Frostbite type will be found at.
+/// </remarks>
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Method | AttributeTargets.Interface | AttributeTargets.Delegate)]
+public sealed class ArrayNameAttribute : Attribute
+{
+    /// <summary>
+    /// Name of the array type as given to the constructor.
+    /// </summary>
+    public string Name { get; }
+
+    public ArrayNameAttribute(string inName) => Name = inName;
+}

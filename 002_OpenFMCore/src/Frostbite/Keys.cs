@@ -1,0 +1,12 @@
+/*
+ * Shared key material; InitFs uses Key1 as both AES key and IV.
+ */
+namespace OpenFM.Core.Frostbite;
+
+public static class Keys
+{
+    public const byte HeaderXor = 0x7B;
+
+    public static readonly byte[] Key1 =
+        [0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00];
+}
