@@ -66,3 +66,10 @@ public readonly struct PointerRef : IEquatable<PointerRef>
         _ => "PointerRef(?)",
     };
 }
+
+public enum PointerRefType
+{
+    Null,
+    Internal,
+    External,
+}

@@ -12,7 +12,7 @@ public ref partial struct SpanReader
 
     public SpanReader(ReadOnlySpan<byte> data) => _buffer = data;
 
-    public readonly int Position => _position;
+    public int Position { readonly get => _position; set => _position = value; }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public ushort ReadUInt16LittleEndian() => BinaryPrimitives.ReadUInt16LittleEndian(ReadBytesSpan(sizeof(ushort)));

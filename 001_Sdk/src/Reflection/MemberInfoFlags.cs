@@ -58,7 +58,8 @@ public readonly struct MemberInfoFlags(ushort value) : IEquatable<MemberInfoFlag
     public enum MemberType : ushort
     {
         Field = 0,
-        TypeInfo = 1
+        TypeInfo = 1,
+        NativeType = TypeInfo
     }
 
     /// <summary>
@@ -137,6 +138,7 @@ public readonly struct MemberInfoFlags(ushort value) : IEquatable<MemberInfoFlag
         TypeRef = 25,
         BoxedValueRef = 26,
         Interface = 27,
-        Delegate = 28
+        Delegate = 28,
+        Unknown = 31
     }
 }

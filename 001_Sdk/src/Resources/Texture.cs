@@ -14,7 +14,9 @@ public enum TextureType
     TT_2dArray = 3,
     TT_1dArray = 4,
     TT_1d = 5,
-    TT_CubeArray = 6
+    TT_CubeArray = 6,
+    Texture3D = TT_3d,
+    TextureArray = TT_2dArray
 }
 
 /// <summary>

@@ -11,4 +11,6 @@ public enum LoadPlanFlags : byte
     None = 0x0,
     Delta = 0x4,
     HasCasIdentifier = 0x80,
+    CAS = 0x1,
+    FNV1Catalog = HasCasIdentifier,
 }

@@ -33,7 +33,7 @@ internal static class EbxSharedTypeDescriptorTable
 	private static bool _isInitialized;
 	private static bool _pathHashTrieBuilt;
 
-	public static void Initialize(FileSystem.FileSystem fs)
+	public static void Initialize(FileSystem fs)
 	{
 		// Quick exit before taking the lock; the check is repeated inside so two callers never
 		// both read the files.
