@@ -2,11 +2,13 @@
  * Mounts a game folder: reads Data/layout.toc and, when present, Patch/layout.toc (DbObject files
  * with the TOC header). The super bundle list comes from the base layout, the install chunks
  * (catalogs) and their super bundles from installManifest, and the head from the patch layout
- * when there is one. CAS files live at {Data|Patch}/Win32/{install chunk}/cas_NN.cas.
+ * when there is one. CAS files live at {Data|Patch}/Win32/{install chunk}/cas_NN.cas. With the
+ * game's initfs key, the files of {Data|Patch}/initfs_Win32 are loaded too (patch over base).
  */
 using Sdk.Compression;
 using Sdk.DbObject;
 using Sdk.Hash;
+using Sdk.InitFs;
 
 namespace Sdk;
 
@@ -17,6 +19,7 @@ public sealed class FileSystem
 
     private readonly List<SuperBundleInfo> _superBundles = [];
     private readonly Dictionary<string, byte> _superBundleIndexByName = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, byte[]> _initFsFiles = new(StringComparer.OrdinalIgnoreCase);
 
     public string BasePath { get; }
 
@@ -32,7 +35,7 @@ public sealed class FileSystem
     /// <summary>Install chunk persistent index to its folder under Win32.</summary>
     public Dictionary<uint, string> Catalogs { get; } = new();
 
-    public FileSystem(string basePath)
+    public FileSystem(string basePath, byte[]? initFsKey = null)
     {
         ArgumentException.ThrowIfNullOrEmpty(basePath);
         BasePath = basePath.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
@@ -79,8 +82,27 @@ public sealed class FileSystem
         if (File.Exists(changelistPath) && long.TryParse(File.ReadAllText(changelistPath).Trim(), out long changelist))
             ExeChangelist = changelist;
 
+        if (initFsKey != null)
+        {
+            foreach (string layer in new[] { "Patch", "Data" })
+            {
+                string initFsPath = Path.Combine(BasePath, layer, "initfs_Win32");
+                if (!File.Exists(initFsPath))
+                    continue;
+                using FileStream initFs = File.OpenRead(initFsPath);
+                var files = new Dictionary<string, byte[]>();
+                InitFsReader.Read(initFs, files, initFsKey);
+                foreach (var (name, payload) in files)
+                    _initFsFiles.TryAdd(name, payload);
+            }
+        }
+
         Oodle.TryLoadFromGame(BasePath);
     }
+
+    public bool HasInitFsFile(string name) => _initFsFiles.ContainsKey(name);
+
+    public byte[]? GetInitFsFile(string name) => _initFsFiles.GetValueOrDefault(name);
 
     public string GetCasFilePath(uint installChunkPersistentIndex, byte casFileNumber, bool inPatch)
     {

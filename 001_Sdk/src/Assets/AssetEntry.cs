@@ -85,7 +85,16 @@ public abstract class AssetEntry
 
     public virtual void ClearModifications() => Modification = null;
 
-    public void OnModified(bool transient) => Modified?.Invoke(this, transient);
+    /// <summary>Raises Modified on this entry and, unless told not to, on its linked assets.</summary>
+    public void OnModified(bool transient = false, bool notifyLinkedAssets = true)
+    {
+        Modified?.Invoke(this, transient);
+        if (notifyLinkedAssets)
+        {
+            foreach (AssetEntry linked in _linkedAssets)
+                linked.OnModified(transient, notifyLinkedAssets: false);
+        }
+    }
 }
 
 /// <summary>The project's replacement bytes for an asset: compressed data, sizes and hashes.</summary>

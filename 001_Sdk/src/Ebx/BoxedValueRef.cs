@@ -1,17 +1,22 @@
+using Sdk.Reflection;
+
 namespace Sdk.Ebx;
 
-/// <summary>A field holding a value of any type: the value's type and the value itself; null type means empty.</summary>
+/// <summary>A field holding a value of any type: the value, its member flags and its type; a null type means empty.</summary>
 public readonly struct BoxedValueRef
 {
-    public BoxedValueRef(TypeRef type, object value)
+    public BoxedValueRef(object value, MemberInfoFlags typeFlags, TypeRef type)
     {
-        Type = type;
         Value = value;
+        TypeFlags = typeFlags;
+        Type = type;
     }
 
-    public TypeRef Type { get; }
-
     public object Value { get; }
+
+    public MemberInfoFlags TypeFlags { get; }
+
+    public TypeRef Type { get; }
 
     public bool IsNull => Type.IsNull();
 }

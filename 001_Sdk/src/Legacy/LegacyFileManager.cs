@@ -172,7 +172,7 @@ public sealed class LegacyFileManager
 			{
 				usedChunkGuids.UnionWith(chunkFileManifest.GuidPool);
 			}
-			ChunkFileRecord[] records = chunkFileManifest.Records;
+			IReadOnlyList<ChunkFileRecord> records = chunkFileManifest.Records;
 			foreach (ChunkFileRecord chunkFileRecord in records)
 			{
 				if (!gameInfo.UsesHashedChunkFileManifestFormat || chunkFileManifest.GuidPool == null)

@@ -26,6 +26,8 @@ using Serilog;
 
 namespace Sdk.Managers;
 
+using Compression = Sdk.Compression.Compression;
+
 /// <summary>
 /// Central index of EBX, resource and chunk entries and of bundles. Bundle IDs are positions in
 /// _bundles. Every entry with an index at or above DefaultBundleCount was added by the project
@@ -610,7 +612,7 @@ public sealed class AssetManager
 		}
 
 		// Check legacy entries
-		return LegacyFileManager.EnumerateAssets(includeLinks: true).Any(static entry => entry.IsDirty);
+		return LegacyFileManager.EnumerateAssets(modifiedOnly: false).Any(static entry => entry.IsDirty);
 	}
 
 	/// <summary>
@@ -1027,7 +1029,7 @@ public sealed class AssetManager
 
 				if (copyBufferSize == 0)
 				{
-					countBytesToCopy = (int)(isModified ? chunk.Modification?.Data?.Length ?? 0 : chunk.Size);
+					countBytesToCopy = isModified ? chunk.Modification?.Data?.Length ?? 0 : (int)chunk.Size;
 				}
 
 				break;
@@ -2680,7 +2682,7 @@ public sealed class AssetManager
 	/// <summary>
 	/// Raises the <see cref="AssetModified"/> event. Call after modifying an asset entry's properties.
 	/// </summary>
-	internal void OnAssetModified(object asset, bool transient)
+	internal void OnAssetModified(object asset, bool transient = false)
 	{
 		// Raised on the calling thread. Handlers run synchronously before the modify call returns.
 		AssetModified?.Invoke(this, new AssetModifiedEventArgs(asset, transient));
@@ -2756,7 +2758,7 @@ public sealed class AssetManager
 	{
 		Type typeInfoAssetType = TypeRegistry.GetClrType("TypeInfoAsset");
 		EbxAssetEntry[] typeInfoAssets = CasHandlePool.SortByCasLocation(
-			_ebxEntries.Values.Where(static e =>
+			_ebxEntries.Values.Where(e =>
 				e.Type is not null &&
 				TypeRegistry.IsTypeOrSubclassOf(e.Type, typeInfoAssetType)),
 			static e => e.AssetLocation);

@@ -5,14 +5,14 @@ namespace Sdk.Utilities.Extensions;
 public static class StreamExtensions
 {
     /// <summary>Copies exactly count bytes; a source that ends first throws.</summary>
-    public static void CopyCountTo(this Stream source, Stream destination, int count)
+    public static void CopyCountTo(this Stream source, Stream destination, long count)
     {
-        byte[] buffer = ArrayPool<byte>.Shared.Rent(Math.Min(count, 81920));
+        byte[] buffer = ArrayPool<byte>.Shared.Rent((int)Math.Min(count, 81920));
         try
         {
             while (count > 0)
             {
-                int chunk = Math.Min(count, buffer.Length);
+                int chunk = (int)Math.Min(count, buffer.Length);
                 source.ReadExactly(buffer, 0, chunk);
                 destination.Write(buffer, 0, chunk);
                 count -= chunk;

@@ -3,6 +3,7 @@ using Sdk.Collections;
 using Sdk.Games;
 using Sdk.IO;
 using Sdk.Reflection;
+using Sdk.Ebx.Serialization.Legacy;
 
 namespace Sdk.Ebx.Serialization.Riff;
 

@@ -9,8 +9,6 @@
 using System.Runtime.CompilerServices;
 using Sdk.IO;
 using Sdk.Ebx.Serialization.Legacy;
-using Sdk.Ebx.Serialization.Pool;
-using Sdk.Memory;
 using Lock = System.Threading.Lock;
 
 namespace Sdk.Ebx.Serialization.Riff;
@@ -272,6 +270,25 @@ internal static class EbxSharedTypeDescriptorTable
 	public static EbxPartitionFieldDescriptor GetFieldDescriptor(int inIndex)
 	{
 		return _fieldDescriptors[inIndex];
+	}
+
+	/// <summary>
+	/// Appends a type laid out by the writer (and its fields) unless the (GUID, signature) pair is
+	/// already known, and returns the pair's type index.
+	/// </summary>
+	public static int AddType(Guid guid, uint signature, EbxPartitionTypeDescriptor type, IReadOnlyList<EbxPartitionFieldDescriptor> fields)
+	{
+		using Lock.Scope scope = _lock.EnterScope();
+		if (_mapping.TryGetValue((guid, signature), out int existing))
+		{
+			return existing;
+		}
+		type.FieldIndex = _fieldDescriptors.Count;
+		_fieldDescriptors.AddRange(fields);
+		_typeDescriptors.Add(type);
+		_mapping[(guid, signature)] = _typeDescriptors.Count - 1;
+		_signatureByGuid[guid] = signature;
+		return _typeDescriptors.Count - 1;
 	}
 
 	public static bool TryGetSignatureForGuid(Guid inGuid, out uint outSignature)
