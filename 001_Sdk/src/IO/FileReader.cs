@@ -12,7 +12,7 @@ public class FileReader : IDisposable
     private readonly Stream _stream;
     private readonly bool _leaveOpen;
     private readonly bool _isLittleEndian;
-    private readonly byte[] _buffer = new byte[16];
+    private readonly byte[] _buffer = new byte[32];
 
     public FileReader(Stream stream, bool leaveOpen = false, bool isLittleEndian = true, bool useFastStrings = false)
     {

@@ -31,11 +31,11 @@ internal static class EbxSharedTypeDescriptorTable
 	private static bool _isInitialized;
 	private static bool _pathHashTrieBuilt;
 
-	public static void Initialize(FileSystem fs)
+	public static void Initialize(FileSystem? fs)
 	{
 		// Quick exit before taking the lock; the check is repeated inside so two callers never
-		// both read the files.
-		if (_isInitialized)
+		// both read the files. Without a file system there is nothing to read yet.
+		if (_isInitialized || fs == null)
 		{
 			return;
 		}
