@@ -1,0 +1,74 @@
+using Sdk;
+using Sdk.ChunkFile;
+using Sdk.Games;
+using Sdk.SuperBundles.Toc;
+
+namespace OpenFM.Tests.Sdk;
+
+public class SdkGameFolderTests
+{
+    [Fact]
+    public void Game_profile_is_picked_by_name_and_mounts_the_game_folder()
+    {
+        GameInfo game = GameInfo.FindGameInfos().Single(g => g.Name == "FC27");
+        Assert.Equal("fc27.cache", game.CacheName);
+        Assert.True(game.UsesHashedChunkFileManifestFormat);
+        Assert.False(GameInfo.FindGameInfos().Single(g => g.Name == "FC24").UsesHashedChunkFileManifestFormat);
+
+        using var folder = new TestGameFolder();
+        File.WriteAllText(Path.Combine(folder.Root, "changelist.txt"), "123456");
+        var fs = new FileSystem(folder.Root);
+        Assert.Equal(7u, fs.Head);
+        Assert.Equal(123456u, game.GetSdkVersionKey(fs));
+        Assert.Equal(["game", "globals"], fs.SuperBundles.Select(s => s.Name));
+        Assert.Equal(1, fs.GetSuperBundleIndex("GLOBALS"));
+        Assert.Equal(Path.Combine(folder.Root, "Patch", "Win32", "ic0", "cas_03.cas"), fs.GetCasFilePath(0, 3, inPatch: true));
+
+        Assert.Throws<KeyNotFoundException>(() => fs.GetSuperBundleIndex("missing"));
+        Assert.Throws<KeyNotFoundException>(() => fs.GetCasFilePath(9, 1, false));
+        Assert.Throws<FileNotFoundException>(() => new FileSystem(Path.Combine(folder.Root, "nowhere")));
+        Assert.Throws<ArgumentNullException>(() => game.CanOpenAsset(null));
+    }
+
+    [Fact]
+    public void SuperBundle_toc_is_read_and_mutated()
+    {
+        Guid chunkId = Guid.NewGuid();
+        byte[] toc = TestGameFolder.BuildToc("Win32/ui/menus", (100, 40), [(0, 10), (10, 20)], [(chunkId, (200, 30))]);
+        MutableSuperBundleToc mutable = MutableSuperBundleTocReader.Read(new MemoryStream(toc), TestGameFolder.Game);
+
+        MutableSuperBundleToc.InlineReadBundle bundle = mutable.InlineReadBundles["Win32/ui/menus"];
+        Assert.Equal(100u, bundle.ManifestOffset);
+        Assert.Equal([0u, 10u], bundle.Entries.Select(e => e.Offset));
+        Assert.Equal(1, bundle.Entries[1].CasFileNumber);
+        Assert.Equal(200u, mutable.Chunks[chunkId].Offset);
+
+        var added = new MutableSuperBundleToc.Chunk(Guid.NewGuid(), true, 0, 2, 0, 8) { LoadPlanFlags = 0 };
+        mutable.AddChunk(added);
+        mutable.AddBundle(new MutableSuperBundleToc.Bundle { Name = "Win32/ui/new", Size = MutableSuperBundleToc.Bundle.RemovedBundleSize });
+        Assert.True(mutable.Bundles["Win32/ui/new"].IsRemovedBundle);
+        Assert.Throws<ArgumentException>(() => mutable.AddChunk(added));
+        Assert.Throws<ArgumentException>(() => mutable.AddInlineReadBundle(new() { Bundle = bundle.Bundle, Entries = [] }));
+
+        SuperBundleToc read = SuperBundleTocReader.Read(new MemoryStream(toc), TestGameFolder.Game);
+        Assert.Equal(2, Assert.Single(read.InlineReadBundles).Entries.Length);
+
+        // Both storage bits set on a bundle is refused.
+        toc[0x22C + 64 + 4] |= 0xC0;
+        Assert.Throws<InvalidDataException>(() => MutableSuperBundleTocReader.Read(new MemoryStream(toc), TestGameFolder.Game));
+    }
+
+    [Fact]
+    public void ChunkFile_manifest_with_more_records_than_bytes_is_refused()
+    {
+        var stream = new MemoryStream();
+        var writer = new global::Sdk.IO.FileWriter(stream, leaveOpen: true);
+        writer.WriteUInt32LittleEndian(0);
+        writer.WriteInt64LittleEndian(0);
+        writer.WriteUInt32LittleEndian(1000);
+        writer.WriteInt64LittleEndian(48);
+        writer.Write(new byte[24]);
+        stream.Position = 0;
+        Assert.Throws<InvalidDataException>(() => ChunkFileManifestReader.Read(stream, new FC24GameInfo()));
+    }
+}
