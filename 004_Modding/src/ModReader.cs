@@ -619,12 +619,12 @@ public static class ModReader
 			modDetails.SetScreenshotFileSegments(filePath, screenshotSegments);
 		}
 
-		var filename = Path.GetFileName(filePath);
+		var fileName = Path.GetFileName(filePath);
 
 		return new Mod
 		{
 			FilePath = filePath,
-			Filename = filename,
+			Filename = fileName,
 			GameName = gameName,
 			GameVersion = gameVersion,
 			ExeChangelist = exeChangelist,

@@ -3,4 +3,4 @@
  */
 namespace Modding;
 
-internal readonly record struct ScreenshotFileSegment(long Offset, int Length);
+internal readonly record struct ScreenshotFileSegment(long Offset, uint Length);

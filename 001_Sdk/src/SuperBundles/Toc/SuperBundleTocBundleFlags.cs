@@ -15,4 +15,6 @@ public enum SuperBundleTocBundleFlags : uint
     MemoryResident = 1u << 31,
     InlineRead = 1 << 30,
     All = MemoryResident | InlineRead,
+    /// <summary>A bundle the modding tools add: read inline, its manifest in a CAS file.</summary>
+    GEN_IS_ADDED = InlineRead,
 }
