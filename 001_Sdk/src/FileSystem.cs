@@ -28,7 +28,7 @@ public sealed class FileSystem
     public uint Base { get; }
 
     /// <summary>The executable's changelist, from the game's changelist file when present; 0 when unknown.</summary>
-    public long ExeChangelist { get; }
+    public uint ExeChangelist { get; }
 
     public IReadOnlyList<SuperBundleInfo> SuperBundles => _superBundles;
 
@@ -79,7 +79,7 @@ public sealed class FileSystem
         }
 
         string changelistPath = Path.Combine(BasePath, "changelist.txt");
-        if (File.Exists(changelistPath) && long.TryParse(File.ReadAllText(changelistPath).Trim(), out long changelist))
+        if (File.Exists(changelistPath) && uint.TryParse(File.ReadAllText(changelistPath).Trim(), out uint changelist))
             ExeChangelist = changelist;
 
         if (initFsKey != null)

@@ -5,11 +5,11 @@
  */
 namespace Modding;
 
-public sealed class ModdingCache(uint @base, uint head, long exeChangelist, ModdingCache.SuperBundleData[] superBundles)
+public sealed class ModdingCache(uint @base, uint head, uint exeChangelist, ModdingCache.SuperBundleData[] superBundles)
 {
     public uint Base { get; } = @base;
     public uint Head { get; } = head;
-    public long ExeChangelist { get; } = exeChangelist;
+    public uint ExeChangelist { get; } = exeChangelist;
     public SuperBundleData[] SuperBundles { get; } = superBundles;
 
     public sealed record SuperBundleData(

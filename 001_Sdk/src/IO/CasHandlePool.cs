@@ -12,6 +12,7 @@ public sealed class CasHandlePool : IDisposable
 {
     private readonly FileSystem _fileSystem;
     private readonly ConcurrentDictionary<(uint, byte, bool), Lazy<SafeFileHandle>> _handles = new();
+    private readonly ConcurrentDictionary<string, Lazy<SafeFileHandle>> _pathHandles = new(StringComparer.OrdinalIgnoreCase);
 
     public CasHandlePool(FileSystem fileSystem)
     {
@@ -26,6 +27,10 @@ public sealed class CasHandlePool : IDisposable
         return _handles.GetOrAdd((installChunkPersistentIndex, casFileNumber, inPatch), key => new Lazy<SafeFileHandle>(() =>
             File.OpenHandle(_fileSystem.GetCasFilePath(key.Item1, key.Item2, key.Item3), FileMode.Open, FileAccess.Read, FileShare.Read))).Value;
     }
+
+    /// <summary>A handle for a file named by its path, such as a superbundle's .sb file.</summary>
+    public SafeFileHandle GetHandle(string path) =>
+        _pathHandles.GetOrAdd(path, key => new Lazy<SafeFileHandle>(() => File.OpenHandle(key, FileMode.Open, FileAccess.Read, FileShare.Read))).Value;
 
     /// <summary>Orders items by catalog, base before patch, CAS number and offset, so reads move forward through each file.</summary>
     public static T[] SortByCasLocation<T>(IEnumerable<T> items, Func<T, AssetLocation> location)
@@ -46,5 +51,12 @@ public sealed class CasHandlePool : IDisposable
         }
 
         _handles.Clear();
+        foreach (Lazy<SafeFileHandle> handle in _pathHandles.Values)
+        {
+            if (handle.IsValueCreated)
+                handle.Value.Dispose();
+        }
+
+        _pathHandles.Clear();
     }
 }

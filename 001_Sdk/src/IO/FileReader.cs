@@ -14,7 +14,8 @@ public class FileReader : IDisposable
     private readonly bool _isLittleEndian;
     private readonly byte[] _buffer = new byte[32];
 
-    public FileReader(Stream stream, bool leaveOpen = false, bool isLittleEndian = true, bool useFastStrings = false)
+    /// <summary>logName only asked the original to name the file in its log; nothing is logged here.</summary>
+    public FileReader(Stream stream, bool leaveOpen = false, bool isLittleEndian = true, bool useFastStrings = false, bool logName = false)
     {
         ArgumentNullException.ThrowIfNull(stream);
         _stream = stream;

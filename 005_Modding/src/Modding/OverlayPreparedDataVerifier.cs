@@ -124,7 +124,7 @@ internal static class OverlayPreparedDataVerifier
         public int Version { get; set; } = 1;
         public string Identity { get; set; } = OverlayPreparedDataVerifier.Identity;
         public uint GameHead { get; set; }
-        public long ExeChangelist { get; set; }
+        public uint ExeChangelist { get; set; }
         public string ModsJsonSha256 { get; set; } = "";
         public string RegistrySha256 { get; set; } = "";
         public string ProbeSha256 { get; set; } = "";
