@@ -1,0 +1,22 @@
+// Builds the made-up game folder that the ModHost example opens: ModdingGame <game dir> [mod dir]
+// With a mod folder, also writes two sample mods that both change the scoreboard layout Ebx.
+using OpenFM.Stubs.ModdingGame;
+
+if (args.Length < 1)
+{
+    Console.Error.WriteLine("usage: ModdingGame <game dir> [mod dir]");
+    return 1;
+}
+ModdingGameBuilder.Build(args[0]);
+if (args.Length > 1)
+{
+    Directory.CreateDirectory(args[1]);
+    ModdingGameBuilder.WriteMod(Path.Combine(args[1], "a.fifamod"), "Scoreboard A",
+        new("ebx", ModdingGameBuilder.EbxName, "scoreboard from mod A"u8.ToArray()),
+        new("res", ModdingGameBuilder.ResName, "scoreboard res from mod A"u8.ToArray()));
+    ModdingGameBuilder.WriteMod(Path.Combine(args[1], "b.fifamod"), "Scoreboard B",
+        new("ebx", ModdingGameBuilder.EbxName, "scoreboard from mod B"u8.ToArray()),
+        new("chunk", "", "chunk from mod B"u8.ToArray(), ModdingGameBuilder.ChunkId));
+}
+Console.WriteLine($"game folder written to {args[0]}");
+return 0;
