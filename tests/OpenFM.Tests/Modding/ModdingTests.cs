@@ -1,0 +1,139 @@
+using System.Text;
+using Modding;
+using OpenFM.Stubs.ModdingGame;
+using Sdk;
+using Sdk.Compression;
+using Sdk.Hash;
+using Sdk.SuperBundles.Toc;
+using static OpenFM.Stubs.ModdingGame.ModdingGameBuilder;
+
+namespace OpenFM.Tests.Modding;
+
+public sealed class ModdingTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("modding-").FullName;
+    private string GameDir => Path.Combine(_dir, "game");
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private string Mod(string name, params ModAsset[] assets)
+    {
+        var path = Path.Combine(_dir, name);
+        WriteMod(path, name, assets);
+        return path;
+    }
+
+    private static byte[] Payload(Stream source, long offset, int length)
+    {
+        var block = new byte[length];
+        source.Position = offset;
+        source.ReadExactly(block);
+        return Decompression.Decompress(new MemoryStream(block)).ToArray();
+    }
+
+    [Fact]
+    public void Reads_a_mod_with_ebx_res_chunk_and_legacy_entries()
+    {
+        var legacyId = Guid.NewGuid();
+        var path = Mod("several.fifamod",
+            new("ebx", EbxName, "ebx data"u8.ToArray()),
+            new("res", ResName, "res data"u8.ToArray()),
+            new("chunk", "", "chunk data"u8.ToArray(), ChunkId),
+            new("chunk", "", "legacy data"u8.ToArray(), legacyId, "data/compdata/teams.txt"));
+
+        var mod = ModReader.Read(path, Game, "FC27");
+
+        Assert.Equal(("FC27", "several.fifamod", 27001u), (mod.GameName, mod.ModDetails.Title, mod.ExeChangelist));
+        Assert.Equal(EbxName, Assert.Single(mod.Ebx).Name);
+        var res = Assert.Single(mod.Res);
+        Assert.Equal((ResName, 0x1234u, 42ul), (res.Name, res.ResType, res.ResRid));
+        Assert.Equal(2, mod.Chunks.Length);
+        var legacy = mod.Chunks[1];
+        Assert.Equal(("data/compdata/teams.txt", FnvHash.HashString64Lower("data/compdata/teams.txt"), legacyId),
+            (legacy.LegacyFileName, legacy.LegacyFileNameHash, legacy.Id));
+        Assert.Null(mod.Chunks[0].LegacyFileName);
+        using var file = File.OpenRead(path);
+        Assert.Equal("ebx data", Encoding.UTF8.GetString(Payload(file, mod.Ebx[0].Common.FileOffset, mod.Ebx[0].Common.Length)));
+        Assert.Equal("legacy data", Encoding.UTF8.GetString(Payload(file, legacy.Common.FileOffset, legacy.Common.Length)));
+    }
+
+    [Fact]
+    public void Reading_rejects_another_game_a_wrong_length_and_a_non_mod()
+    {
+        var path = Mod("a.fifamod", new ModAsset("ebx", EbxName, "x"u8.ToArray()));
+        Assert.Contains("game mismatch", Assert.Throws<InvalidDataException>(() => ModReader.Read(path, Game, "FC26")).Message);
+
+        File.AppendAllText(path, "!");
+        Assert.Contains("invalid length", Assert.Throws<InvalidDataException>(() => ModReader.Read(path, Game, "FC27")).Message);
+
+        var notAMod = Path.Combine(_dir, "not.fifamod");
+        File.WriteAllText(notAMod, "definitely not a mod file");
+        Assert.Throws<InvalidDataException>(() => ModReader.Read(notAMod, Game, "FC27"));
+        Assert.False(ModReader.TryReadGameName(notAMod, out _));
+    }
+
+    [Fact]
+    public void A_table_count_larger_than_the_file_is_refused()
+    {
+        var path = Mod("empty.fifamod");
+        var bytes = File.ReadAllBytes(path);
+        // No assets: the file ends with the added-bundle, Ebx, Res and chunk counts (3 bytes each)
+        // and the manifest and bundle reference table counts (1 byte each).
+        bytes.AsSpan(bytes.Length - 11, 3).Fill(0xFF);
+        File.WriteAllBytes(path, bytes);
+
+        Assert.Contains("truncated or corrupt", Assert.Throws<InvalidDataException>(() => ModReader.Read(path, Game, "FC27")).Message);
+    }
+
+    [Fact]
+    public async Task Two_mods_changing_one_asset_apply_with_the_later_mod_winning()
+    {
+        Build(GameDir);
+        var a = Mod("a.fifamod", new("ebx", EbxName, "layout from A"u8.ToArray()), new("res", ResName, "res from A"u8.ToArray()));
+        var b = Mod("b.fifamod", new("ebx", EbxName, "layout from B"u8.ToArray()), new("chunk", "", "chunk from B"u8.ToArray(), ChunkId));
+        var fs = new FileSystem(GameDir);
+        var mods = new[] { a, b }.Select(p => ModReader.Read(p, Game, "FC27")).ToList();
+        using var executor = new ModExecutor(fs, Game) { OfflineQaSkipBaseFileLinks = true };
+
+        Assert.Equal(0, await executor.ExecuteAsync(mods));
+
+        var modData = Path.Combine(GameDir, "ModData");
+        MutableSuperBundleToc toc;
+        using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
+            toc = MutableSuperBundleTocReader.Read(stream, Game);
+        var bundle = toc.InlineReadBundles[BundleName];
+        Assert.All(bundle.Entries, e => Assert.Equal((true, 0u, (byte)1), (e.InPatch, e.InstallChunkPersistentIndex, e.CasFileNumber)));
+        using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
+        string Read(int index) => Encoding.UTF8.GetString(Payload(cas, bundle.Entries[index].Offset, (int)bundle.Entries[index].Size));
+        Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(1), Read(2)));
+        Assert.True(File.Exists(Path.Combine(modData, "Patch", "mods.json")));
+    }
+
+    [Fact]
+    public async Task Revert_swaps_the_mod_data_folders_in_and_keeps_the_originals()
+    {
+        Build(GameDir);
+        var fs = new FileSystem(GameDir);
+        var mods = new List<Mod> { ModReader.Read(Mod("a.fifamod", new ModAsset("ebx", EbxName, "A"u8.ToArray())), Game, "FC27") };
+        using var executor = new ModExecutor(fs, Game) { OfflineQaSkipBaseFileLinks = true };
+        await executor.ExecuteAsync(mods);
+
+        await executor.RevertInstallation("ModData");
+
+        Assert.True(File.Exists(Path.Combine(GameDir, "Data", "Modding.FET")));
+        Assert.True(File.Exists(Path.Combine(GameDir, "Patch", "mods.json")));
+        Assert.True(File.Exists(Path.Combine(GameDir, "original_Data", "layout.toc")));
+        Assert.False(Directory.Exists(Path.Combine(GameDir, "ModData", "Data")));
+    }
+
+    [Fact]
+    public async Task Revert_without_mod_data_fails_before_touching_the_game()
+    {
+        Build(GameDir);
+        using var executor = new ModExecutor(new FileSystem(GameDir), Game);
+
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() => executor.RevertInstallation("ModData"));
+        Assert.True(File.Exists(Path.Combine(GameDir, "Data", "layout.toc")));
+        Assert.False(Directory.Exists(Path.Combine(GameDir, "original_Data")));
+    }
+}
