@@ -4,3 +4,5 @@
  */
 global using GameModifiedSuperBundle = Modding.ModdingCache.SuperBundleData;
 global using IndexContext = Modding.ModExecutor.CatalogWriteContext;
+// ResourceManager hands decoded resource data back as a MemoryStream.
+global using ResourceData = System.IO.MemoryStream;

@@ -11,7 +11,7 @@ namespace Sdk.Managers;
 
 public sealed class ResourceManager
 {
-    public static MemoryStream GetResourceData(byte[] data, int copyBufferSize, int countBytesToCopy = 0)
+    public static MemoryStream GetResourceData(byte[] data, int copyBufferSize = 0, int countBytesToCopy = 0)
     {
         ArgumentNullException.ThrowIfNull(data);
         using var input = new MemoryStream(data, writable: false);
