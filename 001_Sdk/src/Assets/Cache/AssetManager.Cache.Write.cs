@@ -33,8 +33,8 @@ internal sealed class AssetManagerCacheWriter
         using var body = new MemoryStream();
         using var w = new FileWriter(body, leaveOpen: true);
 
-        BundleEntryList bundles = new(am.Bundles.Take(am.Bundles.Count).ToArray());
-        foreach (Bundles.BundleEntry bundle in bundles.Items)
+        Bundles.BundleEntry[] bundles = am.Bundles.ToArray();
+        foreach (Bundles.BundleEntry bundle in bundles)
         {
             WriteAscii(w, bundle.Name);
             w.WriteUInt64LittleEndian(bundle.NameHash);
@@ -156,7 +156,7 @@ internal sealed class AssetManagerCacheWriter
         header.WriteUInt32LittleEndian((uint)am.FileSystem.ExeChangelist);
         header.WriteUInt32LittleEndian((uint)body.Length);
         header.WriteUInt32LittleEndian(BlockEntryCount);
-        foreach (int count in new[] { bundles.Items.Length, ebx.Length, res.Length, chunks.Length, legacy.Length, am.BundleRefTables.Count })
+        foreach (int count in new[] { bundles.Length, ebx.Length, res.Length, chunks.Length, legacy.Length, am.BundleRefTables.Count })
             header.WriteUInt32LittleEndian((uint)count);
         foreach (int start in new[] { typeTableStart, ebxStart, resStart, chunkStart, tailStart, legacyStart })
             header.WriteUInt32LittleEndian((uint)start);
@@ -172,8 +172,6 @@ internal sealed class AssetManagerCacheWriter
             await body.CopyToAsync(compressed, cancellationToken).ConfigureAwait(false);
         }
     }
-
-    private sealed record BundleEntryList(Bundles.BundleEntry[] Items);
 
     private static List<uint> WriteBlocks<T>(FileWriter writer, T[] entries, Action<T> writeEntry)
     {
