@@ -1,9 +1,11 @@
-using System.Security.Cryptography;
-using System.Text.Json;
 using Modding;
 using OpenFM.OverlayLaunchPlugin;
 using Sdk;
+using Sdk.Ebx;
+using Sdk.Ebx.Serialization;
 using Sdk.Games;
+using Sdk.NativeObjects.Default;
+using Sdk.Reflection;
 using static OpenFM.Stubs.ModdingGame.ModdingGameBuilder;
 
 namespace OpenFM.Tests.Modding;
@@ -16,12 +18,38 @@ public sealed class OverlayLaunchPluginTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
+    private static byte[] Ebx(EbxPartition partition)
+    {
+        using var stream = new MemoryStream();
+        using (var writer = BaseEbxPartitionWriter.CreateWriter(stream, null, Game.FrostbiteVersion))
+            writer.WritePartition(partition);
+        return stream.ToArray();
+    }
+
+    /// <summary>
+    /// A scoreboard overlay claiming slot 31 and the registry row that routes tournament_cup to it.
+    /// </summary>
+    private static ModAsset[] Scoreboard()
+    {
+        TypeRegistry.Register(typeof(AttribsysDataAssetsCollection));
+        TypeRegistry.Register(typeof(AttribsysDataAssetEntry));
+        TypeRegistry.Register(typeof(ScoreboardOverlay));
+        var overlay = new EbxPartition(Guid.NewGuid(), [new ScoreboardOverlay { InstanceId = new EbxInstanceId(Guid.NewGuid(), 0), overlay_basic_set = 31 }]);
+        var pointer = new EbxImportReference { PartitionGuid = overlay.PartitionGuid, InstanceGuid = overlay.PrimaryInstanceGuid };
+        var registry = new EbxPartition(Guid.NewGuid(), [new AttribsysDataAssetsCollection
+        {
+            InstanceId = new EbxInstanceId(Guid.NewGuid(), 0),
+            AttribsysDataAssets = [new AttribsysDataAssetEntry { AccessKey = "tournament_cup", DataAsset = new PointerRef(pointer) }],
+        }], [overlay.PartitionGuid]);
+        return [new("ebx", OverlayRegistryMerger.RegistryName, Ebx(registry)), new("ebx", "broadcasting/attribsys/presentation/overlays/cup", Ebx(overlay))];
+    }
+
     /// <summary>Applies one mod through the plug-in's hooks, as a host prepares a launch.</summary>
-    private async Task<ModExecutor> PrepareAsync(GameInfo game)
+    private async Task<ModExecutor> PrepareAsync(GameInfo game, params ModAsset[] assets)
     {
         Build(GameDir);
         var path = Path.Combine(_dir, "a.fifamod");
-        WriteMod(path, "A", new ModAsset("ebx", EbxName, "A"u8.ToArray()));
+        WriteMod(path, "A", [new ModAsset("ebx", EbxName, "A"u8.ToArray()), .. assets]);
         var mods = new List<Mod> { ModReader.Read(path, Game, "FC27") };
         var executor = new ModExecutor(new FileSystem(GameDir), game) { OfflineQaSkipBaseFileLinks = true };
         Entry.RegisterMods(executor, mods);
@@ -29,22 +57,11 @@ public sealed class OverlayLaunchPluginTests : IDisposable
         return executor;
     }
 
-    /// <summary>The overlay proof a preparation leaves for range 31.</summary>
-    private void WriteProof(string modsJsonSha256) => File.WriteAllBytes(Path.Combine(PreparedPatch, "fet27-overlay-slot31-proof.json"),
-        JsonSerializer.SerializeToUtf8Bytes(new
-        {
-            Version = 1, Identity = "overlay-slot31-v1", GameHead = (uint)Head, ExeChangelist = 27001u, ModsJsonSha256 = modsJsonSha256,
-            RegistrySha256 = "", ProbeSha256 = "", MaxSet = "31",
-            Routes = new[] { new { Key = "tournament_cup", Partition = Guid.NewGuid(), Instance = Guid.NewGuid(), Slot = 31 } },
-        }));
-
-    private string ModsJsonSha256() => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(PreparedPatch, "mods.json"))));
-
     [Fact]
     public async Task A_prepared_FC27_folder_verifies_and_launches_with_its_range()
     {
-        using var executor = await PrepareAsync(Game);
-        WriteProof(ModsJsonSha256());
+        using var executor = await PrepareAsync(Game, Scoreboard());
+        Assert.True(File.Exists(Path.Combine(PreparedPatch, "fet27-overlay-slot31-proof.json")));
 
         Assert.True(Entry.Launch(executor, Path.Combine(GameDir, "FC27.exe"), "-test"));
 
@@ -60,8 +77,9 @@ public sealed class OverlayLaunchPluginTests : IDisposable
     [Fact]
     public async Task A_stale_proof_stops_the_launch()
     {
-        using var executor = await PrepareAsync(Game);
-        WriteProof(new string('0', 64));
+        using var executor = await PrepareAsync(Game, Scoreboard());
+        // mods.json changed after the proof was written.
+        File.AppendAllText(Path.Combine(PreparedPatch, "mods.json"), " ");
 
         Assert.Throws<InvalidDataException>(() => Entry.Launch(executor, Path.Combine(GameDir, "FC27.exe"), ""));
         Assert.False(File.Exists(Path.Combine(GameDir, "FC27.started")));
