@@ -147,6 +147,9 @@ public class SdkFormatTests
         Assert.Equal(0, read.BundleRefs["win32/ui/menus/sub"].ParentBundleIndex);
         Assert.Equal("ui/menus/mainframe", read.AssetLookups[22].AssetPath);
         Assert.Equal(1, read.AssetLookups[11].BundleRefIndex);
+
+        // A table cut short no longer holds the lookups its header declares.
+        Assert.Throws<InvalidDataException>(() => BundleRefTableReader.Read(new MemoryStream(data[..^40]), Game.FrostbiteVersion));
     }
 
     [Fact]

@@ -45,13 +45,22 @@ public class SdkGameFolderTests
 
         var added = new MutableSuperBundleToc.Chunk(Guid.NewGuid(), true, 0, 2, 0, 8) { LoadPlanFlags = 0 };
         mutable.AddChunk(added);
-        mutable.AddBundle(new MutableSuperBundleToc.Bundle { Name = "Win32/ui/new", Size = MutableSuperBundleToc.Bundle.RemovedBundleSize });
+        mutable.AddBundle(new MutableSuperBundleToc.Bundle { Name = "Win32/ui/new", Offset = MutableSuperBundleToc.Bundle.RemovedBundleOffset });
         Assert.True(mutable.Bundles["Win32/ui/new"].IsRemovedBundle);
         Assert.Throws<ArgumentException>(() => mutable.AddChunk(added));
         Assert.Throws<ArgumentException>(() => mutable.AddInlineReadBundle(new() { Bundle = bundle.Bundle, Entries = [] }));
 
         SuperBundleToc read = SuperBundleTocReader.Read(new MemoryStream(toc), TestGameFolder.Game);
         Assert.Equal(2, Assert.Single(read.InlineReadBundles).Entries.Length);
+
+        // Written back, the mutation reads again.
+        var written = new MemoryStream();
+        SuperBundleTocWriter.Write(written, mutable, TestGameFolder.Game, bundlesAdded: true);
+        written.Position = 0;
+        MutableSuperBundleToc again = MutableSuperBundleTocReader.Read(written, TestGameFolder.Game);
+        Assert.True(again.Chunks[added.Guid].InPatch);
+        Assert.Equal(2, again.Chunks[added.Guid].CasFileNumber);
+        Assert.Equal([0u, 10u], again.InlineReadBundles["Win32/ui/menus"].Entries.Select(e => e.Offset));
 
         // Both storage bits set on a bundle is refused.
         toc[0x22C + 64 + 4] |= 0xC0;
