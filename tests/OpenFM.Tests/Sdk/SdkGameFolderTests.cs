@@ -62,6 +62,10 @@ public class SdkGameFolderTests
         Assert.Equal(2, again.Chunks[added.Guid].CasFileNumber);
         Assert.Equal([0u, 10u], again.InlineReadBundles["Win32/ui/menus"].Entries.Select(e => e.Offset));
 
+        // Huffman-compressed bundle names decode to the same bundle.
+        byte[] huffmanToc = TestGameFolder.BuildToc("Win32/ui/menus", (100, 40), [(0, 10)], [(chunkId, (200, 30))], huffmanNames: true);
+        Assert.Equal("Win32/ui/menus", MutableSuperBundleTocReader.Read(new MemoryStream(huffmanToc), TestGameFolder.Game).InlineReadBundles.Keys.Single());
+
         // Both storage bits set on a bundle is refused.
         toc[0x22C + 64 + 4] |= 0xC0;
         Assert.Throws<InvalidDataException>(() => MutableSuperBundleTocReader.Read(new MemoryStream(toc), TestGameFolder.Game));

@@ -171,13 +171,35 @@ internal sealed class TestGameFolder : IDisposable
     }
 
     /// <summary>A super bundle TOC (uncompressed names) with one inline-read bundle and TOC chunks, all in catalog 0, cas_01.</summary>
-    public static byte[] BuildToc(string bundleName, (uint Offset, uint Size) manifest, List<(uint Offset, uint Size)> entries, (Guid Id, (uint Offset, uint Size) Location)[] chunks)
+    public static byte[] BuildToc(string bundleName, (uint Offset, uint Size) manifest, List<(uint Offset, uint Size)> entries, (Guid Id, (uint Offset, uint Size) Location)[] chunks, bool huffmanNames = false)
     {
         var body = new MemoryStream();
         var w = new FileWriter(body, leaveOpen: true);
-        w.Write(new byte[48]);
-        uint namesOffset = (uint)body.Length;
-        w.WriteNullTerminatedString(bundleName);
+        w.Write(new byte[huffmanNames ? 60 : 48]);
+        uint namesOffset = (uint)body.Length, nameOffset = 0, namesSize = 0, tableOffset = 0, tableSize = 0;
+        if (huffmanNames)
+        {
+            // Names as a Huffman bit stream with its decode table, both big-endian words.
+            var tree = new global::Sdk.Compression.Huffman.HuffmanTree();
+            tree.CountSymbols(bundleName);
+            tree.BuildTree();
+            var encoder = new global::Sdk.Compression.Huffman.HuffmanEncoder(tree);
+            nameOffset = encoder.EncodeData(bundleName).BitIndex;
+            foreach (uint word in encoder.Data)
+                w.WriteUInt32BigEndian(word);
+            namesSize = (uint)encoder.Data.Length;
+            var table = new List<int>();
+            tree.BuildDecodingTable(table);
+            tableOffset = (uint)body.Length;
+            foreach (int entry in table)
+                w.WriteInt32BigEndian(entry);
+            tableSize = (uint)table.Count;
+        }
+        else
+        {
+            w.WriteNullTerminatedString(bundleName);
+        }
+
         w.Pad(4);
         uint bundleValueOffset = (uint)body.Length;
         long bundleRecord = body.Length;
@@ -223,12 +245,18 @@ internal sealed class TestGameFolder : IDisposable
         uint planSize = (uint)body.Length - planOffset;
 
         body.Position = bundleRecord;
-        w.WriteUInt32BigEndian(0);
+        w.WriteUInt32BigEndian(nameOffset);
         w.WriteUInt32BigEndian(planSize | (1u << 30));
         w.WriteUInt64BigEndian(planOffset);
         body.Position = 0;
-        foreach (uint v in new uint[] { 0, bundleValueOffset, 1, 0, chunkValueOffset, (uint)chunks.Length, 0, 0, namesOffset, dataOffset, (uint)chunks.Length, 0 })
+        foreach (uint v in new uint[] { 0, bundleValueOffset, 1, 0, chunkValueOffset, (uint)chunks.Length, 0, 0, namesOffset, dataOffset, (uint)chunks.Length, huffmanNames ? 4u : 0u })
             w.WriteUInt32BigEndian(v);
+        if (huffmanNames)
+        {
+            w.WriteUInt32BigEndian(namesSize);
+            w.WriteUInt32BigEndian(tableSize);
+            w.WriteUInt32BigEndian(tableOffset);
+        }
 
         var file = new MemoryStream();
         file.Write(new byte[0x22C]);
