@@ -259,16 +259,20 @@ internal static class EbxSharedTypeDescriptorTable
 	/// </summary>
 	public static EbxPartitionTypeDescriptor GetTypeDescriptor(Guid inGuid, uint inSignature)
 	{
+		// Writers may add types while others read, so lookups share the table's lock.
+		using Lock.Scope scope = _lock.EnterScope();
 		return _typeDescriptors[_mapping[(inGuid, inSignature)]];
 	}
 
 	public static EbxPartitionTypeDescriptor GetTypeDescriptor(ushort inIndex)
 	{
+		using Lock.Scope scope = _lock.EnterScope();
 		return _typeDescriptors[inIndex];
 	}
 
 	public static EbxPartitionFieldDescriptor GetFieldDescriptor(int inIndex)
 	{
+		using Lock.Scope scope = _lock.EnterScope();
 		return _fieldDescriptors[inIndex];
 	}
 
@@ -293,6 +297,7 @@ internal static class EbxSharedTypeDescriptorTable
 
 	public static bool TryGetSignatureForGuid(Guid inGuid, out uint outSignature)
 	{
+		using Lock.Scope scope = _lock.EnterScope();
 		if (_signatureByGuid.TryGetValue(inGuid, out var value))
 		{
 			outSignature = value;
@@ -304,6 +309,7 @@ internal static class EbxSharedTypeDescriptorTable
 
 	public static bool TryGetTypeDescriptorIndex(Guid inGuid, uint inSignature, out int outIndex)
 	{
+		using Lock.Scope scope = _lock.EnterScope();
 		return _mapping.TryGetValue((inGuid, inSignature), out outIndex);
 	}
 
