@@ -256,6 +256,9 @@ public sealed partial class ModExecutor
             };
             _manifestSizesByCollectorEbxName[collector] = (manifestSize, headerSize);
             _modifiedChunkFileCollectorEbxNames.Add(collector);
+            // The bundle pass rewrites only Ebx it finds modified; the collector's new data is
+            // generated there, so its entry here carries no payload.
+            _modifiedEbx.TryAdd(AssetNameHash.Compute(collector), new EbxIndexEntry { Name = collector, Common = new CommonIndex { AddBundleNameHashes64 = [] } });
         }
         await Task.CompletedTask.ConfigureAwait(false);
     }

@@ -2,9 +2,13 @@
  * Stand-in for the game that 004_Modding and the 005 plug-in work on: a made-up FC27 folder
  * written with the project's own writers. Data/layout.toc and Patch/layout.toc name one
  * superbundle ("globals") in one install chunk ("basegame"); Data/Win32/globals.toc holds one
- * inline-read bundle whose manifest and payloads (one Ebx, one Res, one chunk, stored uncompressed
- * in CAS blocks) are in Data/Win32/basegame/cas_01.cas. FC27.exe is a script that only records
- * its arguments in FC27.started. WriteMod writes a mod file in the layout ModReader reads.
+ * inline-read bundle whose manifest and payloads (two Ebx: the scoreboard layout and the chunk
+ * file collector; one Res; one chunk; stored uncompressed in CAS blocks) are in
+ * Data/Win32/basegame/cas_01.cas, and one chunk of its own: the empty chunk file manifest the
+ * collector points at. With the compression library stand-in given, it is copied into the folder.
+ * FC27.exe is a script that only records its arguments in FC27.started. WriteMod writes a mod
+ * file in the layout ModReader reads. CollectorStandIn and ManifestRefStandIn stand in for
+ * the game's generated types; a host registers them with TypeRegistry.
  */
 using System.Text;
 using Modding;
@@ -12,8 +16,12 @@ using Modding.Bundles;
 using Sdk;
 using Sdk.Compression;
 using Sdk.DbObject;
+using Sdk.Ebx;
+using Sdk.Ebx.Serialization;
 using Sdk.Games;
+using Sdk.Hash;
 using Sdk.IO;
+using Sdk.Reflection;
 using Sdk.SuperBundles.Toc;
 
 namespace OpenFM.Stubs.ModdingGame;
@@ -25,6 +33,9 @@ public static class ModdingGameBuilder
     public const string EbxName = "ui/scoreboard/layout";
     public const string ResName = "ui/scoreboard/layout_res";
     public static readonly Guid ChunkId = new("6a1f0c3e-2b47-4d1e-9c55-0f7e2a9b1d01");
+    public const string CollectorName = "core/chunkfiles/chunkfilecollector";
+    public static readonly Guid ManifestChunkId = new("6efb0577-e048-892a-22da-39b172653395");
+    public static uint SuperBundleHash => FnvHash.HashString32Lower(SuperBundleName);
     public const int Head = 1001;
 
     public static readonly GameInfo Game = new FC27GameInfo();
@@ -34,20 +45,35 @@ public static class ModdingGameBuilder
 
     public static byte[] Block(byte[] data) => Compression.Compress(data, Game, CodecMethod.None, CompressionLevel.Level1);
 
-    public static void Build(string gameDir)
+    public static void Build(string gameDir, string? oodleLibrary = null)
     {
+
+        TypeRegistry.Register(typeof(CollectorStandIn));
+        TypeRegistry.Register(typeof(ManifestRefStandIn));
         Directory.CreateDirectory(Path.Combine(gameDir, "Data", "Win32", "basegame"));
         Directory.CreateDirectory(Path.Combine(gameDir, "Patch", "Win32"));
+        if (oodleLibrary is not null && File.Exists(oodleLibrary))
+            File.Copy(oodleLibrary, Path.Combine(gameDir, Path.GetFileName(oodleLibrary)), true);
         WriteLayout(Path.Combine(gameDir, "Data", "layout.toc"), Head - 1);
         WriteLayout(Path.Combine(gameDir, "Patch", "layout.toc"), Head);
         File.WriteAllText(Path.Combine(gameDir, "changelist.txt"), "27001");
 
         var ebx = Block(Original("ebx"));
+        var collectorData = CollectorEbx();
+        var collector = Block(collectorData);
         var res = Block(Original("res"));
         var chunk = Block(Original("chunk"));
+        // An empty chunk file manifest: its header with no records; the hashed layout adds a
+        // footer offset and 24 bytes after its (empty) GUID footer.
+        var hashed = Game.UsesHashedChunkFileManifestFormat;
+        var headerSize = (byte)(hashed ? 80 : 48);
+        var manifestHeader = new byte[hashed ? 104 : 48];
+        foreach (var at in hashed ? new[] { 4, 16, 28, 40, 48 } : [4, 16, 28, 40])
+            manifestHeader[at] = headerSize;
+        var manifest = Block(manifestHeader);
         using var cas = new MemoryStream();
         var entries = new List<MutableSuperBundleToc.InlineReadBundleEntry>();
-        foreach (var payload in new[] { ebx, res, chunk })
+        foreach (var payload in new[] { ebx, collector, res, chunk })
         {
             entries.Add(new() { InstallChunkPersistentIndex = 0, CasFileNumber = 1, Offset = (uint)cas.Position, Size = (uint)payload.Length });
             cas.Write(payload);
@@ -55,15 +81,20 @@ public static class ModdingGameBuilder
         var manifestOffset = (uint)cas.Position;
         cas.Write(new byte[4]);
         var manifestEnd = BundleManifestWriter.Write(cas,
-            [new EbxIndexEntry { Name = EbxName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(ebx), OriginalSize = (uint)Original("ebx").Length } }],
+            [new EbxIndexEntry { Name = EbxName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(ebx), OriginalSize = (uint)Original("ebx").Length } },
+             new EbxIndexEntry { Name = CollectorName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(collector), OriginalSize = (uint)collectorData.Length } }],
             [new ResIndexEntry { Name = ResName, ResType = 0x1234, ResRid = 42, ResMeta = new byte[16], Common = new CommonIndex { Sha1 = Sha1Hash.Create(res), OriginalSize = (uint)Original("res").Length } }],
             [new ChunkIndexEntry { Id = ChunkId, LogicalSize = (uint)Original("chunk").Length, Common = new CommonIndex { Sha1 = Sha1Hash.Create(chunk) } }],
             null);
+        var manifestOffset2 = (uint)cas.Position;
+        cas.Write(manifest);
         File.WriteAllBytes(Path.Combine(gameDir, "Data", "Win32", "basegame", "cas_01.cas"), cas.ToArray());
 
         var bundle = new MutableSuperBundleToc.Bundle { Name = BundleName, Flags = SuperBundleTocBundleFlags.InlineRead };
         var toc = new MutableSuperBundleToc(new byte[256], new byte[289], 0,
-            new() { [BundleName] = bundle }, new(), [], [],
+            new() { [BundleName] = bundle },
+            new() { [ManifestChunkId] = new MutableSuperBundleToc.Chunk(ManifestChunkId, false, 0, 1, manifestOffset2, (uint)manifest.Length) { LoadPlanFlags = 0x80 } },
+            [], [],
             new()
             {
                 [BundleName] = new MutableSuperBundleToc.InlineReadBundle
@@ -79,6 +110,19 @@ public static class ModdingGameBuilder
         File.WriteAllText(exe, "#!/bin/sh\n# FC27.exe stand-in: records that it was started, and with what.\necho \"$@ FET27_OVERLAY_MAXSET=$FET27_OVERLAY_MAXSET\" > \"$(dirname \"$0\")/FC27.started\"\n");
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+    }
+
+    private static byte[] CollectorEbx()
+    {
+        var partition = new EbxPartition(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7001"), [new CollectorStandIn
+        {
+            InstanceId = new EbxInstanceId(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7002"), 0),
+            Manifest = new ManifestRefStandIn { ChunkId = ManifestChunkId },
+        }]);
+        using var stream = new MemoryStream();
+        using (var writer = BaseEbxPartitionWriter.CreateWriter(stream, null, Game.FrostbiteVersion))
+            writer.WritePartition(partition);
+        return stream.ToArray();
     }
 
     private static void WriteLayout(string path, int head)
@@ -105,13 +149,15 @@ public static class ModdingGameBuilder
         new DbObjectWriter().Write(path, layout, writeHeader: true);
     }
 
-    public sealed record ModAsset(string Kind, string Name, byte[] Data, Guid Id = default, string? LegacyFileName = null, bool Added = false);
+    public sealed record ModAsset(string Kind, string Name, byte[] Data, Guid Id = default, string? LegacyFileName = null, bool Added = false, uint SuperBundleHash = 0);
+
+    public static void WriteMod(string path, string title, params ModAsset[] assets) => WriteModWithManifests(path, title, [], assets);
 
     /// <summary>
     /// Writes a version 2 mod: header, no icon, screenshots or scripts, then the Ebx, Res and chunk
     /// tables and the payloads (CAS blocks) they point at.
     /// </summary>
-    public static void WriteMod(string path, string title, params ModAsset[] assets)
+    public static void WriteModWithManifests(string path, string title, IReadOnlyList<(string Collector, Guid ManifestChunkId, uint SuperBundleHash)> manifests, params ModAsset[] assets)
     {
         using var tables = new MemoryStream();
         using var payloads = new MemoryStream();
@@ -152,7 +198,10 @@ public static class ModdingGameBuilder
         {
             var (sha1, offset, size, original) = Store(a.Data);
             w.WriteGuid(a.Id, Endian.Little); w.WriteSha1Hash(sha1);
-            var flags = ModReader.ChunkFlags.HasLogicalSize | (a.LegacyFileName is null ? 0 : ModReader.ChunkFlags.IsLegacy);
+            var flags = ModReader.ChunkFlags.HasLogicalSize
+                | (a.LegacyFileName is null ? 0 : ModReader.ChunkFlags.IsLegacy)
+                | (a.Added && a.LegacyFileName is not null ? ModReader.ChunkFlags.IsLegacyAdded : 0)
+                | (a.SuperBundleHash != 0 ? ModReader.ChunkFlags.AddToSupeBundle : 0);
             w.WriteUInt16LittleEndian((ushort)flags);
             w.Write7BitEncodedLong(offset); w.Write7BitEncodedInt(size); w.Write7BitEncodedInt((int)original);
             if (a.LegacyFileName is not null)
@@ -160,8 +209,17 @@ public static class ModdingGameBuilder
                 w.WriteUInt64LittleEndian(Sdk.Hash.FnvHash.HashString64Lower(a.LegacyFileName));
                 w.WriteLengthPrefixedString(a.LegacyFileName);
             }
+            if (a.SuperBundleHash != 0)
+                w.WriteUInt32LittleEndian(a.SuperBundleHash);
         }
-        w.Write7BitEncodedInt(0); // chunk file manifests
+        w.Write7BitEncodedInt(manifests.Count);
+        foreach (var (collector, manifestChunkId, superBundleHash) in manifests)
+        {
+            w.WriteLengthPrefixedString(collector);
+            w.WriteGuid(manifestChunkId, Endian.Little);
+            w.WriteBoolean(false);
+            w.WriteUInt32LittleEndian(superBundleHash);
+        }
         w.Write7BitEncodedInt(0); // bundle reference tables
 
         using var header = new MemoryStream();
@@ -188,4 +246,19 @@ public static class ModdingGameBuilder
         tables.WriteTo(file);
         payloads.WriteTo(file);
     }
+}
+
+[TypeGuid("5b1a2c3d-0000-4000-8000-0000000000c1")]
+public class CollectorStandIn : IEbxInstance // the game's ChunkFileCollector
+{
+    public EbxInstanceId InstanceId { get; set; }
+    [NameHash(0xd7bf898e)] public ManifestRefStandIn Manifest { get; set; }
+}
+
+[TypeGuid("5b1a2c3d-0000-4000-8000-0000000000c2")]
+public class ManifestRefStandIn // the game's ChunkFileManifestRef
+{
+    [NameHash(0x955a8093)] public Guid ChunkId { get; set; }
+    [NameHash(0xe6fa47aa)] public uint DataSize { get; set; }
+    [NameHash(0xbbebba2a)] public uint FixupSize { get; set; }
 }

@@ -1,5 +1,6 @@
 // Builds the made-up game folder that the ModHost example opens: ModdingGame <game dir> [mod dir]
 // With a mod folder, also writes two sample mods that both change the scoreboard layout Ebx.
+// Run from the repository root, it copies the compression library stand-in from stubs/out.
 using OpenFM.Stubs.ModdingGame;
 
 if (args.Length < 1)
@@ -7,7 +8,7 @@ if (args.Length < 1)
     Console.Error.WriteLine("usage: ModdingGame <game dir> [mod dir]");
     return 1;
 }
-ModdingGameBuilder.Build(args[0]);
+ModdingGameBuilder.Build(args[0], Path.GetFullPath(Path.Combine("stubs", "out", "oo2core_9_win64.dll")));
 if (args.Length > 1)
 {
     Directory.CreateDirectory(args[1]);

@@ -1,8 +1,11 @@
 using System.Text;
 using Modding;
+using Modding.ChunkFile;
 using OpenFM.Stubs.ModdingGame;
 using Sdk;
 using Sdk.Compression;
+using Sdk.Ebx;
+using Sdk.Ebx.Serialization;
 using Sdk.Hash;
 using Sdk.SuperBundles.Toc;
 using static OpenFM.Stubs.ModdingGame.ModdingGameBuilder;
@@ -102,10 +105,11 @@ public sealed class ModdingTests : IDisposable
         using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
             toc = MutableSuperBundleTocReader.Read(stream, Game);
         var bundle = toc.InlineReadBundles[BundleName];
-        Assert.All(bundle.Entries, e => Assert.Equal((true, 0u, (byte)1), (e.InPatch, e.InstallChunkPersistentIndex, e.CasFileNumber)));
+        // Entries: the layout and collector Ebx, the Res, the chunk; the collector is untouched.
+        Assert.Equal([true, false, true, true], bundle.Entries.Select(e => e.InPatch));
         using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
         string Read(int index) => Encoding.UTF8.GetString(Payload(cas, bundle.Entries[index].Offset, (int)bundle.Entries[index].Size));
-        Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(1), Read(2)));
+        Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(2), Read(3)));
         Assert.True(File.Exists(Path.Combine(modData, "Patch", "mods.json")));
     }
 
