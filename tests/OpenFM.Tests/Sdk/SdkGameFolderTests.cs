@@ -17,7 +17,12 @@ public class SdkGameFolderTests
 
         using var folder = new TestGameFolder();
         File.WriteAllText(Path.Combine(folder.Root, "changelist.txt"), "123456");
-        var fs = new FileSystem(folder.Root);
+        byte[] key = Enumerable.Repeat((byte)7, 16).ToArray();
+        using (var initFs = File.Create(Path.Combine(folder.Root, "Data", "initfs_Win32")))
+            global::Sdk.InitFs.InitFsWriter.WriteModifiedInitFs(new() { ["Scripts/boot.lua"] = [5] }, key, new Dictionary<string, byte[]>(), initFs);
+        var fs = new FileSystem(folder.Root, key);
+        Assert.Equal(new byte[] { 5 }, fs.GetInitFsFile("Scripts/boot.lua"));
+        Assert.False(new FileSystem(folder.Root).HasInitFsFile("Scripts/boot.lua"));
         Assert.Equal(7u, fs.Head);
         Assert.Equal(123456u, game.GetSdkVersionKey(fs));
         Assert.Equal(["game", "globals"], fs.SuperBundles.Select(s => s.Name));

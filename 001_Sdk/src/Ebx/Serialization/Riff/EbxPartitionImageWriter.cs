@@ -149,7 +149,7 @@ public sealed class EbxPartitionImageWriter : BaseEbxPartitionWriter
         return index;
     }
 
-    private static (Guid Guid, uint Signature) EnsureDescriptor(Type clrType, bool isInstance)
+    internal static (Guid Guid, uint Signature) EnsureDescriptor(Type clrType, bool isInstance)
     {
         Guid guid = clrType.GetGuid();
         uint signature = clrType.GetSignature();

@@ -17,9 +17,23 @@ internal sealed class EbxPartitionTypeResolver
         _signatures = signatures;
     }
 
-    /// <summary>An unknown type throws KeyNotFoundException.</summary>
-    public EbxPartitionTypeDescriptor ResolveType(int index) =>
-        EbxSharedTypeDescriptorTable.GetTypeDescriptor(_typeInfoGuids[index], _signatures[index]);
+    /// <summary>
+    /// A type the shared table lacks but the TypeRegistry knows is laid out from its CLR type, the
+    /// same way the writer lays it out; any other unknown type throws KeyNotFoundException.
+    /// </summary>
+    public EbxPartitionTypeDescriptor ResolveType(int index)
+    {
+        Guid guid = _typeInfoGuids[index];
+        uint signature = _signatures[index];
+        if (!EbxSharedTypeDescriptorTable.TryGetTypeDescriptorIndex(guid, signature, out _)
+            && Sdk.Reflection.TypeRegistry.GetType(guid)?.ClrType is { } clrType
+            && Sdk.Reflection.TypeExtensions.GetSignature(clrType) == signature)
+        {
+            EbxPartitionImageWriter.EnsureDescriptor(clrType, isInstance: true);
+        }
+
+        return EbxSharedTypeDescriptorTable.GetTypeDescriptor(guid, signature);
+    }
 
     public static EbxPartitionFieldDescriptor ResolveField(int index) => EbxSharedTypeDescriptorTable.GetFieldDescriptor(index);
 
