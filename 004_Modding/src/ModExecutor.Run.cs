@@ -96,6 +96,7 @@ public sealed partial class ModExecutor
     {
         ArgumentNullException.ThrowIfNull(mods);
         CollectModifications(mods);
+        MergeOverlayRegistries(mods);
 
         var modPath = Path.Combine(_fs.BasePath, _modDataPath);
         if (Directory.Exists(modPath))
@@ -191,6 +192,23 @@ public sealed partial class ModExecutor
                 _modifiedBundles[bundleHash] = bundle = new AddedBundle { NameHash = bundleHash };
             return bundle;
         }
+    }
+
+    /// <summary>
+    /// When several mods ship the scoreboard overlay registry, the merged registry replaces the
+    /// one the last mod shipped, so every mod's routes stay reachable.
+    /// </summary>
+    private void MergeOverlayRegistries(IReadOnlyList<Mod> mods)
+    {
+        if (OverlayRegistryMerger.Build(_fs, GameInfo, mods, SourceStreamFactory) is not { Changed: true } merged)
+            return;
+        var data = Compression.CompressParallel(merged.Bytes, GameInfo, GameInfo.EbxCodecMethod, CompressionLevel.Level1);
+        var sha1 = Sha1Hash.Create(data);
+        _generatedAssets[sha1] = data;
+        var hash = AssetNameHash.Compute(OverlayRegistryMerger.RegistryName);
+        var registry = _modifiedEbx[hash];
+        registry.Common = new CommonIndex { FileOffset = -1, Length = data.Length, OriginalSize = (uint)merged.Bytes.Length, Sha1 = sha1, AddBundleNameHashes64 = registry.Common.AddBundleNameHashes64 };
+        _modifiedEbx[hash] = registry;
     }
 
     /// <summary>

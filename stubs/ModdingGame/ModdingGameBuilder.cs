@@ -2,8 +2,9 @@
  * Stand-in for the game that 004_Modding and the 005 plug-in work on: a made-up FC27 folder
  * written with the project's own writers. Data/layout.toc and Patch/layout.toc name one
  * superbundle ("globals") in one install chunk ("basegame"); Data/Win32/globals.toc holds one
- * inline-read bundle whose manifest and payloads (two Ebx: the scoreboard layout and the chunk
- * file collector; one Res; one chunk; stored uncompressed in CAS blocks) are in
+ * inline-read bundle whose manifest and payloads (three Ebx: the scoreboard layout, the chunk
+ * file collector and the empty scoreboard overlay registry; one Res; one chunk; stored
+ * uncompressed in CAS blocks) are in
  * Data/Win32/basegame/cas_01.cas, and one chunk of its own: the empty chunk file manifest the
  * collector points at. With the compression library stand-in given, it is copied into the folder.
  * FC27.exe is a script that only records its arguments in FC27.started. WriteMod writes a mod
@@ -21,6 +22,7 @@ using Sdk.Ebx.Serialization;
 using Sdk.Games;
 using Sdk.Hash;
 using Sdk.IO;
+using Sdk.NativeObjects.Default;
 using Sdk.Reflection;
 using Sdk.SuperBundles.Toc;
 
@@ -36,6 +38,8 @@ public static class ModdingGameBuilder
     public const string CollectorName = "core/chunkfiles/chunkfilecollector";
     public static readonly Guid ManifestChunkId = new("6efb0577-e048-892a-22da-39b172653395");
     public static uint SuperBundleHash => FnvHash.HashString32Lower(SuperBundleName);
+    public static readonly Guid RegistryPartitionGuid = new("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b7a0");
+    public static readonly Guid RegistryInstanceGuid = new("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b7a1");
     public const int Head = 1001;
 
     public static readonly GameInfo Game = new FC27GameInfo();
@@ -50,6 +54,8 @@ public static class ModdingGameBuilder
 
         TypeRegistry.Register(typeof(CollectorStandIn));
         TypeRegistry.Register(typeof(ManifestRefStandIn));
+        TypeRegistry.Register(typeof(AttribsysDataAssetsCollection));
+        TypeRegistry.Register(typeof(AttribsysDataAssetEntry));
         Directory.CreateDirectory(Path.Combine(gameDir, "Data", "Win32", "basegame"));
         Directory.CreateDirectory(Path.Combine(gameDir, "Patch", "Win32"));
         if (oodleLibrary is not null && File.Exists(oodleLibrary))
@@ -61,6 +67,8 @@ public static class ModdingGameBuilder
         var ebx = Block(Original("ebx"));
         var collectorData = CollectorEbx();
         var collector = Block(collectorData);
+        var registryData = Ebx(Registry());
+        var registry = Block(registryData);
         var res = Block(Original("res"));
         var chunk = Block(Original("chunk"));
         // An empty chunk file manifest: its header with no records; the hashed layout adds a
@@ -73,7 +81,7 @@ public static class ModdingGameBuilder
         var manifest = Block(manifestHeader);
         using var cas = new MemoryStream();
         var entries = new List<MutableSuperBundleToc.InlineReadBundleEntry>();
-        foreach (var payload in new[] { ebx, collector, res, chunk })
+        foreach (var payload in new[] { ebx, collector, registry, res, chunk })
         {
             entries.Add(new() { InstallChunkPersistentIndex = 0, CasFileNumber = 1, Offset = (uint)cas.Position, Size = (uint)payload.Length });
             cas.Write(payload);
@@ -82,7 +90,8 @@ public static class ModdingGameBuilder
         cas.Write(new byte[4]);
         var manifestEnd = BundleManifestWriter.Write(cas,
             [new EbxIndexEntry { Name = EbxName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(ebx), OriginalSize = (uint)Original("ebx").Length } },
-             new EbxIndexEntry { Name = CollectorName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(collector), OriginalSize = (uint)collectorData.Length } }],
+             new EbxIndexEntry { Name = CollectorName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(collector), OriginalSize = (uint)collectorData.Length } },
+             new EbxIndexEntry { Name = OverlayRegistryMerger.RegistryName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(registry), OriginalSize = (uint)registryData.Length } }],
             [new ResIndexEntry { Name = ResName, ResType = 0x1234, ResRid = 42, ResMeta = new byte[16], Common = new CommonIndex { Sha1 = Sha1Hash.Create(res), OriginalSize = (uint)Original("res").Length } }],
             [new ChunkIndexEntry { Id = ChunkId, LogicalSize = (uint)Original("chunk").Length, Common = new CommonIndex { Sha1 = Sha1Hash.Create(chunk) } }],
             null);
@@ -112,13 +121,19 @@ public static class ModdingGameBuilder
             File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
     }
 
-    private static byte[] CollectorEbx()
+    private static byte[] CollectorEbx() => Ebx(new EbxPartition(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7001"), [new CollectorStandIn
     {
-        var partition = new EbxPartition(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7001"), [new CollectorStandIn
-        {
-            InstanceId = new EbxInstanceId(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7002"), 0),
-            Manifest = new ManifestRefStandIn { ChunkId = ManifestChunkId },
-        }]);
+        InstanceId = new EbxInstanceId(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7002"), 0),
+        Manifest = new ManifestRefStandIn { ChunkId = ManifestChunkId },
+    }]));
+
+    /// <summary>The scoreboard overlay registry partition, holding the given rows.</summary>
+    public static EbxPartition Registry(params AttribsysDataAssetEntry[] rows)
+        => new(RegistryPartitionGuid, [new AttribsysDataAssetsCollection { InstanceId = new EbxInstanceId(RegistryInstanceGuid, 0), AttribsysDataAssets = [.. rows] }],
+            rows.Select(row => row.DataAsset.External.PartitionGuid).Distinct());
+
+    public static byte[] Ebx(EbxPartition partition)
+    {
         using var stream = new MemoryStream();
         using (var writer = BaseEbxPartitionWriter.CreateWriter(stream, null, Game.FrostbiteVersion))
             writer.WritePartition(partition);

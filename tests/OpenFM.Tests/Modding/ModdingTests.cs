@@ -105,12 +105,25 @@ public sealed class ModdingTests : IDisposable
         using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
             toc = MutableSuperBundleTocReader.Read(stream, Game);
         var bundle = toc.InlineReadBundles[BundleName];
-        // Entries: the layout and collector Ebx, the Res, the chunk; the collector is untouched.
-        Assert.Equal([true, false, true, true], bundle.Entries.Select(e => e.InPatch));
+        // Entries: the layout, collector and registry Ebx, the Res, the chunk; only the layout, the
+        // Res and the chunk changed.
+        Assert.Equal([true, false, false, true, true], bundle.Entries.Select(e => e.InPatch));
         using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
         string Read(int index) => Encoding.UTF8.GetString(Payload(cas, bundle.Entries[index].Offset, (int)bundle.Entries[index].Size));
-        Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(2), Read(3)));
+        Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(3), Read(4)));
         Assert.True(File.Exists(Path.Combine(modData, "Patch", "mods.json")));
+    }
+
+    [Fact]
+    public async Task Registries_routing_one_key_to_different_overlays_stop_the_apply()
+    {
+        Build(GameDir);
+        var a = Mod("a.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_a", 31, "a"));
+        var b = Mod("b.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_a", 32, "b"));
+        using var executor = new ModExecutor(new FileSystem(GameDir), Game) { OfflineQaSkipBaseFileLinks = true };
+
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => executor.ExecuteAsync([ModReader.Read(a, Game, "FC27"), ModReader.Read(b, Game, "FC27")]));
+        Assert.Contains("Conflicting private scoreboard registry key", error.Message);
     }
 
     [Fact]

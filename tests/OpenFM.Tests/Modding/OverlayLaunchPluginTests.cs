@@ -2,7 +2,6 @@ using Modding;
 using OpenFM.OverlayLaunchPlugin;
 using Sdk;
 using Sdk.Ebx;
-using Sdk.Ebx.Serialization;
 using Sdk.Games;
 using Sdk.NativeObjects.Default;
 using Sdk.Reflection;
@@ -18,30 +17,16 @@ public sealed class OverlayLaunchPluginTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static byte[] Ebx(EbxPartition partition)
-    {
-        using var stream = new MemoryStream();
-        using (var writer = BaseEbxPartitionWriter.CreateWriter(stream, null, Game.FrostbiteVersion))
-            writer.WritePartition(partition);
-        return stream.ToArray();
-    }
-
     /// <summary>
     /// A scoreboard overlay claiming slot 31 and the registry row that routes tournament_cup to it.
     /// </summary>
-    private static ModAsset[] Scoreboard()
+    internal static ModAsset[] Scoreboard(string key = "tournament_cup", int slot = 31, string overlayName = "cup")
     {
-        TypeRegistry.Register(typeof(AttribsysDataAssetsCollection));
-        TypeRegistry.Register(typeof(AttribsysDataAssetEntry));
         TypeRegistry.Register(typeof(ScoreboardOverlay));
-        var overlay = new EbxPartition(Guid.NewGuid(), [new ScoreboardOverlay { InstanceId = new EbxInstanceId(Guid.NewGuid(), 0), overlay_basic_set = 31 }]);
+        var overlay = new EbxPartition(Guid.NewGuid(), [new ScoreboardOverlay { InstanceId = new EbxInstanceId(Guid.NewGuid(), 0), overlay_basic_set = slot }]);
         var pointer = new EbxImportReference { PartitionGuid = overlay.PartitionGuid, InstanceGuid = overlay.PrimaryInstanceGuid };
-        var registry = new EbxPartition(Guid.NewGuid(), [new AttribsysDataAssetsCollection
-        {
-            InstanceId = new EbxInstanceId(Guid.NewGuid(), 0),
-            AttribsysDataAssets = [new AttribsysDataAssetEntry { AccessKey = "tournament_cup", DataAsset = new PointerRef(pointer) }],
-        }], [overlay.PartitionGuid]);
-        return [new("ebx", OverlayRegistryMerger.RegistryName, Ebx(registry)), new("ebx", "broadcasting/attribsys/presentation/overlays/cup", Ebx(overlay))];
+        var registry = Registry(new AttribsysDataAssetEntry { AccessKey = key, DataAsset = new PointerRef(pointer) });
+        return [new("ebx", OverlayRegistryMerger.RegistryName, Ebx(registry)), new("ebx", "broadcasting/attribsys/presentation/overlays/" + overlayName, Ebx(overlay))];
     }
 
     /// <summary>Applies one mod through the plug-in's hooks, as a host prepares a launch.</summary>
