@@ -77,6 +77,24 @@ public class SdkGameFolderTests
     }
 
     [Fact]
+    public void ChunkFile_manifest_is_read_and_written_back()
+    {
+        using var folder = new TestGameFolder();
+        var manifest = global::Modding.ChunkFile.MutableChunkFileManifest.Read(new MemoryStream(folder.BuildChunkFileManifest()), TestGameFolder.Game);
+        Guid added = Guid.NewGuid();
+        manifest.AddFileRecord(new() { NameHash = 42, Offset = 16, Size = 8, ChunkId = added });
+        var written = new MemoryStream();
+        manifest.Write(written, TestGameFolder.Game);
+        written.Position = 0;
+
+        ChunkFileManifest read = ChunkFileManifestReader.Read(written, TestGameFolder.Game);
+        Assert.Equal(folder.LegacyChunkId, read.Records.Single(r => r.NameHash != 42).ChunkId);
+        ChunkFileRecord record = read.Records.Single(r => r.NameHash == 42);
+        Assert.Equal((16u, 8u, added), (record.Offset, record.Size, record.ChunkId));
+        Assert.Contains(added, read.GuidPool);
+    }
+
+    [Fact]
     public void ChunkFile_manifest_with_more_records_than_bytes_is_refused()
     {
         var stream = new MemoryStream();

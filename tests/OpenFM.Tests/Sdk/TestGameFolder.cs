@@ -150,21 +150,22 @@ internal sealed class TestGameFolder : IDisposable
     }
 
     /// <summary>A hashed (2023.1.2 and later) chunk-file manifest listing the loose file.</summary>
-    private byte[] BuildChunkFileManifest()
+    public byte[] BuildChunkFileManifest()
     {
+        // Header: roots, file records, cache indices and cache records (count, offset each), then
+        // the GUID pool offset and three unused longs; records at 80, GUID pool at 112, 24-byte tail.
         var stream = new MemoryStream();
         var w = new FileWriter(stream, leaveOpen: true);
-        const long recordsOffset = 80;
-        const long guidPoolOffset = recordsOffset + 28;
-        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(0);
-        w.WriteUInt32LittleEndian(1); w.WriteInt64LittleEndian(recordsOffset);
-        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(0);
-        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(0);
-        w.WriteInt64LittleEndian(guidPoolOffset); w.WriteInt64LittleEndian(0); w.WriteInt64LittleEndian(0); w.WriteInt64LittleEndian(0);
+        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(80);
+        w.WriteUInt32LittleEndian(1); w.WriteInt64LittleEndian(80);
+        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(112);
+        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(112);
+        w.WriteInt64LittleEndian(112); w.WriteInt64LittleEndian(0); w.WriteInt64LittleEndian(0); w.WriteInt64LittleEndian(0);
         w.WriteUInt64LittleEndian(FnvHash.HashString64Lower(LegacyName));
         w.WriteUInt32LittleEndian(0); w.WriteUInt32LittleEndian(0);
         w.WriteUInt32LittleEndian(0); w.WriteUInt32LittleEndian((uint)LegacyData.Length);
         w.WriteInt32LittleEndian(0);
+        w.Pad(16);
         w.WriteGuid(LegacyChunkId);
         w.Write(new byte[24]);
         return stream.ToArray();
