@@ -142,6 +142,9 @@ public sealed partial class ModExecutor
                     if (!_modifiedBrts.TryGetValue(brtName, out var additions))
                         _modifiedBrts[brtName] = additions = new(StringComparer.OrdinalIgnoreCase);
                     additions[ebx.Name] = ebx.BundleRefTableAddition;
+                    // The bundle pass rewrites only Res it finds modified; the table's new data
+                    // is generated there from the game's table and these additions.
+                    _modifiedRes.TryAdd(AssetNameHash.Compute(brtName), new ResIndexEntry { Name = brtName, Common = new CommonIndex { AddBundleNameHashes64 = [] } });
                 }
                 if (!ebx.BundleAssignmentOnly)
                     _modifiedEbx[hash] = ebx;

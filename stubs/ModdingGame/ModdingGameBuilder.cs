@@ -3,7 +3,8 @@
  * written with the project's own writers. Data/layout.toc and Patch/layout.toc name one
  * superbundle ("globals") in one install chunk ("basegame"); Data/Win32/globals.toc holds one
  * inline-read bundle whose manifest and payloads (three Ebx: the scoreboard layout, the chunk
- * file collector and the empty scoreboard overlay registry; one Res; one chunk; stored
+ * file collector and the empty scoreboard overlay registry; two Res: one plain, one the bundle
+ * reference table; one chunk; stored
  * uncompressed in CAS blocks) are in
  * Data/Win32/basegame/cas_01.cas, and one chunk of its own: the empty chunk file manifest the
  * collector points at. With the compression library stand-in given, it is copied into the folder.
@@ -15,6 +16,7 @@ using System.Text;
 using Modding;
 using Modding.Bundles;
 using Sdk;
+using Sdk.BundleRefTable;
 using Sdk.Compression;
 using Sdk.DbObject;
 using Sdk.Ebx;
@@ -38,6 +40,7 @@ public static class ModdingGameBuilder
     public const string CollectorName = "core/chunkfiles/chunkfilecollector";
     public static readonly Guid ManifestChunkId = new("6efb0577-e048-892a-22da-39b172653395");
     public static uint SuperBundleHash => FnvHash.HashString32Lower(SuperBundleName);
+    public const string BundleRefTableName = "ui/scoreboard_brt";
     public static readonly Guid RegistryPartitionGuid = new("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b7a0");
     public static readonly Guid RegistryInstanceGuid = new("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b7a1");
     public const int Head = 1001;
@@ -70,6 +73,12 @@ public static class ModdingGameBuilder
         var registryData = Ebx(Registry());
         var registry = Block(registryData);
         var res = Block(Original("res"));
+        var brtData = BundleRefTableWriter.Write(new BundleRefTable
+        {
+            BrtName = BundleRefTableName, BrtInstanceGuid = new Guid("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b7b0"), InitialHeapSize = 4096,
+            BundleRefs = new() { [""] = new BundleRef { Path = "", ParentBundleIndex = -1, Index = 0 } },
+        }, Game.FrostbiteVersion).Data;
+        var brt = Block(brtData);
         var chunk = Block(Original("chunk"));
         // An empty chunk file manifest: its header with no records; the hashed layout adds a
         // footer offset and 24 bytes after its (empty) GUID footer.
@@ -81,7 +90,7 @@ public static class ModdingGameBuilder
         var manifest = Block(manifestHeader);
         using var cas = new MemoryStream();
         var entries = new List<MutableSuperBundleToc.InlineReadBundleEntry>();
-        foreach (var payload in new[] { ebx, collector, registry, res, chunk })
+        foreach (var payload in new[] { ebx, collector, registry, res, brt, chunk })
         {
             entries.Add(new() { InstallChunkPersistentIndex = 0, CasFileNumber = 1, Offset = (uint)cas.Position, Size = (uint)payload.Length });
             cas.Write(payload);
@@ -92,7 +101,8 @@ public static class ModdingGameBuilder
             [new EbxIndexEntry { Name = EbxName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(ebx), OriginalSize = (uint)Original("ebx").Length } },
              new EbxIndexEntry { Name = CollectorName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(collector), OriginalSize = (uint)collectorData.Length } },
              new EbxIndexEntry { Name = OverlayRegistryMerger.RegistryName, Common = new CommonIndex { Sha1 = Sha1Hash.Create(registry), OriginalSize = (uint)registryData.Length } }],
-            [new ResIndexEntry { Name = ResName, ResType = 0x1234, ResRid = 42, ResMeta = new byte[16], Common = new CommonIndex { Sha1 = Sha1Hash.Create(res), OriginalSize = (uint)Original("res").Length } }],
+            [new ResIndexEntry { Name = ResName, ResType = 0x1234, ResRid = 42, ResMeta = new byte[16], Common = new CommonIndex { Sha1 = Sha1Hash.Create(res), OriginalSize = (uint)Original("res").Length } },
+             new ResIndexEntry { Name = BundleRefTableName, ResType = 0x2345, ResRid = 43, ResMeta = new byte[16], Common = new CommonIndex { Sha1 = Sha1Hash.Create(brt), OriginalSize = (uint)brtData.Length } }],
             [new ChunkIndexEntry { Id = ChunkId, LogicalSize = (uint)Original("chunk").Length, Common = new CommonIndex { Sha1 = Sha1Hash.Create(chunk) } }],
             null);
         var manifestOffset2 = (uint)cas.Position;
@@ -164,15 +174,21 @@ public static class ModdingGameBuilder
         new DbObjectWriter().Write(path, layout, writeHeader: true);
     }
 
-    public sealed record ModAsset(string Kind, string Name, byte[] Data, Guid Id = default, string? LegacyFileName = null, bool Added = false, uint SuperBundleHash = 0);
+    /// <summary>
+    /// One asset of a mod; an Ebx with a BundleRefPath asks table BundleRefTableId to list it
+    /// under that bundle.
+    /// </summary>
+    public sealed record ModAsset(string Kind, string Name, byte[] Data, Guid Id = default, string? LegacyFileName = null, bool Added = false,
+        uint SuperBundleHash = 0, uint BundleRefTableId = 0, string? BundleRefPath = null);
 
-    public static void WriteMod(string path, string title, params ModAsset[] assets) => WriteModWithManifests(path, title, [], assets);
+    public static void WriteMod(string path, string title, params ModAsset[] assets) => WriteModWithManifests(path, title, [], new Dictionary<uint, string>(), assets);
 
     /// <summary>
     /// Writes a version 2 mod: header, no icon, screenshots or scripts, then the Ebx, Res and chunk
     /// tables and the payloads (CAS blocks) they point at.
     /// </summary>
-    public static void WriteModWithManifests(string path, string title, IReadOnlyList<(string Collector, Guid ManifestChunkId, uint SuperBundleHash)> manifests, params ModAsset[] assets)
+    public static void WriteModWithManifests(string path, string title, IReadOnlyList<(string Collector, Guid ManifestChunkId, uint SuperBundleHash)> manifests,
+        IReadOnlyDictionary<uint, string> bundleRefTables, params ModAsset[] assets)
     {
         using var tables = new MemoryStream();
         using var payloads = new MemoryStream();
@@ -193,8 +209,14 @@ public static class ModdingGameBuilder
         {
             var (sha1, offset, size, original) = Store(a.Data);
             w.WriteLengthPrefixedString(a.Name);
-            w.WriteByte((byte)(a.Added ? ModReader.EbxFlags.IsAdded : ModReader.EbxFlags.IsDirectlyModified));
+            w.WriteByte((byte)((a.Added ? ModReader.EbxFlags.IsAdded : ModReader.EbxFlags.IsDirectlyModified)
+                | (a.BundleRefPath is null ? 0 : ModReader.EbxFlags.AddToBundleRefTable)));
             w.WriteSha1Hash(sha1); w.Write7BitEncodedLong(offset); w.Write7BitEncodedInt(size); w.Write7BitEncodedInt((int)original);
+            if (a.BundleRefPath is not null)
+            {
+                w.WriteUInt32LittleEndian(a.BundleRefTableId);
+                w.WriteLengthPrefixedString(a.BundleRefPath);
+            }
         }
         var res = assets.Where(a => a.Kind == "res").ToArray();
         U24(res.Length);
@@ -235,7 +257,12 @@ public static class ModdingGameBuilder
             w.WriteBoolean(false);
             w.WriteUInt32LittleEndian(superBundleHash);
         }
-        w.Write7BitEncodedInt(0); // bundle reference tables
+        w.Write7BitEncodedInt(bundleRefTables.Count);
+        foreach (var (id, name) in bundleRefTables)
+        {
+            w.WriteUInt32LittleEndian(id);
+            w.WriteLengthPrefixedString(name);
+        }
 
         using var header = new MemoryStream();
         var h = new FileWriter(header, false, true);

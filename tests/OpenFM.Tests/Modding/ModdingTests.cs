@@ -3,6 +3,7 @@ using Modding;
 using Modding.ChunkFile;
 using OpenFM.Stubs.ModdingGame;
 using Sdk;
+using Sdk.BundleRefTable;
 using Sdk.Compression;
 using Sdk.Ebx;
 using Sdk.Ebx.Serialization;
@@ -105,12 +106,12 @@ public sealed class ModdingTests : IDisposable
         using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
             toc = MutableSuperBundleTocReader.Read(stream, Game);
         var bundle = toc.InlineReadBundles[BundleName];
-        // Entries: the layout, collector and registry Ebx, the Res, the chunk; only the layout, the
-        // Res and the chunk changed.
-        Assert.Equal([true, false, false, true, true], bundle.Entries.Select(e => e.InPatch));
+        // Entries: the layout, collector and registry Ebx, the Res and the bundle reference table,
+        // the chunk; only the layout, the Res and the chunk changed.
+        Assert.Equal([true, false, false, true, false, true], bundle.Entries.Select(e => e.InPatch));
         using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
         string Read(int index) => Encoding.UTF8.GetString(Payload(cas, bundle.Entries[index].Offset, (int)bundle.Entries[index].Size));
-        Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(3), Read(4)));
+        Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(3), Read(5)));
         Assert.True(File.Exists(Path.Combine(modData, "Patch", "mods.json")));
     }
 
