@@ -77,6 +77,30 @@ public class SdkGameFolderTests
     }
 
     [Fact]
+    public void Sb_bundle_written_by_Modding_is_read_with_its_locations()
+    {
+        var version = TestGameFolder.Game.FrostbiteVersion;
+        Guid chunkId = Guid.NewGuid();
+        var ebx = new global::Modding.EbxIndexEntry { Name = "ui/a", Common = new() { OriginalSize = 10 } };
+        var res = new global::Modding.ResIndexEntry { Name = "ui/b", ResType = 3, ResRid = 77, ResMeta = new byte[16], Common = new() { OriginalSize = 20 } };
+        var chunk = new global::Modding.ChunkIndexEntry { Id = chunkId, LogicalSize = 30, Common = new() { OriginalSize = 30 } };
+        var stream = new MemoryStream();
+        global::Modding.Bundles.SuperBundleWriter.Write(stream, version, [ebx], [res], [chunk], global::Sdk.DbObject.DbObject.CreateArray(),
+            [new global::Sdk.SuperBundles.LoadPlanEntry(false, 0, 1, 100, 11)],
+            [new global::Sdk.SuperBundles.LoadPlanEntry(false, 0, 1, 111, 22)],
+            [new global::Sdk.SuperBundles.LoadPlanEntry(true, 0, 2, 5, 33)]);
+
+        var manifest = global::Sdk.SuperBundles.SuperBundleReader.ReadBundle(stream.ToArray(), version);
+        Assert.Equal("ui/a", manifest.EbxEntries[0].Name);
+        Assert.Equal((100u, 11u), (manifest.EbxEntries[0].AssetLocation.Offset, manifest.EbxEntries[0].Size));
+        Assert.Equal(77ul, manifest.ResEntries[0].ResRid);
+        Assert.Equal(111u, manifest.ResEntries[0].AssetLocation.Offset);
+        Assert.Equal(chunkId, manifest.ChunkEntries[0].Id);
+        Assert.True(manifest.ChunkEntries[0].AssetLocation.InPatch);
+        Assert.Equal(2, manifest.ChunkEntries[0].AssetLocation.CasFileNumber);
+    }
+
+    [Fact]
     public void ChunkFile_manifest_is_read_and_written_back()
     {
         using var folder = new TestGameFolder();
