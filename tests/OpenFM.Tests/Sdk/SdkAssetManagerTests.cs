@@ -43,6 +43,8 @@ public class SdkAssetManagerTests
         Assert.True(legacy.HasResolvedName);
         Assert.Equal(TestGameFolder.LegacyData, manager.LegacyFileManager.GetAsset(legacy).ToArray());
         Assert.Equal(Sha1Hash.Create(TestGameFolder.LegacyData), legacy.Sha1);
+        Assert.Throws<ArgumentException>(() => manager.AddRes("ui/new", global::Sdk.Resources.ResourceType.Invalid, new byte[3], new MemoryStream()));
+        Assert.Null(manager.GetResEntry("ui/new"));
 
         // A second start is served from the cache written by the first.
         Assert.True(File.Exists(cache));
