@@ -219,7 +219,7 @@ public sealed partial class ModExecutor
     /// becomes the record of its file, the manifest chunk is replaced, and its collector Ebx is
     /// marked to be rewritten with the new manifest sizes.
     /// </summary>
-    private async Task PreprocessChunkFileManifestsAsync(CancellationToken cancellationToken)
+    private Task PreprocessChunkFileManifestsAsync(CancellationToken cancellationToken)
     {
         var targets = new Dictionary<string, ChunkFileManifestTarget>(StringComparer.OrdinalIgnoreCase);
         var legacyChunks = new List<ChunkIndexEntry>();
@@ -234,7 +234,7 @@ public sealed partial class ModExecutor
                 legacyChunks.Add(chunk);
         }
         if (targets.Count == 0 || legacyChunks.Count == 0)
-            return;
+            return Task.CompletedTask;
 
         foreach (var (collector, target) in targets)
         {
@@ -281,7 +281,7 @@ public sealed partial class ModExecutor
             // generated there, so its entry here carries no payload.
             _modifiedEbx.TryAdd(AssetNameHash.Compute(collector), new EbxIndexEntry { Name = collector, Common = new CommonIndex { AddBundleNameHashes64 = [] } });
         }
-        await Task.CompletedTask.ConfigureAwait(false);
+        return Task.CompletedTask;
     }
 
     /// <summary>
