@@ -7,6 +7,7 @@ using Sdk.BundleRefTable;
 using Sdk.Compression;
 using Sdk.Ebx;
 using Sdk.Ebx.Serialization;
+using Sdk.Games;
 using Sdk.Hash;
 using Sdk.SuperBundles.Toc;
 using static OpenFM.Stubs.ModdingGame.ModdingGameBuilder;
@@ -113,6 +114,75 @@ public sealed class ModdingTests : IDisposable
         string Read(int index) => Encoding.UTF8.GetString(Payload(cas, bundle.Entries[index].Offset, (int)bundle.Entries[index].Size));
         Assert.Equal(("layout from B", "res from A", "chunk from B"), (Read(0), Read(3), Read(5)));
         Assert.True(File.Exists(Path.Combine(modData, "Patch", "mods.json")));
+    }
+
+    /// <summary>
+    /// FC27's formats with every codec storing blocks raw, for the steps that compress what they
+    /// generate, where FC27 itself needs the compression library.
+    /// </summary>
+    private sealed class StoredFc27 : FIFAGameInfo
+    {
+        public override string Name => "FC27";
+        public override Version FrostbiteVersion => FrostbiteVersions.V2025_1_2;
+        public override CodecMethod EbxCodecMethod => CodecMethod.None;
+        public override CodecMethod ResCodecMethod => CodecMethod.None;
+        public override CodecMethod ChunkCodecMethod => CodecMethod.None;
+        public override CodecMethod LegacyCodecMethod => CodecMethod.None;
+    }
+
+    [Fact]
+    public async Task A_legacy_file_is_added_to_its_chunk_file_manifest_and_the_collector_follows()
+    {
+        Build(GameDir);
+        var legacyId = Guid.NewGuid();
+        var path = Path.Combine(_dir, "legacy.fifamod");
+        WriteModWithManifests(path, "legacy", [(CollectorName, ManifestChunkId, SuperBundleHash)], new Dictionary<uint, string>(),
+            new ModAsset("chunk", "", "teams data"u8.ToArray(), legacyId, "data/compdata/teams.txt", Added: true, SuperBundleHash: SuperBundleHash));
+        var fs = new FileSystem(GameDir);
+        using var executor = new ModExecutor(fs, new StoredFc27()) { OfflineQaSkipBaseFileLinks = true };
+
+        await executor.ExecuteAsync([ModReader.Read(path, Game, "FC27")]);
+
+        var modData = Path.Combine(GameDir, "ModData");
+        MutableSuperBundleToc toc;
+        using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
+            toc = MutableSuperBundleTocReader.Read(stream, Game);
+        using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
+        var legacy = toc.Chunks[legacyId];
+        Assert.Equal("teams data", Encoding.UTF8.GetString(Payload(cas, legacy.Offset, (int)legacy.Size)));
+        var manifestChunk = toc.Chunks[ManifestChunkId];
+        var manifestData = Payload(cas, manifestChunk.Offset, (int)manifestChunk.Size);
+        var record = Assert.Single(MutableChunkFileManifest.Read(new MemoryStream(manifestData), Game).FileRecords);
+        Assert.Equal((FnvHash.HashString64Lower("data/compdata/teams.txt"), legacyId), (record.NameHash, record.ChunkId));
+        var collectorEntry = toc.InlineReadBundles[BundleName].Entries[1];
+        Assert.True(collectorEntry.InPatch);
+        using var reader = BaseEbxPartitionReader.CreateReader(new MemoryStream(Payload(cas, collectorEntry.Offset, (int)collectorEntry.Size)), fs, Game.FrostbiteVersion);
+        var collector = Assert.IsType<CollectorStandIn>(reader.ReadPartition<EbxPartition>().PrimaryInstance);
+        Assert.Equal((ManifestChunkId, (uint)manifestData.Length), (collector.Manifest.ChunkId, collector.Manifest.DataSize));
+    }
+
+    [Fact]
+    public async Task An_added_ebx_is_listed_in_the_bundle_reference_table_it_asks_for()
+    {
+        Build(GameDir);
+        var path = Path.Combine(_dir, "brt.fifamod");
+        WriteModWithManifests(path, "brt", [], new Dictionary<uint, string> { [7] = BundleRefTableName },
+            new ModAsset("ebx", "ui/scoreboard/extra", "extra"u8.ToArray(), Added: true, BundleRefTableId: 7, BundleRefPath: BundleName));
+        using var executor = new ModExecutor(new FileSystem(GameDir), new StoredFc27()) { OfflineQaSkipBaseFileLinks = true };
+
+        await executor.ExecuteAsync([ModReader.Read(path, Game, "FC27")]);
+
+        var modData = Path.Combine(GameDir, "ModData");
+        MutableSuperBundleToc toc;
+        using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
+            toc = MutableSuperBundleTocReader.Read(stream, Game);
+        var entry = toc.InlineReadBundles[BundleName].Entries[4];
+        Assert.True(entry.InPatch);
+        using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
+        var table = BundleRefTableReader.Read(new MemoryStream(Payload(cas, entry.Offset, (int)entry.Size)), Game.FrostbiteVersion);
+        var bundleRef = table.BundleRefs[BundleName];
+        var lookup = table.AssetLookups[FnvHash.HashString64("extra")];
+        Assert.Equal(("ui/scoreboard/extra", bundleRef.Index), (lookup.AssetPath, lookup.BundleRefIndex));
     }
 
     [Fact]
