@@ -109,7 +109,7 @@ public sealed class DbMeta {
                     Name = (string?)fe.Attribute("name") ?? "",
                     ShortName = (string?)fe.Attribute("shortname") ?? "",
                     Type = (string?)fe.Attribute("type") switch {
-                        "DBOFIELDTYPE_INTEGER" => DbFieldType.Integer,
+                        "DBOFIELDTYPE_INTEGER" => DbFieldType.Int,
                         "DBOFIELDTYPE_REAL"    => DbFieldType.Real,
                         "DBOFIELDTYPE_STRING"  => DbFieldType.String,
                         "DBOFIELDTYPE_DATE"    => DbFieldType.Date,
