@@ -63,7 +63,7 @@ public sealed class AudioChunkIndex
             {
                 SuperBundleToc sb;
                 // A toc that fails to load is skipped without stopping the scan.
-                try { sb = SuperBundleToc.Load(sbPath, expandBundles: true, includeLinked: true); }
+                try { sb = SuperBundleToc.Load(sbPath, true, true); }
                 catch { continue; }
                 foreach (var c in sb.Chunks)
                 {

@@ -7,7 +7,6 @@
  */
 using System.Collections.Generic;
 using System.IO;
-using OpenFM.Core.Cas;
 using OpenFM.Core.Frostbite;
 
 namespace OpenFM.Core.Assets;

@@ -318,7 +318,7 @@ namespace OpenFM.Core.Assets
                     EditKind.Legacy => LegacyEdit.Read(reader),
                     EditKind.AssetAdded => AddedAssetEdit.Read(reader),
                     EditKind.LocaleIni => LocaleIniEdit.Read(reader),
-                    EditKind.PlayerLua => LuaEdit.Read(reader),
+                    EditKind.PlayerLua => LuaEdit.Read(reader, isKit: false),
                     EditKind.PlayerKitLua => LuaEdit.Read(reader, isKit: true),
                     _ => throw new InvalidDataException($"Unknown .oem edit kind {(byte)kind}."),
                 };

@@ -555,7 +555,7 @@ public sealed class LocaleIniEdit : PendingEdit
     /// The contents go into the document as given: not compressed, not hashed and not given a Guid.
     /// </summary>
     public override void Emit(FifaModDocument doc) =>
-        doc.LocaleIni.Add(new LocaleIniFile(Description, Contents));
+        doc.LocaleIni.Add(new Format.LocaleIniFile(Description, Contents));
 
     public override void Write(FifaBinaryWriter w)
     {

@@ -1,16 +1,8 @@
 /*
- * Two enums that name asset categories: AssetKind for what an edit targets, and the byte-sized
- * AddedResourceKind, whose explicit values start at one.
+ * The byte-sized AddedResourceKind, whose explicit values start at one (AssetKind stands in
+ * BundleInfo.cs).
  */
 namespace OpenFM.Core.Assets;
-
-/// <summary>What kind of asset an edit adds or replaces.</summary>
-public enum AssetKind
-{
-    Ebx,
-    Res,
-    Chunk,
-}
 
 /// <summary>What kind of added resource is meant.</summary>
 public enum AddedResourceKind : byte

@@ -4,7 +4,6 @@
  * file, and BuildImport reads each matched texture's current info to produce one ResReplaceEdit
  * per pair. Each step only consumes the list the previous step returned.
  */
-using OpenFM.Core.Ebx;
 
 namespace OpenFM.Core.Assets;
 

@@ -3,8 +3,6 @@
  * a derived leaf name and extension.
  */
 using System.Buffers.Binary;
-using OpenFM.Core.Compression;
-using OpenFM.Core.Ebx;
 
 namespace OpenFM.Core.Assets;
 

@@ -8,7 +8,6 @@
  */
 using System.Buffers.Binary;
 using System.Text;
-using OpenFM.Core.Frostbite.Ebx;
 
 namespace OpenFM.Core.Assets;
 
@@ -272,6 +271,42 @@ public static class StadiumRegistry
         WU(w0); WU(w1); WU(w2);
         WArr(fx.BoxedValueOffsets);
         return ms.ToArray();
+    }
+
+    /// <summary>Rebuilds the RIFF file with the original chunk order, swapping in the new EBXD,
+    /// EFIX and EBXX payloads; other chunks are copied as they were.</summary>
+    static byte[] EmitRiff(byte[] orig, byte[] ebxd, byte[] efix, byte[] ebxx)
+    {
+        using var ms = new MemoryStream(orig.Length + ebxd.Length);
+        ms.Write(orig, 0, 12);
+        var h = new byte[8];
+        int p = 12;
+        while (p + 8 <= orig.Length)
+        {
+            uint id = BinaryPrimitives.ReadUInt32BigEndian(orig.AsSpan(p));
+            uint sz = BinaryPrimitives.ReadUInt32LittleEndian(orig.AsSpan(p + 4));
+            int body = p + 8;
+            byte[] payload = id switch
+            {
+                0x45425844 => ebxd, // "EBXD"
+                0x45464958 => efix, // "EFIX"
+                0x45425858 => ebxx, // "EBXX"
+                _ => orig.AsSpan(body, (int)Math.Min(sz, (uint)(orig.Length - body))).ToArray(),
+            };
+            BinaryPrimitives.WriteUInt32BigEndian(h, id);
+            BinaryPrimitives.WriteUInt32LittleEndian(h.AsSpan(4), (uint)payload.Length);
+            ms.Write(h);
+            ms.Write(payload);
+            if ((payload.Length & 1) == 1) ms.WriteByte(0);
+            long next = body + (long)sz;
+            if ((next & 1) == 1) next++;
+            if (next <= p || next > orig.Length) break;
+            p = (int)next;
+        }
+        byte[] f = ms.ToArray();
+        // The RIFF size excludes the 8-byte tag and size field.
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(4), (uint)(f.Length - 8));
+        return f;
     }
 
     /// <summary>Rewrite the arena-offset keys: the key equal to targetOff gets the
