@@ -1,4 +1,5 @@
 using OpenFM.Core.Assets;
+using static OpenFM.Examples.Assets.MadeUpGame;
 using static OpenFM.Tests.Assets.AssetsTestData;
 
 namespace OpenFM.Tests.Assets;
@@ -8,7 +9,7 @@ public class EbxTests
     [Fact]
     public void ReadExportPatchDiffAndClone()
     {
-        byte[] ebx = RootEbx(7, 1.5f, "Arena");
+        byte[] ebx = StadiumEbx(7, 1.5f, "Arena");
         var doc = EbxWriter.Open(ebx, Sdk);
         Assert.True(doc.RootTypeResolved);
         Assert.Empty(doc.Diagnostics);
@@ -17,7 +18,7 @@ public class EbxTests
         Assert.Equal([7, 1.5f, "Arena"], doc.Root.Properties.Select(p => p.Value));
 
         Assert.Contains("\"Arena\"", EbxTextExport.ToJson(doc));
-        Assert.Contains("<field name=\"Speed\" type=\"Int32\">7</field>", EbxTextExport.ToXml(doc));
+        Assert.Contains("<field name=\"Capacity\" type=\"Int32\">7</field>", EbxTextExport.ToXml(doc));
 
         // In-place write from the edited document, then the differ reports the changed leaves.
         doc.Root.Properties[0].Value = 99;
@@ -56,7 +57,7 @@ public class EbxTests
     [Fact]
     public void CorruptEbxGivesDiagnosticsNotExceptions()
     {
-        byte[] ebx = RootEbx(7, 1.5f, "Arena");
+        byte[] ebx = StadiumEbx(7, 1.5f, "Arena");
         var notRiff = EbxReader.Read(ebx.AsSpan(4), Sdk);
         Assert.False(notRiff.RootTypeResolved);
         Assert.Contains("not a RIFF/EBX container", notRiff.Diagnostics);

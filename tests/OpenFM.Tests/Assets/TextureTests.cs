@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using OpenFM.Core.Assets;
+using static OpenFM.Examples.Assets.MadeUpGame;
 
 namespace OpenFM.Tests.Assets;
 
@@ -17,24 +18,6 @@ public class TextureTests
             px[i] = (byte)v; px[i + 1] = (byte)(255 - v); px[i + 2] = 128; px[i + 3] = 255;
         }
         return px;
-    }
-
-    /// <summary>A 2D texture RES header payload (render format 54 = BC1_UNORM) for a w x h, one-mip chunk.</summary>
-    internal static byte[] TextureHeader(int w, int h, Guid chunkId)
-    {
-        var p = new byte[160];
-        BinaryPrimitives.WriteUInt32LittleEndian(p.AsSpan(8), 0);        // 2D
-        BinaryPrimitives.WriteUInt32LittleEndian(p.AsSpan(12), 54);      // BC1_UNORM
-        BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(22), (ushort)w);
-        BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(24), (ushort)h);
-        BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(26), 1);
-        BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(28), 1);
-        p[30] = 1;
-        chunkId.TryWriteBytes(p.AsSpan(40));
-        BinaryPrimitives.WriteUInt32LittleEndian(p.AsSpan(56), (uint)(w * h / 2));
-        BinaryPrimitives.WriteUInt32LittleEndian(p.AsSpan(116), (uint)(w * h / 2));
-        "kits"u8.CopyTo(p.AsSpan(132));
-        return p;
     }
 
     static int MaxError(byte[] a, byte[] b) => a.Zip(b, (x, y) => Math.Abs(x - y)).Max();
