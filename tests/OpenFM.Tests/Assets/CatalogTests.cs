@@ -1,0 +1,82 @@
+using OpenFM.Core.Assets;
+using OpenFM.Examples.Assets;
+using static OpenFM.Tests.Assets.AssetsTestData;
+
+namespace OpenFM.Tests.Assets;
+
+public class CatalogTests
+{
+    internal static readonly string[] TextureNames =
+    [
+        "content/character/kit/kit_80/kit_80/home_0_0/jersey_80_color",
+        "content/character/player/player_47/face_47_color",
+        "content/character/shoe/shoe_12/shoe_12_color",
+        "content/character/wardrobe/top/set/outfit_5/male/top_5_color",
+    ];
+
+    /// <summary>Writes the made-up game with one stadium EBX and the four 8x8 BC1 textures above.</summary>
+    internal static string BuildGame()
+    {
+        string dir = Directory.CreateTempSubdirectory("openfm-assets-").FullName;
+        var res = new List<MadeUpGame.Res>();
+        var chunks = new List<(Guid, byte[])>();
+        for (int i = 0; i < TextureNames.Length; i++)
+        {
+            var id = Guid.NewGuid();
+            res.Add(new(TextureNames[i], (ulong)(i + 1), MadeUpGame.TextureResType, new byte[16], MadeUpGame.TextureHeader(8, 8, id)));
+            chunks.Add((id, BcnEncoder.EncodeBc1(TextureTests.Gradient(8, 8), 8, 8)));
+        }
+        MadeUpGame.Build(dir, "win32/characters", [("stadiums/park/stadium", MadeUpGame.StadiumEbx(100, 1f, "Park"))], res, chunks);
+        return dir;
+    }
+
+    [Fact]
+    public void CatalogueTreesBundleMapAndReferences()
+    {
+        string dir = BuildGame();
+        var (cat, stats) = AssetCatalog.Build(dir);
+        Assert.Equal((1, 1, 4, 4), (stats.Bundles, stats.Ebx, stats.Res, stats.Chunks));
+        var ebx = Assert.Single(cat.Ebx);
+        Assert.Equal(MadeUpGame.StadiumEbx(100, 1f, "Park"), cat.ReadBytes(ebx));
+        var shirt = cat.Res.Single(r => r.Name == TextureNames[0]);
+        Assert.True(shirt.IsTexture);
+        var info = TextureResource.ReadInfo(shirt.ResType, shirt.ResMeta, cat.ReadBytes(shirt));
+        Assert.Equal(32, cat.ReadBytes(cat.FindChunk(info.ChunkId)!).Length);
+
+        var tree = LazyAssetTree.ForDataExplorer(cat);
+        Assert.Equal(9, tree.Root.TotalAssetCount);
+        Assert.Equal([TextureNames[0]], tree.Search("jersey").Root.AllAssets().Select(a => a.Name));
+        var eager = AssetTree.Build(cat.Res);
+        Assert.Equal(["content"], eager.Root.ChildNodes.Select(n => n.Name));
+        Assert.Equal(4, eager.Root.TotalAssetCount);
+
+        var map = BundleMap.Build(cat);
+        var bundle = Assert.Single(Assert.Single(map.SuperBundles).Bundles);
+        Assert.Equal(("win32/characters", 9), (bundle.Name, bundle.LoadAssets().Count));
+
+        var refs = ReferenceIndex.Build(cat, Sdk);
+        Assert.True(refs.Complete);
+        Assert.Equal("stadiums/park/stadium", refs.NameOf(MadeUpGame.PartitionGuid));
+
+        // A raw import becomes the staged edit that the explorer filters then show.
+        var overlay = new EditOverlay();
+        overlay.Stage(AssetImport.ImportRaw(cat, shirt, cat.ReadBytes(shirt)));
+        ExplorerFilters.SyncModifiedFlags(cat, overlay);
+        Assert.True(shirt.Modified);
+        Assert.Equal([shirt], ExplorerFilters.OnlyModified(tree, overlay).Root.AllAssets());
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void MissingOrBrokenGameFolders()
+    {
+        string dir = Directory.CreateTempSubdirectory("openfm-assets-").FullName;
+        Assert.Throws<FileNotFoundException>(() => AssetCatalog.Build(dir));
+        // A toc that does not parse is skipped like a missing one.
+        string game = BuildGame();
+        File.WriteAllBytes(Path.Combine(game, "Data", "Win32", "globals.toc"), new byte[600]);
+        Assert.Equal(0, AssetCatalog.Build(game).Catalog.Total);
+        Directory.Delete(dir, true);
+        Directory.Delete(game, true);
+    }
+}
