@@ -26,7 +26,7 @@ public class CatalogTests
             res.Add(new(TextureNames[i], (ulong)(i + 1), MadeUpGame.TextureResType, new byte[16], MadeUpGame.TextureHeader(8, 8, id)));
             chunks.Add((id, BcnEncoder.EncodeBc1(TextureTests.Gradient(8, 8), 8, 8)));
         }
-        MadeUpGame.Build(dir, "win32/characters", [("stadiums/park/stadium", MadeUpGame.StadiumEbx(100, 1f, "Park"))], res, chunks);
+        MadeUpGame.Build(dir, "win32/characters", [("stadiums/park/stadium", MadeUpGame.StadiumEbx(100, 1f, "Stadiums/Park/Stadium"))], res, chunks);
         return dir;
     }
 
@@ -37,7 +37,7 @@ public class CatalogTests
         var (cat, stats) = AssetCatalog.Build(dir);
         Assert.Equal((1, 1, 4, 4), (stats.Bundles, stats.Ebx, stats.Res, stats.Chunks));
         var ebx = Assert.Single(cat.Ebx);
-        Assert.Equal(MadeUpGame.StadiumEbx(100, 1f, "Park"), cat.ReadBytes(ebx));
+        Assert.Equal(MadeUpGame.StadiumEbx(100, 1f, "Stadiums/Park/Stadium"), cat.ReadBytes(ebx));
         var shirt = cat.Res.Single(r => r.Name == TextureNames[0]);
         Assert.True(shirt.IsTexture);
         var info = TextureResource.ReadInfo(shirt.ResType, shirt.ResMeta, cat.ReadBytes(shirt));
@@ -64,6 +64,17 @@ public class CatalogTests
         ExplorerFilters.SyncModifiedFlags(cat, overlay);
         Assert.True(shirt.Modified);
         Assert.Equal([shirt], ExplorerFilters.OnlyModified(tree, overlay).Root.AllAssets());
+
+        var newGuid = Guid.NewGuid();
+        var clone = Assert.Single(StadiumClone.CloneGraph(cat, "stadiums/", _ => newGuid).Assets);
+        Assert.Equal((MadeUpGame.PartitionGuid, newGuid), (clone.OldPartitionGuid, EbxFixup.Parse(clone.Bytes).PartitionGuid));
+
+        // The cased name stored inside the EBX is recovered, cached and replayed.
+        var sweep = CaseSweep.Sweep(cat);
+        Assert.Equal(["Stadiums/Park/Stadium"], sweep.Names);
+        string cache = Path.Combine(dir, "case.txt");
+        CaseSweep.SaveCache(sweep.Names, cache);
+        Assert.Equal("Stadiums/Park/Stadium", CaseSweep.LoadCache(cache).Apply("stadiums/park/stadium"));
         Directory.Delete(dir, true);
     }
 
