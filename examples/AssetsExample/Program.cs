@@ -5,9 +5,10 @@
  *
  *   dotnet run --project examples/AssetsExample -- [gameDir] [out.fifamod]
  *
- * Without a gameDir the made-up game (MadeUpGame.cs) is written to a temp folder first. The Oodle
- * library that compresses the mod's payloads is loaded from the game folder (oo2core_9_win64.dll),
- * else from the OODLE_LIB environment variable.
+ * Without a gameDir the made-up game (MadeUpGame.cs) is written to a temp folder first, with the
+ * Oodle stand-in that `bash stubs/build.sh` builds (stubs/out/oo2core_9_win64.dll) copied beside
+ * it. The Oodle library that compresses the mod's payloads is loaded from the game folder, else
+ * from the OODLE_LIB environment variable.
  */
 using OpenFM.Core.Assets;
 using OpenFM.Core.Format;
@@ -25,6 +26,8 @@ if (args.Length == 0)
         [("stadiums/example/stadium", MadeUpGame.StadiumEbx(45000, 1.25f, "Example Park"))],
         [new MadeUpGame.Res("kits/example/shirt_color", 0x1234, MadeUpGame.TextureResType, new byte[16], MadeUpGame.TextureHeader(16, 16, chunkId))],
         [(chunkId, BcnEncoder.EncodeBc1(bgra, 16, 16))]);
+    if (File.Exists("stubs/out/oo2core_9_win64.dll"))
+        File.Copy("stubs/out/oo2core_9_win64.dll", Path.Combine(gameDir, "oo2core_9_win64.dll"), overwrite: true);
 }
 if (!Oodle.TryLoadFromGame(gameDir) && Environment.GetEnvironmentVariable("OODLE_LIB") is { } oodle)
     Oodle.Load(oodle);
