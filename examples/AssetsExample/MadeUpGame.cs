@@ -186,12 +186,12 @@ namespace OpenFM.Examples.Assets
             var meta = new BundleMeta();
             foreach (var (name, data) in ebx)
             {
-                meta.Ebx.Add(new BundleEbxEntry { Name = name, Sha1 = System.Security.Cryptography.SHA1.HashData(data), OriginalSize = data.Length });
+                meta.Ebx.Add(new BundleEbxEntry { Name = name, Sha1 = System.Security.Cryptography.SHA1.HashData(data), OriginalSize = (uint)data.Length });
                 Put(data);
             }
             foreach (var r in res)
             {
-                meta.Res.Add(new BundleResEntry { Name = r.Name, Sha1 = System.Security.Cryptography.SHA1.HashData(r.Data), OriginalSize = r.Data.Length,
+                meta.Res.Add(new BundleResEntry { Name = r.Name, Sha1 = System.Security.Cryptography.SHA1.HashData(r.Data), OriginalSize = (uint)r.Data.Length,
                     ResType = r.ResType, ResMeta = r.Meta, ResRid = r.Rid });
                 Put(r.Data);
             }
