@@ -44,7 +44,7 @@ public class CatalogTests
         Assert.Equal(32, cat.ReadBytes(cat.FindChunk(info.ChunkId)!).Length);
 
         var tree = LazyAssetTree.ForDataExplorer(cat);
-        Assert.Equal(9, tree.Root.TotalAssetCount);
+        Assert.Equal(5, tree.Root.TotalAssetCount);   // EBX and RES; chunks stay out of the explorer
         Assert.Equal([TextureNames[0]], tree.Search("jersey").Root.AllAssets().Select(a => a.Name));
         var eager = AssetTree.Build(cat.Res);
         Assert.Equal(["content"], eager.Root.ChildNodes.Select(n => n.Name));

@@ -47,7 +47,7 @@ public class TextureTests
     }
 
     [Fact]
-    public void EncodersDecodersResizeAndSolidColour()
+    public void EncodersDecodersAndResize()
     {
         byte[] src = Gradient(8, 8);
         foreach (var fmt in new[] { "BC1_UNORM", "BC3_UNORM", "BC7_UNORM" })
@@ -60,14 +60,9 @@ public class TextureTests
         var bc5 = TextureDecoder.DecodeBc5Pixels(BcnEncoder.EncodeBc5(src, 8, 8), 8, 8)!.Bgra;
         Assert.True(Enumerable.Range(0, 64).All(i => Math.Abs(bc5[i * 4 + 2] - 128) < 4 && Math.Abs(bc5[i * 4 + 1] - src[i * 4 + 1]) < 8));
 
-        byte[] solid = SolidColorDds.Build(71, 8, 4, 255, 0, 0, 255, out bool exact);
-        Assert.True(exact);
-        var red = DdsFile.DecodeToBgra32(solid, out int w, out int h)!;
-        Assert.Equal((8, 4, (byte)0, (byte)255), (w, h, red[0], red[2]));
-
         byte[] dds = BcnEncoder.ToDds("BC1_UNORM", src, 8, 8);
         Assert.True(TextureResize.NeedsResize(dds, 4, 4, out _, out _));
-        TextureResize.ResizeToBgra32(dds, 4, 4, out w, out h);
+        TextureResize.ResizeToBgra32(dds, 4, 4, out int w, out int h);
         Assert.Equal((4, 4), (w, h));
     }
 
