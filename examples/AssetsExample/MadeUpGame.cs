@@ -154,11 +154,12 @@ namespace OpenFM.Examples.Assets
 
         /// <summary>
         /// Writes the game folder: Data/layout.toc naming super-bundle Win32/globals and install chunk
-        /// "win32/globals" (persistent index 1), Data/Win32/globals.toc with one bundle, and
-        /// Data/Win32/win32/globals/cas_01.cas with every payload as a stored block, then the bundle meta.
+        /// "win32/globals" (persistent index 1), Data/Win32/globals.toc with one bundle and the toc-listed
+        /// chunks, and Data/Win32/win32/globals/cas_01.cas with every payload as a stored block, then the
+        /// bundle meta.
         /// </summary>
         public static void Build(string gameDir, string bundleName, IReadOnlyList<(string Name, byte[] Data)> ebx,
-            IReadOnlyList<Res> res, IReadOnlyList<(Guid Id, byte[] Data)> chunks)
+            IReadOnlyList<Res> res, IReadOnlyList<(Guid Id, byte[] Data)> chunks, IReadOnlyList<(Guid Id, byte[] Data)>? tocChunks = null)
         {
             const uint catalog = 1;
             const string install = "win32/globals";
@@ -200,6 +201,13 @@ namespace OpenFM.Examples.Assets
                 meta.Chunks.Add(new BundleChunkEntry { Id = id, Sha1 = System.Security.Cryptography.SHA1.HashData(data), LogicalSize = (uint)data.Length });
                 Put(data);
             }
+            var listed = new List<(Guid, CasEntry)>();
+            foreach (var (id, data) in tocChunks ?? [])
+            {
+                Put(data);
+                listed.Add((id, entries[^1]));
+                entries.RemoveAt(entries.Count - 1);
+            }
             byte[] metaBytes = BundleMetaWriter.Write(meta);
             uint selfAt = (uint)cas.Position;
             Span<byte> len = stackalloc byte[4];
@@ -209,24 +217,37 @@ namespace OpenFM.Examples.Assets
 
             var bundle = new CasBundleInfo { Name = bundleName, Self = new CasEntry(catalog, 1, false, selfAt, (uint)metaBytes.Length + 4) };
             bundle.Entries.AddRange(entries);
-            File.WriteAllBytes(Path.Combine(gameDir, "Data", "Win32", "globals.toc"), SuperBundleToc(bundleName, CasBundleWriter.WriteSubHeader(bundle)));
+            File.WriteAllBytes(Path.Combine(gameDir, "Data", "Win32", "globals.toc"), SuperBundleToc(bundleName, CasBundleWriter.WriteSubHeader(bundle), listed));
         }
 
         /// <summary>
         /// A super-bundle toc (big-endian, offsets counted from the end of the 556-byte header) with one
-        /// memory-resident bundle, its name, its entry table and no toc chunks.
+        /// memory-resident bundle, its name and entry table, then the chunk records (byte-reversed GUID,
+        /// detail index times 4) and their 16-byte detail records.
         /// </summary>
-        private static byte[] SuperBundleToc(string bundleName, byte[] subHeader)
+        private static byte[] SuperBundleToc(string bundleName, byte[] subHeader, List<(Guid Id, CasEntry At)> chunks)
         {
             const int fields = 48, records = fields, names = records + 16;
             byte[] name = Encoding.UTF8.GetBytes(bundleName + "\0");
             int table = (names + name.Length + 3) & ~3;
-            var body = new byte[table + subHeader.Length];
+            int guids = table + ((subHeader.Length + 3) & ~3), details = guids + 20 * chunks.Count;
+            var body = new byte[details + 16 * chunks.Count];
             void W(int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(body.AsSpan(at), v);
             W(0, records); W(4, records); W(8, 1);                     // bundle slots, records, count
-            W(12, (uint)table); W(16, (uint)table); W(20, 0);          // chunk slots, records, count
+            W(12, (uint)guids); W(16, (uint)guids); W(20, (uint)chunks.Count);
             W(24, (uint)body.Length); W(28, (uint)body.Length);
-            W(32, names); W(36, (uint)table); W(40, 0); W(44, 0);      // names, chunk details, flags
+            W(32, names); W(36, (uint)details); W(40, (uint)chunks.Count); W(44, 0);   // names, details, flags
+            for (int i = 0; i < chunks.Count; i++)
+            {
+                byte[] g = chunks[i].Id.ToByteArray();
+                Array.Reverse(g);
+                g.CopyTo(body, guids + 20 * i);
+                W(guids + 20 * i + 16, (uint)(i * 4));
+                int d = details + 16 * i;
+                W(d + 2, chunks[i].At.CasCatalog);
+                body[d + 7] = chunks[i].At.CasIndex;
+                W(d + 8, chunks[i].At.Offset); W(d + 12, chunks[i].At.Size);
+            }
             W(records, 0);
             W(records + 4, TocBundle.MemoryResident | (uint)subHeader.Length);
             BinaryPrimitives.WriteUInt64BigEndian(body.AsSpan(records + 8), (ulong)table);

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using OpenFM.Core.Assets;
+using OpenFM.Examples.Assets;
 
 namespace OpenFM.Tests.Assets;
 
@@ -26,22 +27,30 @@ public class AudioTests
     [Fact]
     public void WaveInfoFindsTheStreamChunkAndExtractsIt()
     {
+        // The wave RES sits in a bundle; its prefetch blob and EA-SPS stream are toc-listed chunks.
         Guid prefetch = Guid.NewGuid(), stream = Guid.NewGuid();
-        Assert.True(AudioResource.TryReadInfo(AudioResource.NewWaveResType, new byte[16], WavePayload(100, prefetch, stream), out var info));
-        Assert.Equal([prefetch, stream], info!.ChunkIds);
-
-        // EA-SPS header: EAOpus, stereo, 48 kHz, looping, 96000 samples; then sample bytes.
         var sps = new byte[120];
-        sps[0] = 0x48; sps[3] = 12;
+        sps[0] = 0x48; sps[3] = 12;   // EAOpus, stereo, 48 kHz, looping, 96000 samples; then sample bytes
         BinaryPrimitives.WriteUInt32BigEndian(sps.AsSpan(4), 0x0C04BB80);
         BinaryPrimitives.WriteUInt32BigEndian(sps.AsSpan(8), 0x20017700);
-        var chunks = new Dictionary<Guid, byte[]> { [prefetch] = new byte[64], [stream] = sps };
+        string game = Directory.CreateTempSubdirectory("openfm-audio-").FullName;
+        MadeUpGame.Build(game, "win32/sound", [],
+            [new("sound/crowd/chant", 9, AudioResource.NewWaveResType, new byte[16], WavePayload(100, prefetch, stream))], [],
+            [(prefetch, new byte[64]), (stream, sps)]);
+        var cat = AssetCatalog.Build(game).Catalog;
+        var wave = Assert.Single(cat.Res);
+        Assert.Equal(ResCategory.Sound, ResTypeMap.CategoryOf(wave.ResType));
+        var chunks = AudioChunkIndex.Build(game);
+        Assert.Equal(2, chunks.Count);
 
-        var found = AudioResource.FindStreamChunk(info, id => chunks.GetValueOrDefault(id))!.Value;
+        Assert.True(AudioResource.TryReadInfo(wave.ResType, wave.ResMeta, cat.ReadBytes(wave), out var info));
+        Assert.Equal([prefetch, stream], info!.ChunkIds);
+        var found = AudioResource.FindStreamChunk(info, chunks.ReadChunkBytes)!.Value;
         Assert.Equal(1, found.Index);
         var full = AudioResource.Enrich(info, found.Bytes);
         Assert.Equal(("EAOpus", 48000, 2, 2.0, true), (full.Codec, full.SampleRate, full.Channels, full.DurationSeconds, full.Looping));
         Assert.Equal(100, AudioResource.ExtractRaw(full, found.Bytes).Length);
+        Directory.Delete(game, true);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using OpenFM.Core.Assets;
+using OpenFM.Core.Frostbite;
 using OpenFM.Examples.Assets;
 using static OpenFM.Tests.Assets.AssetsTestData;
 
@@ -76,6 +78,48 @@ public class CatalogTests
         CaseSweep.SaveCache(sweep.Names, cache);
         Assert.Equal("Stadiums/Park/Stadium", CaseSweep.LoadCache(cache).Apply("stadiums/park/stadium"));
         Directory.Delete(dir, true);
+    }
+
+    /// <summary>A collector manifest with one file entry (name hash, offset 0, size) in chunk table slot 0.</summary>
+    static byte[] CollectorManifest(ulong nameHash, uint size, Guid chunk)
+    {
+        var m = new byte[152];
+        BinaryPrimitives.WriteInt64LittleEndian(m.AsSpan(4), 80);           // roots (none)
+        BinaryPrimitives.WriteUInt32LittleEndian(m.AsSpan(12), 1);           // one entry, at 80
+        BinaryPrimitives.WriteInt64LittleEndian(m.AsSpan(16), 80);
+        BinaryPrimitives.WriteInt64LittleEndian(m.AsSpan(28), 112);          // cache indices (none)
+        BinaryPrimitives.WriteInt64LittleEndian(m.AsSpan(40), 112);          // cache records (none)
+        BinaryPrimitives.WriteInt64LittleEndian(m.AsSpan(48), 112);          // chunk table
+        BinaryPrimitives.WriteUInt64LittleEndian(m.AsSpan(80), nameHash);
+        BinaryPrimitives.WriteUInt32LittleEndian(m.AsSpan(80 + 20), size);
+        chunk.TryWriteBytes(m.AsSpan(112));
+        return m;
+    }
+
+    [Fact]
+    public void LegacyFilesResolveThroughTheCollectorManifest()
+    {
+        const string path = "data/ui/imgAssets/heads/p1.dds";
+        byte[] file = BcnEncoder.ToDds("BC1_UNORM", TextureTests.Gradient(8, 8), 8, 8);
+        Guid manifest = Guid.NewGuid(), data = Guid.NewGuid();
+        byte[] collector = [.. manifest.ToByteArray(), 16, 0, 0, 0, 1, 0, 0, 0];
+        string game = Directory.CreateTempSubdirectory("openfm-legacy-").FullName;
+        MadeUpGame.Build(game, "win32/chunkfiles", [("core/chunkfiles/filecollector", collector)], [], [],
+            [(manifest, CollectorManifest(Hashing.Fnv1_64(path.ToLowerInvariant()), (uint)file.Length, data)), (data, file)]);
+
+        var names = new LegacyNameDictionary();
+        names.AddPlayerHead(1);
+        var result = LegacyCatalog.BuildDetailed(AssetCatalog.Build(game).Catalog, LegacyChunkIndex.Build(game), names);
+        var legacy = Assert.Single(result.Files);
+        Assert.Equal((path, true, "dds"), (legacy.Path, legacy.Resolved, legacy.Extension));
+        Assert.Equal(file, LegacyCatalog.ReadBytes(result.Reader, legacy));
+        Assert.Equal(("core/chunkfiles/filecollector", 1), (result.Collectors[0].EbxName, result.Collectors[0].EntryCount));
+        Assert.Equal([path], LazyAssetTree.Build(LegacyCatalog.ToTreeAssets(result.Files)).Root.AllAssets().Select(a => a.Name));
+
+        // Without the name the file stays listed under its hash.
+        var unnamed = LegacyCatalog.BuildDetailed(AssetCatalog.Build(game).Catalog, result.Reader, new LegacyNameDictionary());
+        Assert.StartsWith(LegacyCatalog.UnresolvedRoot + "/", Assert.Single(unnamed.Files).Path);
+        Directory.Delete(game, true);
     }
 
     [Fact]
