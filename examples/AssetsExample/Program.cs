@@ -66,5 +66,5 @@ overlay.Stage(new ResReplaceEdit
     LinkedChunkId = repl.ChunkId, ChunkData = repl.ChunkPixels,
 });
 overlay.ExportToFile(modPath);
-var mod = FifaModReader.Read(modPath);
-Console.WriteLine($"mod: {modPath}: '{mod.Details.Title}' with {mod.Ebx.Count} EBX, {mod.Res.Count} RES, {mod.Chunks.Count} chunk(s)");
+var mod = FifaModDocument.CaptureFrom(modPath);
+Console.WriteLine($"mod: {modPath}: '{mod.Title}' with {mod.Ebx.Count} EBX, {mod.Res.Count} RES, {mod.Chunks.Count} chunk(s)");
