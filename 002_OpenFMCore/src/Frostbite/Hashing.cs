@@ -24,6 +24,9 @@ public static class Hashing
         return h;
     }
 
+    /// <summary>XXH32 (seed 0), as the bundle reference table keys its names.</summary>
+    public static uint XxHash32(ReadOnlySpan<byte> data) => System.IO.Hashing.XxHash32.HashToUInt32(data);
+
     public static ulong BundleNameHash(string name)
     {
         if (name.StartsWith("win32/", StringComparison.OrdinalIgnoreCase)) name = name["win32/".Length..];

@@ -8,5 +8,5 @@ namespace OpenFM.Tests.Assets;
 internal static class AssetsTestData
 {
     private static EbxTypeSdk? _sdk;
-    public static EbxTypeSdk Sdk => _sdk ??= EbxTypeSdk.Load(MadeUpGame.SdkPath);
+    public static EbxTypeSdk TypeSdk => _sdk ??= EbxTypeSdk.Load(MadeUpGame.SdkPath);
 }

@@ -56,7 +56,7 @@ public class CatalogTests
         var bundle = Assert.Single(Assert.Single(map.SuperBundles).Bundles);
         Assert.Equal(("win32/characters", 9), (bundle.Name, bundle.LoadAssets().Count));
 
-        var refs = ReferenceIndex.Build(cat, Sdk);
+        var refs = ReferenceIndex.Build(cat, TypeSdk);
         Assert.True(refs.Complete);
         Assert.Equal("stadiums/park/stadium", refs.NameOf(MadeUpGame.PartitionGuid));
 

@@ -10,7 +10,7 @@ public class EbxTests
     public void ReadExportPatchDiffAndClone()
     {
         byte[] ebx = StadiumEbx(7, 1.5f, "Arena");
-        var doc = EbxWriter.Open(ebx, Sdk);
+        var doc = EbxWriter.Open(ebx, TypeSdk);
         Assert.True(doc.RootTypeResolved);
         Assert.Empty(doc.Diagnostics);
         Assert.Equal(PartitionGuid, doc.FileGuid);
@@ -23,15 +23,15 @@ public class EbxTests
         // In-place write from the edited document, then the differ reports the changed leaves.
         doc.Root.Properties[0].Value = 99;
         doc.Root.Properties[2].Value = "Arc";
-        byte[] edited = EbxWriter.Write(doc, Sdk);
+        byte[] edited = EbxWriter.Write(doc, TypeSdk);
         Assert.Equal(ebx.Length, edited.Length);
-        var diffs = EbxDiff.Diff(ebx, edited, Sdk);
+        var diffs = EbxDiff.Diff(ebx, edited, TypeSdk);
         Assert.Equal(["7 -> 99", "Arena -> Arc"], diffs.Select(d => d.Original + " -> " + d.Modified));
 
         // A longer string is refused in place but relocated by the arena writer.
-        var longer = EbxWriter.Open(edited, Sdk);
-        byte[] grown = EbxArenaWriter.SetString(edited, longer, Sdk, longer.Root.Properties[2], "Grand Arena");
-        Assert.Equal("Grand Arena", EbxReader.Read(grown, Sdk).Root.Properties[2].Value);
+        var longer = EbxWriter.Open(edited, TypeSdk);
+        byte[] grown = EbxArenaWriter.SetString(edited, longer, TypeSdk, longer.Root.Properties[2], "Grand Arena");
+        Assert.Equal("Grand Arena", EbxReader.Read(grown, TypeSdk).Root.Properties[2].Value);
 
         // Clone: new partition guid, fixup table still parses and re-serialises to the same bytes.
         var newGuid = Guid.NewGuid();
@@ -40,17 +40,17 @@ public class EbxTests
         var fx = EbxFixup.Parse(clone);
         Assert.Equal(newGuid, fx.PartitionGuid);
         Assert.True(fx.RoundTripsEfix(clone));
-        Assert.NotEqual(InstanceGuid, EbxReader.Read(clone, Sdk).Root.InstanceGuid);
+        Assert.NotEqual(InstanceGuid, EbxReader.Read(clone, TypeSdk).Root.InstanceGuid);
     }
 
     [Fact]
     public void StadiumRegistryAppendsAnElement()
     {
         byte[] ebx = RegistryEbx(("stadium_a", 1), ("stadium_b", 2));
-        Assert.Equal([(1, "stadium_a"), (2, "stadium_b")], StadiumRegistry.ReadEntries(ebx, Sdk));
+        Assert.Equal([(1, "stadium_a"), (2, "stadium_b")], StadiumRegistry.ReadEntries(ebx, TypeSdk));
 
-        byte[] grown = StadiumRegistry.AppendStadium(ebx, EbxReader.Read(ebx, Sdk), Sdk, 42, "stadium_new");
-        Assert.Equal([(1, "stadium_a"), (2, "stadium_b"), (42, "stadium_new")], StadiumRegistry.ReadEntries(grown, Sdk));
+        byte[] grown = StadiumRegistry.AppendStadium(ebx, EbxReader.Read(ebx, TypeSdk), TypeSdk, 42, "stadium_new");
+        Assert.Equal([(1, "stadium_a"), (2, "stadium_b"), (42, "stadium_new")], StadiumRegistry.ReadEntries(grown, TypeSdk));
         Assert.True(EbxFixup.Parse(grown).AllOffsetsInRange());
     }
 
@@ -58,7 +58,7 @@ public class EbxTests
     public void CorruptEbxGivesDiagnosticsNotExceptions()
     {
         byte[] ebx = StadiumEbx(7, 1.5f, "Arena");
-        var notRiff = EbxReader.Read(ebx.AsSpan(4), Sdk);
+        var notRiff = EbxReader.Read(ebx.AsSpan(4), TypeSdk);
         Assert.False(notRiff.RootTypeResolved);
         Assert.Contains("not a RIFF/EBX container", notRiff.Diagnostics);
 
@@ -67,6 +67,6 @@ public class EbxTests
         Assert.False(EbxFixup.TryParse(cut, out _, out var error));
         Assert.NotNull(error);
         Assert.False(EbxCloner.IsSelfConsistent(ebx[..30]));
-        Assert.Contains("not a RIFF", EbxWriter.WriteVerbose(ebx.AsSpan(4), EbxWriter.Open(ebx, Sdk), Sdk).Notes[0]);
+        Assert.Contains("not a RIFF", EbxWriter.WriteVerbose(ebx.AsSpan(4), EbxWriter.Open(ebx, TypeSdk), TypeSdk).Notes[0]);
     }
 }

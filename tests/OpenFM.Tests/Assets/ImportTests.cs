@@ -16,8 +16,8 @@ public class ImportTests
         foreach (var name in new[] { "jersey_color", "face_47_color", "shoe_12_color", "top_5_color" })
             File.WriteAllBytes(Path.Combine(dds, name + ".dds"), bigger);
 
-        var edits = KitImport.BuildImport(cat, Sdk, "team_80", dds)
-            .Concat(FaceImport.BuildImport(cat, Sdk, "47", dds))
+        var edits = KitImport.BuildImport(cat, TypeSdk, "team_80", dds)
+            .Concat(FaceImport.BuildImport(cat, TypeSdk, "47", dds))
             .Concat(AccessoryImport.BuildImport(cat, AccessoryKind.Boots, "12", dds))
             .Concat(WardrobeImport.BuildImport(cat, "5", dds, WardrobePiece.Top, Gender.Male))
             .ToList();
