@@ -102,6 +102,27 @@ public class SdkFormatTests
     }
 
     [Fact]
+    public void Oodle_codecs_round_trip_through_the_game_folder_library()
+    {
+        // The compression library stand-in that stubs/build.sh builds, placed in a game folder.
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "OpenFM.sln")))
+            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
+        using var folder = new TestGameFolder();
+        File.Copy(Path.Combine(root, "stubs", "out", Oodle.LibraryName), Path.Combine(folder.Root, Oodle.LibraryName));
+        _ = new global::Sdk.FileSystem(folder.Root);
+        Assert.True(Oodle.IsLoaded);
+
+        byte[] data = Enumerable.Range(0, Game.MaxBufferSize + 5000).Select(i => (byte)(i / 100)).ToArray();
+        foreach (CodecMethod codec in new[] { CodecMethod.Leviathan, CodecMethod.Kraken })
+        {
+            byte[] compressed = Compression.CompressParallel(data, Game, codec, CompressionLevel.Fast);
+            Assert.True(compressed.Length < data.Length / 4);
+            Assert.Equal(data, Decompression.Decompress(new MemoryStream(compressed), data.Length));
+        }
+    }
+
+    [Fact]
     public void Huffman_encoded_names_decode_back()
     {
         string[] names = ["win32/ui/menus", "win32/ui/fonts", "win32/gameplay"];
