@@ -228,6 +228,13 @@ public sealed class BundleRefTable
             lookupSlotByHash);
     }
 
+    /// <summary>
+    /// Serialises the table: (data, first and second size words of the RES meta). Writing the
+    /// string table with its reused prefixes is not written yet, so a BRT addition is refused.
+    /// </summary>
+    public (byte[] Data, uint MetaFirst, uint MetaSecond) Write()
+        => throw new NotSupportedException($"Writing bundle reference table '{BrtName}' is not supported yet.");
+
     private static int Align16(int value) => (value + 15) & ~15;
 
     private static string ReadNulTerminated(byte[] data, int offset)
