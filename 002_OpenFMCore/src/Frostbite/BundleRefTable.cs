@@ -229,11 +229,144 @@ public sealed class BundleRefTable
     }
 
     /// <summary>
-    /// Serialises the table: (data, first and second size words of the RES meta). Writing the
-    /// string table with its reused prefixes is not written yet, so a BRT addition is refused.
+    /// Serialises the table: (data, first and second size words of the RES meta, that is the
+    /// offset and size of the trailing pointer table). The header is followed by the bank name,
+    /// the string table, the bundle reference table (in index order) and the asset lookups
+    /// (by hash); the five trailing words point at the five offset fields of the header.
     /// </summary>
     public (byte[] Data, uint MetaFirst, uint MetaSecond) Write()
-        => throw new NotSupportedException($"Writing bundle reference table '{BrtName}' is not supported yet.");
+    {
+        var refs = _refs.OrderBy(r => r.Index).ToArray();
+        var lookups = _lookups.OrderBy(a => a.Hash).ToArray();
+        // Unique non-empty paths in first-encountered order; empty paths are written as 0xFFFFFFFF.
+        var strings = new List<string>();
+        var stringIndex = new Dictionary<string, int>(StringComparer.Ordinal);
+        foreach (string p in refs.Select(r => r.Path).Concat(lookups.Select(a => a.AssetPath)))
+            if (p.Length > 0 && stringIndex.TryAdd(p, strings.Count)) strings.Add(p);
+        var (text, stringRefs) = BuildStringTable(strings);
+        uint StringRefOf(string path) => path.Length > 0 ? stringRefs[stringIndex[path]] : uint.MaxValue;
+
+        byte[] name = Encoding.UTF8.GetBytes(BrtName);
+        int stringTable = Align16(HeaderSize + name.Length + 1);
+        int refTable = stringTable + Align16(text.Length);
+        int lookupTable = refTable + 8 * refs.Length;
+        int total = lookupTable + 16 * lookups.Length;
+        var buf = new byte[total + 20];
+        BinaryPrimitives.WriteUInt64LittleEndian(buf, HeaderSize);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(8), (ulong)lookupTable);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(16), (ulong)stringTable);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(24), (ulong)refTable);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(32), (ulong)(HeaderSize + name.Length + 1));
+        Guid.TryWriteBytes(buf.AsSpan(40));
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(72), (uint)lookups.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(76), (uint)refs.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(80),
+            (uint)lookups.Select(a => a.AssetPath).Where(p => p.Length > 0).Distinct(StringComparer.Ordinal).Count());
+        BinaryPrimitives.WriteInt32LittleEndian(buf.AsSpan(88), BundleHeapType);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(92), InitialHeapSize);
+        BinaryPrimitives.WriteInt32LittleEndian(buf.AsSpan(96), AllowGrow);
+        name.CopyTo(buf, HeaderSize);
+        text.CopyTo(buf, stringTable);
+        for (int i = 0; i < refs.Length; i++)
+        {
+            BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(refTable + 8 * i), StringRefOf(refs[i].Path));
+            BinaryPrimitives.WriteInt32LittleEndian(buf.AsSpan(refTable + 8 * i + 4), refs[i].ParentIndex);
+        }
+        for (int i = 0; i < lookups.Length; i++)
+        {
+            int at = lookupTable + 16 * i;
+            BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(at), lookups[i].Hash);
+            BinaryPrimitives.WriteInt32LittleEndian(buf.AsSpan(at + 8), lookups[i].RefIndex);
+            BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(at + 12), StringRefOf(lookups[i].AssetPath));
+        }
+        for (int i = 0; i < 5; i++)
+            BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(total + 4 * i), (uint)(8 * i));
+        return (buf, (uint)total, 20);
+    }
+
+    /// <summary>
+    /// Compresses the strings against earlier ones, longest first: a record starts with the
+    /// stringRef of its prefix (the longest prefix an earlier record spells out, or 0xFFFFFFFF),
+    /// then holds the rest inline, or, when that rest (3 chars or more) is the whole inline part of
+    /// an earlier record, the table offset of those bytes. Returns the table and each string's
+    /// stringRef: offset, bit 23 when the bytes are inline, and the inline length in the top byte.
+    /// </summary>
+    private static (byte[] Text, uint[] Refs) BuildStringTable(List<string> strings)
+    {
+        var table = new MemoryStream();
+        var refs = new uint[strings.Count];
+        var emitted = new int[strings.Count];           // chars covered by each string's prefix
+        var inlineRests = new Dictionary<string, uint>(StringComparer.Ordinal);
+        // Character trie: (node, char) -> child; a node's owner is the first inline string through it.
+        var trie = new Dictionary<(int Node, char C), int>();
+        var owners = new List<int> { -1 };
+
+        (int Owner, int Length) LongestPrefix(string s, int limit)
+        {
+            int node = 0, owner = -1, length = 0;
+            for (int i = 0; i < Math.Min(s.Length, limit) && trie.TryGetValue((node, s[i]), out node); i++)
+                if (owners[node] != -1) (owner, length) = (owners[node], i + 1);
+            return (owner, length);
+        }
+        void AddToTrie(string s, int index)
+        {
+            int node = 0;
+            foreach (char c in s)
+            {
+                if (!trie.TryGetValue((node, c), out int next))
+                {
+                    trie[(node, c)] = next = owners.Count;
+                    owners.Add(-1);
+                }
+                node = next;
+                if (owners[node] == -1) owners[node] = index;
+            }
+        }
+
+        foreach (int idx in Enumerable.Range(0, strings.Count).OrderByDescending(i => strings[i].Length))
+        {
+            string str = strings[idx];
+            // The longest shared rest of 3 to 255 chars counts only when a prefix covers the rest.
+            int restLength = 0;
+            uint restAt = 0;
+            for (int len = Math.Min(str.Length, MaxStringBytes); len >= 3 && restLength == 0; len--)
+                if (inlineRests.TryGetValue(str[^len..], out restAt)) restLength = len;
+            var (owner, matchLen) = LongestPrefix(str, str.Length - restLength);
+            if (restLength > 0 && matchLen < str.Length - restLength)
+            {
+                restLength = 0;
+                (owner, matchLen) = LongestPrefix(str, str.Length);
+            }
+            uint prefixRef = owner == -1 ? uint.MaxValue
+                : (refs[owner] & 0x00FF_FFFFu) | ((uint)(matchLen - emitted[owner]) << 24);
+            emitted[idx] = matchLen;
+            if (matchLen == str.Length)
+            {
+                // Wholly a prefix of an earlier string: its stringRef reuses that record.
+                refs[idx] = prefixRef;
+                AddToTrie(str, idx);
+                continue;
+            }
+
+            uint at = (uint)table.Length;
+            var word = new byte[4];
+            BinaryPrimitives.WriteUInt32LittleEndian(word, prefixRef);
+            table.Write(word);
+            if (matchLen > 0 && restLength > 0)
+            {
+                BinaryPrimitives.WriteUInt32LittleEndian(word, restAt);
+                table.Write(word);
+                refs[idx] = at | ((uint)restLength << 24);
+                continue;
+            }
+            string rest = str[matchLen..];
+            if (rest.Length >= 3) inlineRests[rest] = (uint)table.Length;
+            table.Write(Encoding.UTF8.GetBytes(rest));
+            refs[idx] = at | 0x80_0000u | ((uint)rest.Length << 24);
+            AddToTrie(str, idx);
+        }
+        return (table.ToArray(), refs);
+    }
 
     private static int Align16(int value) => (value + 15) & ~15;
 
