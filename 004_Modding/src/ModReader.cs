@@ -443,8 +443,8 @@ public static class ModReader
 			var compressedSize = reader.Read7BitEncodedInt();
 			var originalSize = (uint)reader.Read7BitEncodedInt();
 
-			// Present for every res entry and possibly zero; when non-zero in version 2, the type
-			// and rid fields below are absent.
+			// Present for every res entry and possibly zero; when zero in version 2, the type and
+			// rid fields below are absent.
 			var additionalBundleHashCount = reader.Read7BitEncodedInt();
 			EnsureCountFits(reader, additionalBundleHashCount);
 			ulong[] addBundleNameHashes64 = additionalBundleHashCount == 0 ? [] : new ulong[additionalBundleHashCount];
@@ -457,9 +457,9 @@ public static class ModReader
 			var resType = 0U;
 			var resRid = 0UL;
 			// V1 files: always read type/rid + meta (old format had these unconditionally)
-			// V2 files: only read these when NOT using new additional bundle format
-			// Files with added bundle refs in v2 don't have old fields, but v1 files do
-			if (moddingVersion < 2 || additionalBundleHashCount == 0)
+			// V2 files: only read these when the res is added to other bundles, whose manifests
+			// need them; otherwise the executor keeps the game's own type and rid
+			if (moddingVersion < 2 || additionalBundleHashCount != 0)
 			{
 				resType = reader.ReadUInt32LittleEndian();
 				resRid = reader.ReadUInt64LittleEndian();

@@ -9,12 +9,13 @@
  * Data/Win32/basegame/cas_01.cas, and one chunk of its own: the empty chunk file manifest the
  * collector points at. With the compression library stand-in given, it is copied into the folder.
  * FC27.exe is a script that only records its arguments in FC27.started. WriteMod writes a mod
- * file in the layout ModReader reads. CollectorStandIn and ManifestRefStandIn stand in for
+ * file with OpenFM.Core's FifaModWriter. CollectorStandIn and ManifestRefStandIn stand in for
  * the game's generated types; a host registers them with TypeRegistry.
  */
 using System.Text;
 using Modding;
 using Modding.Bundles;
+using OpenFM.Core.Format;
 using Sdk;
 using Sdk.BundleRefTable;
 using Sdk.Compression;
@@ -181,112 +182,55 @@ public static class ModdingGameBuilder
     public sealed record ModAsset(string Kind, string Name, byte[] Data, Guid Id = default, string? LegacyFileName = null, bool Added = false,
         uint SuperBundleHash = 0, uint BundleRefTableId = 0, string? BundleRefPath = null);
 
-    public static void WriteMod(string path, string title, params ModAsset[] assets) => WriteModWithManifests(path, title, [], new Dictionary<uint, string>(), assets);
+    public static void WriteMod(string path, string title, params ModAsset[] assets) => WriteMod(path, NewMod(title, assets));
 
     /// <summary>
-    /// Writes a version 2 mod: header, no icon, screenshots or scripts, then the Ebx, Res and chunk
-    /// tables and the payloads (CAS blocks) they point at.
+    /// A version 2 FC27 mod document holding the assets, each payload one CAS block.
     /// </summary>
-    public static void WriteModWithManifests(string path, string title, IReadOnlyList<(string Collector, Guid ManifestChunkId, uint SuperBundleHash)> manifests,
-        IReadOnlyDictionary<uint, string> bundleRefTables, params ModAsset[] assets)
+    public static FifaModDocument NewMod(string title, params ModAsset[] assets)
     {
-        using var tables = new MemoryStream();
-        using var payloads = new MemoryStream();
-        var w = new FileWriter(tables, false, true);
-        (Sha1Hash, long, int, uint) Store(byte[] data)
+        var doc = FifaModDocument.NewMod(Game.Name, 0x01, title, "OpenFM");
+        doc.ModVersion = 2;
+        doc.HeaderExtraV2 = 27001; // the exe changelist
+        doc.MainCategory = OpenFM.Core.Format.ModMainCategory.OtherGraphics;
+        foreach (var a in assets)
         {
-            var block = Block(data);
-            var offset = payloads.Position;
-            payloads.Write(block);
-            return (Sha1Hash.Create(block), offset, block.Length, (uint)data.Length);
+            var block = Block(a.Data);
+            var sha1 = System.Security.Cryptography.SHA1.HashData(block);
+            if (a.Kind == "ebx")
+                doc.Ebx.Add(new DocEbx
+                {
+                    Name = a.Name, Sha1 = sha1, Payload = block, OriginalSize = (uint)a.Data.Length,
+                    Flags = (a.Added ? EbxFlags.IsAdded : EbxFlags.IsDirectlyModified) | (a.BundleRefPath is null ? 0 : EbxFlags.AddToBundleRefTable),
+                    BrtNameHash = a.BundleRefTableId, BundleRefPath = a.BundleRefPath,
+                });
+            else if (a.Kind == "res")
+                doc.Res.Add(new DocRes { Name = a.Name, Sha1 = sha1, Payload = block, OriginalSize = (uint)a.Data.Length, Flags = ResFlags.IsDirectlyModified });
+            else
+                doc.Chunks.Add(new DocChunk
+                {
+                    Id = a.Id, Sha1 = sha1, Payload = block, LogicalSize = (uint)a.Data.Length,
+                    Flags = ChunkFlags.HasLogicalSize
+                        | (a.LegacyFileName is null ? 0 : ChunkFlags.IsLegacy)
+                        | (a.Added && a.LegacyFileName is not null ? ChunkFlags.IsLegacyAdded : 0)
+                        | (a.SuperBundleHash != 0 ? ChunkFlags.AddToSuperBundle : 0),
+                    LegacyFileName = a.LegacyFileName,
+                    LegacyFileNameHash = a.LegacyFileName is null ? 0 : FnvHash.HashString64Lower(a.LegacyFileName),
+                    SuperBundleHash = a.SuperBundleHash,
+                });
         }
-        void U24(int value) { w.WriteByte((byte)value); w.WriteByte((byte)(value >> 8)); w.WriteByte((byte)(value >> 16)); }
+        return doc;
+    }
 
-        U24(0); // added bundles
-        var ebx = assets.Where(a => a.Kind == "ebx").ToArray();
-        U24(ebx.Length);
-        foreach (var a in ebx)
-        {
-            var (sha1, offset, size, original) = Store(a.Data);
-            w.WriteLengthPrefixedString(a.Name);
-            w.WriteByte((byte)((a.Added ? ModReader.EbxFlags.IsAdded : ModReader.EbxFlags.IsDirectlyModified)
-                | (a.BundleRefPath is null ? 0 : ModReader.EbxFlags.AddToBundleRefTable)));
-            w.WriteSha1Hash(sha1); w.Write7BitEncodedLong(offset); w.Write7BitEncodedInt(size); w.Write7BitEncodedInt((int)original);
-            if (a.BundleRefPath is not null)
-            {
-                w.WriteUInt32LittleEndian(a.BundleRefTableId);
-                w.WriteLengthPrefixedString(a.BundleRefPath);
-            }
-        }
-        var res = assets.Where(a => a.Kind == "res").ToArray();
-        U24(res.Length);
-        foreach (var a in res)
-        {
-            var (sha1, offset, size, original) = Store(a.Data);
-            w.WriteLengthPrefixedString(a.Name);
-            w.WriteByte((byte)ModReader.ResFlags.IsDirectlyModified);
-            w.WriteSha1Hash(sha1); w.Write7BitEncodedLong(offset); w.Write7BitEncodedInt(size); w.Write7BitEncodedInt((int)original);
-            w.Write7BitEncodedInt(0);
-            w.WriteUInt32LittleEndian(0x1234); w.WriteUInt64LittleEndian(42); w.WriteBytes(new byte[16]);
-        }
-        var chunks = assets.Where(a => a.Kind == "chunk").ToArray();
-        U24(chunks.Length);
-        foreach (var a in chunks)
-        {
-            var (sha1, offset, size, original) = Store(a.Data);
-            w.WriteGuid(a.Id, Endian.Little); w.WriteSha1Hash(sha1);
-            var flags = ModReader.ChunkFlags.HasLogicalSize
-                | (a.LegacyFileName is null ? 0 : ModReader.ChunkFlags.IsLegacy)
-                | (a.Added && a.LegacyFileName is not null ? ModReader.ChunkFlags.IsLegacyAdded : 0)
-                | (a.SuperBundleHash != 0 ? ModReader.ChunkFlags.AddToSupeBundle : 0);
-            w.WriteUInt16LittleEndian((ushort)flags);
-            w.Write7BitEncodedLong(offset); w.Write7BitEncodedInt(size); w.Write7BitEncodedInt((int)original);
-            if (a.LegacyFileName is not null)
-            {
-                w.WriteUInt64LittleEndian(Sdk.Hash.FnvHash.HashString64Lower(a.LegacyFileName));
-                w.WriteLengthPrefixedString(a.LegacyFileName);
-            }
-            if (a.SuperBundleHash != 0)
-                w.WriteUInt32LittleEndian(a.SuperBundleHash);
-        }
-        w.Write7BitEncodedInt(manifests.Count);
-        foreach (var (collector, manifestChunkId, superBundleHash) in manifests)
-        {
-            w.WriteLengthPrefixedString(collector);
-            w.WriteGuid(manifestChunkId, Endian.Little);
-            w.WriteBoolean(false);
-            w.WriteUInt32LittleEndian(superBundleHash);
-        }
-        w.Write7BitEncodedInt(bundleRefTables.Count);
-        foreach (var (id, name) in bundleRefTables)
-        {
-            w.WriteUInt32LittleEndian(id);
-            w.WriteLengthPrefixedString(name);
-        }
-
-        using var header = new MemoryStream();
-        var h = new FileWriter(header, false, true);
-        h.WriteUInt32LittleEndian(0x4E414D46); // "FMAN"
-        h.WriteByte(2);
-        h.WriteLengthPrefixedString(Game.Name);
-        h.WriteByte(0x01); h.WriteByte(0); h.WriteByte(0); // game version
-        h.WriteUInt32LittleEndian(27001);
-        foreach (var text in new[] { "1", title })
-            h.WriteLengthPrefixedString(text);
-        h.WriteByte((byte)Modding.Categories.ModMainCategory.OtherGraphics);
-        h.WriteByte(0);
-        foreach (var text in new[] { "", "", "1.0", "OpenFM", "", "", "", "", "", "", "", "" })
-            h.WriteLengthPrefixedString(text);
-        for (var i = 0; i < 6; i++)
-            h.Write7BitEncodedInt(0); // icon, screenshots, locale, initfs, autorun, lua files
-        var contentsStart = header.Length + 4 + 8 + tables.Length;
-        h.WriteUInt32LittleEndian((uint)contentsStart);
-        h.WriteInt64LittleEndian(contentsStart + payloads.Length);
-
-        using var file = File.Create(path);
-        header.WriteTo(file);
-        tables.WriteTo(file);
-        payloads.WriteTo(file);
+    /// <summary>
+    /// Writes the document with FifaModWriter. ModReader checks a version 2 mod's stored data end
+    /// against the file length, so the first pass lays the payloads out and the second stores it.
+    /// </summary>
+    public static void WriteMod(string path, FifaModDocument doc)
+    {
+        FifaModWriter.ToBytes(doc);
+        doc.DataEndV2 = doc.DataBase + (ulong)doc.DataSection.Length;
+        File.WriteAllBytes(path, FifaModWriter.ToBytes(doc));
     }
 }
 

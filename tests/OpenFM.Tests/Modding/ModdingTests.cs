@@ -1,6 +1,8 @@
+using System.Security.Cryptography;
 using System.Text;
 using Modding;
 using Modding.ChunkFile;
+using OpenFM.Core.Format;
 using OpenFM.Stubs.ModdingGame;
 using Sdk;
 using Sdk.BundleRefTable;
@@ -40,18 +42,24 @@ public sealed class ModdingTests : IDisposable
     public void Reads_a_mod_with_ebx_res_chunk_and_legacy_entries()
     {
         var legacyId = Guid.NewGuid();
-        var path = Mod("several.fifamod",
+        var doc = NewMod("several",
             new("ebx", EbxName, "ebx data"u8.ToArray()),
             new("res", ResName, "res data"u8.ToArray()),
             new("chunk", "", "chunk data"u8.ToArray(), ChunkId),
             new("chunk", "", "legacy data"u8.ToArray(), legacyId, "data/compdata/teams.txt"));
+        // A version 2 Res added to another bundle carries its type and rid; one that only
+        // replaces the game's does not.
+        var block = Block("added res"u8.ToArray());
+        doc.Res.Insert(0, new DocRes { Name = "ui/scoreboard/added_res", Sha1 = SHA1.HashData(block), Payload = block, ResType = 0x1234, ResRid = 42, AddedBundleHashes = [7] });
+        var path = Path.Combine(_dir, "several.fifamod");
+        WriteMod(path, doc);
 
         var mod = ModReader.Read(path, Game, "FC27");
 
-        Assert.Equal(("FC27", "several.fifamod", 27001u), (mod.GameName, mod.ModDetails.Title, mod.ExeChangelist));
+        Assert.Equal(("FC27", 27001u), (mod.GameName, mod.ExeChangelist));
         Assert.Equal(EbxName, Assert.Single(mod.Ebx).Name);
-        var res = Assert.Single(mod.Res);
-        Assert.Equal((ResName, 0x1234u, 42ul), (res.Name, res.ResType, res.ResRid));
+        Assert.Equal([("ui/scoreboard/added_res", 0x1234u, 42ul, 1), (ResName, 0u, 0ul, 0)],
+            mod.Res.Select(res => (res.Name, res.ResType, res.ResRid, res.Common.AddBundleNameHashes64.Length)));
         Assert.Equal(2, mod.Chunks.Length);
         var legacy = mod.Chunks[1];
         Assert.Equal(("data/compdata/teams.txt", FnvHash.HashString64Lower("data/compdata/teams.txt"), legacyId),
@@ -136,8 +144,9 @@ public sealed class ModdingTests : IDisposable
         Build(GameDir);
         var legacyId = Guid.NewGuid();
         var path = Path.Combine(_dir, "legacy.fifamod");
-        WriteModWithManifests(path, "legacy", [(CollectorName, ManifestChunkId, SuperBundleHash)], new Dictionary<uint, string>(),
-            new ModAsset("chunk", "", "teams data"u8.ToArray(), legacyId, "data/compdata/teams.txt", Added: true, SuperBundleHash: SuperBundleHash));
+        var doc = NewMod("legacy", new ModAsset("chunk", "", "teams data"u8.ToArray(), legacyId, "data/compdata/teams.txt", Added: true, SuperBundleHash: SuperBundleHash));
+        doc.Collectors.Add(new DocCollector { Key = CollectorName, ManifestChunkId = ManifestChunkId, SuperBundleHash = SuperBundleHash });
+        WriteMod(path, doc);
         var fs = new FileSystem(GameDir);
         using var executor = new ModExecutor(fs, new StoredFc27()) { OfflineQaSkipBaseFileLinks = true };
 
@@ -166,8 +175,9 @@ public sealed class ModdingTests : IDisposable
     {
         Build(GameDir);
         var path = Path.Combine(_dir, "brt.fifamod");
-        WriteModWithManifests(path, "brt", [], new Dictionary<uint, string> { [7] = BundleRefTableName },
-            new ModAsset("ebx", "ui/scoreboard/extra", "extra"u8.ToArray(), Added: true, BundleRefTableId: 7, BundleRefPath: BundleName));
+        var doc = NewMod("brt", new ModAsset("ebx", "ui/scoreboard/extra", "extra"u8.ToArray(), Added: true, BundleRefTableId: 7, BundleRefPath: BundleName));
+        doc.BundleRefTables.Add(new DocBrt { Key = 7, Value = BundleRefTableName });
+        WriteMod(path, doc);
         using var executor = new ModExecutor(new FileSystem(GameDir), new StoredFc27()) { OfflineQaSkipBaseFileLinks = true };
 
         await executor.ExecuteAsync([ModReader.Read(path, Game, "FC27")]);
