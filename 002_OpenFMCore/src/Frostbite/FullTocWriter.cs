@@ -2,7 +2,7 @@
  * Rewrites a whole superbundle TOC for the installer, in the layout SuperBundleToc.Parse reads:
  * the original 556-byte header (its XOR key region zeroed on request), then a body laid out anew
  * with offsets counted from its start: the 12-word header, bundle slots and records, chunk slots,
- * chunk GUID records and their 16-byte detail records, the bundle names (always written
+ * chunk GUID records and the 16-byte detail records they index, the bundle names (always written
  * uncompressed, so added bundles need no name encoding), and one entry table per bundle that has
  * one (CasBundleWriter.WriteSubHeader), each at a 4-byte boundary. Bundles without a table keep
  * their offset and length; mod-added bundles are appended after the TOC's own, as inline-read.
@@ -39,9 +39,10 @@ public static class FullTocWriter
         foreach (NewBundle nb in added ?? [])
             rows.Add((nb.Name, TocBundle.InlineRead, 0, 0, CasBundleWriter.WriteSubHeader(nb.Bundle)));
 
-        int n = rows.Count, m = toc.Chunks.Count;
+        // Detail records stand at each chunk's DetailIndex, as read or as ApplyChunkEdits assigned it.
+        int n = rows.Count, m = toc.Chunks.Count, detailCount = m == 0 ? 0 : toc.Chunks.Max(c => c.DetailIndex) + 1;
         int bundleRecords = FieldsSize + 4 * n, guidSlots = bundleRecords + 16 * n;
-        int guidRecords = guidSlots + 4 * m, details = guidRecords + 20 * m, names = details + 16 * m;
+        int guidRecords = guidSlots + 4 * m, details = guidRecords + 20 * m, names = details + 16 * detailCount;
         var nameBytes = new MemoryStream();
         var nameOffsets = new uint[n];
         for (int i = 0; i < n; i++)
@@ -56,7 +57,7 @@ public static class FullTocWriter
         void W(int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(body.AsSpan(at), v);
         W(0, FieldsSize); W(4, (uint)bundleRecords); W(8, (uint)n);
         W(12, (uint)guidSlots); W(16, (uint)guidRecords); W(20, (uint)m);
-        W(32, (uint)names); W(36, (uint)details); W(40, (uint)(4 * m));
+        W(32, (uint)names); W(36, (uint)details); W(40, (uint)(4 * detailCount));
         W(44, (uint)(toc.Flags & ~TocFlags.CompressedStrings));
 
         int at = tablesAt;
@@ -77,14 +78,13 @@ public static class FullTocWriter
         }
         for (int i = 0; i < m; i++)
         {
-            // One detail record per chunk, in list order, so the GUID record's index word is i * 4.
             TocChunk c = toc.Chunks[i];
             W(guidSlots + 4 * i, (uint)i);
             byte[] g = c.Id.ToByteArray();
             Array.Reverse(g);
             g.CopyTo(body, guidRecords + 20 * i);
-            W(guidRecords + 20 * i + 16, ((uint)c.Decode << 24) | (uint)(4 * i));
-            int d = details + 16 * i;
+            W(guidRecords + 20 * i + 16, ((uint)c.Decode << 24) | (uint)(4 * c.DetailIndex));
+            int d = details + 16 * c.DetailIndex;
             body[d + 1] = (byte)(c.Patch ? 1 : 0);
             W(d + 2, c.CatalogId);
             body[d + 7] = c.CasIndex;

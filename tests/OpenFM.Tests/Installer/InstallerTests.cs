@@ -97,7 +97,9 @@ public class InstallerTests
         string mod = Mod(game, "kits",
             new LegacyEdit { LegacyPath = "Data/FifaRNA/Lua/Assets/player_kit.lua", Data = "function AssignWarmupKit(t, k) end"u8.ToArray(), Collector = collector },
             LuaEdit.Kit("WarmupKits", "12, 3"));
-        Assert.Equal(1, ModInstaller.Install(game, [mod], outDir).LegacyModified);
+        // A player target whose script no mod ships is left out; the install goes on.
+        string faces = Mod(game, "faces", LuaEdit.Player("Faces", "1, 2"));
+        Assert.Equal(1, ModInstaller.Install(game, [mod, faces], outDir).LegacyModified);
 
         // The script lands as a new chunk row of the Patch/ toc, with the call after the shipped text.
         var toc = SuperBundleToc.Load(Path.Combine(outDir, "Patch", "Win32", "globals.toc"));
