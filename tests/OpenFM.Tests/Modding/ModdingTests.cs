@@ -208,6 +208,30 @@ public sealed class ModdingTests : IDisposable
     }
 
     [Fact]
+    public async Task Registries_of_two_mods_are_merged_so_both_routes_stay_reachable()
+    {
+        var library = Path.Combine(AppContext.BaseDirectory, "oo2core_9_win64.dll");
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null && !File.Exists(library); dir = dir.Parent)
+            library = Path.Combine(dir.FullName, "stubs", "out", "oo2core_9_win64.dll");
+        Build(GameDir, library);
+        var a = Mod("a.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_a", 31, "a"));
+        var b = Mod("b.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_b", 32, "b"));
+        var fs = new FileSystem(GameDir);
+        using var executor = new ModExecutor(fs, Game) { OfflineQaSkipBaseFileLinks = true };
+
+        Assert.Equal(0, await executor.ExecuteAsync([ModReader.Read(a, Game, "FC27"), ModReader.Read(b, Game, "FC27")]));
+
+        var modData = Path.Combine(GameDir, "ModData");
+        MutableSuperBundleToc toc;
+        using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
+            toc = MutableSuperBundleTocReader.Read(stream, Game);
+        var entry = toc.InlineReadBundles[BundleName].Entries[2];
+        using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
+        var routes = OverlayRegistryMerger.ReadRoutes(Payload(cas, entry.Offset, (int)entry.Size), fs, Game);
+        Assert.Equal(["tournament_a", "tournament_b"], routes.Keys.Order());
+    }
+
+    [Fact]
     public async Task Revert_swaps_the_mod_data_folders_in_and_keeps_the_originals()
     {
         Build(GameDir);
