@@ -1,12 +1,14 @@
 /*
  * The executor's state and its run. ExecuteAsync gathers what the mods change (the last mod in the
- * list wins an asset that several mods change), builds the modding cache, rewrites chunk file
+ * list wins an asset that several mods change), merges the overlay registries and appends the
+ * mods' Lua changes to the scripts they go into, builds the modding cache, rewrites chunk file
  * manifests, writes the new CAS files, tables of contents and superbundles into the mod data
  * folder, links every unchanged game file beside them, and records the result in Patch/mods.json.
  * RevertInstallation then swaps the folders. CatalogWriteContext writes one catalog's new CAS
  * files.
  */
 using System.Collections.Concurrent;
+using System.Text;
 using System.Text.Json;
 using Microsoft.IO;
 using Modding.Bundles;
@@ -97,6 +99,7 @@ public sealed partial class ModExecutor
         ArgumentNullException.ThrowIfNull(mods);
         CollectModifications(mods);
         MergeOverlayRegistries(mods);
+        MergeLuaModifications(mods);
 
         var modPath = Path.Combine(_fs.BasePath, _modDataPath);
         if (Directory.Exists(modPath))
@@ -212,6 +215,71 @@ public sealed partial class ModExecutor
         var registry = _modifiedEbx[hash];
         registry.Common = new CommonIndex { FileOffset = -1, Length = data.Length, OriginalSize = (uint)merged.Bytes.Length, Sha1 = sha1, AddBundleNameHashes64 = registry.Common.AddBundleNameHashes64 };
         _modifiedEbx[hash] = registry;
+    }
+
+    /// <summary>
+    /// Appends each mod's Lua changes, mod by mod under a comment naming the mod, to the legacy
+    /// script they go into, as the last mod shipping that script has it: player kit lists go into
+    /// the player kit script, a file name ending in .lua into the shipped script of that name, the
+    /// rest into the player script. A change is a caller with its arguments, or a version 1 text.
+    /// A script that no mod ships is not read here: its changes are logged and left out.
+    /// </summary>
+    private void MergeLuaModifications(IReadOnlyList<Mod> mods)
+    {
+        var tables = _addedTocChunksBySuperBundle.Values.Prepend(_modifiedChunks).ToList();
+        var legacyNames = tables.SelectMany(static t => t.Values).Where(static c => c.LegacyFileName is not null).ToList();
+        var appended = new Dictionary<ulong, StringBuilder>();
+        foreach (var mod in mods)
+        {
+            var headed = new HashSet<ulong>();
+            foreach (var (fileName, callers) in mod.ModDetails.LuaModifications.Files)
+            {
+                foreach (var (caller, texts) in callers)
+                {
+                    var script = caller == LuaModifications.LegacyPlayerKitCaller ? ModExecutorHelperData.PlayerKitLuaHash
+                        : !fileName.EndsWith(".lua", StringComparison.OrdinalIgnoreCase) ? ModExecutorHelperData.PlayerLuaHash
+                        : legacyNames.FirstOrDefault(c => c.LegacyFileName!.Equals(fileName, StringComparison.OrdinalIgnoreCase)
+                            || c.LegacyFileName.EndsWith("/" + fileName, StringComparison.OrdinalIgnoreCase)).LegacyFileNameHash;
+                    if (!appended.TryGetValue(script, out var text))
+                        appended[script] = text = new StringBuilder();
+                    if (headed.Add(script))
+                        text.Append("-- ").Append(mod.Filename).Append('\n');
+                    if (caller is LuaModifications.LegacyPlayerCaller or LuaModifications.LegacyPlayerKitCaller)
+                        texts.ForEach(line => text.Append(line).Append('\n'));
+                    else
+                        text.Append(texts.Count > 0 ? $"{caller}({string.Join(", ", texts)})" : caller).Append('\n');
+                }
+            }
+        }
+
+        foreach (var (script, text) in appended)
+        {
+            var merged = false;
+            foreach (var chunks in tables)
+            {
+                foreach (var (id, chunk) in chunks.Where(c => c.Value.LegacyFileName is not null && c.Value.LegacyFileNameHash == script).ToList())
+                {
+                    var block = new byte[chunk.Common.Length];
+                    using (var source = SourceStreamFactory(_mods[chunk.Common.SourceId].FilePath))
+                    {
+                        source.Position = chunk.Common.FileOffset;
+                        source.ReadExactly(block);
+                    }
+                    var original = Encoding.UTF8.GetString(Decompression.Decompress(new MemoryStream(block)).ToArray());
+                    var bytes = Encoding.UTF8.GetBytes(original.Length == 0 || original.EndsWith('\n') ? original + text : original + "\n" + text);
+                    var data = Compression.Compress(bytes, GameInfo, GameInfo.LegacyCodecMethod, CompressionLevel.Level1);
+                    var sha1 = Sha1Hash.Create(data);
+                    _generatedAssets[sha1] = data;
+                    var updated = chunk;
+                    updated.LogicalSize = (uint)bytes.Length;
+                    updated.Common = new CommonIndex { FileOffset = -1, Length = data.Length, OriginalSize = (uint)bytes.Length, Sha1 = sha1, AddBundleNameHashes64 = chunk.Common.AddBundleNameHashes64, SourceId = chunk.Common.SourceId };
+                    chunks[id] = updated;
+                    merged = true;
+                }
+            }
+            if (!merged)
+                Log.Warning("No mod ships the Lua script {Hash}; its changes are left out", script);
+        }
     }
 
     /// <summary>

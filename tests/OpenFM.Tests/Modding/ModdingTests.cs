@@ -171,6 +171,36 @@ public sealed class ModdingTests : IDisposable
     }
 
     [Fact]
+    public async Task Lua_changes_are_appended_to_the_player_script_a_mod_ships()
+    {
+        Build(GameDir);
+        var scriptId = Guid.NewGuid();
+        const string script = "data/fifarna/lua/assets/player.lua";
+        var a = NewMod("a", new ModAsset("chunk", "", "Base()\n"u8.ToArray(), scriptId, script, Added: true, SuperBundleHash: SuperBundleHash));
+        a.Collectors.Add(new DocCollector { Key = CollectorName, ManifestChunkId = ManifestChunkId, SuperBundleHash = SuperBundleHash });
+        a.PlayerLua.Add(new LuaTarget { Key = "Faces", Scripts = { "AssignFace" }, Args = { new() { "1", "2" } } });
+        var b = NewMod("b");
+        b.PlayerLua.Add(new LuaTarget { Key = "Kits", Scripts = { "AssignKit(3)" }, Args = { new() } });
+        WriteMod(Path.Combine(_dir, "a.fifamod"), a);
+        WriteMod(Path.Combine(_dir, "b.fifamod"), b);
+        using var executor = new ModExecutor(new FileSystem(GameDir), new StoredFc27()) { OfflineQaSkipBaseFileLinks = true };
+
+        await executor.ExecuteAsync([ModReader.Read(Path.Combine(_dir, "a.fifamod"), Game, "FC27"), ModReader.Read(Path.Combine(_dir, "b.fifamod"), Game, "FC27")]);
+
+        var modData = Path.Combine(GameDir, "ModData");
+        MutableSuperBundleToc toc;
+        using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
+            toc = MutableSuperBundleTocReader.Read(stream, Game);
+        using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
+        var chunk = toc.Chunks[scriptId];
+        const string merged = "Base()\n-- a.fifamod\nAssignFace(1, 2)\n-- b.fifamod\nAssignKit(3)\n";
+        Assert.Equal(merged, Encoding.UTF8.GetString(Payload(cas, chunk.Offset, (int)chunk.Size)));
+        var manifestChunk = toc.Chunks[ManifestChunkId];
+        var record = Assert.Single(MutableChunkFileManifest.Read(new MemoryStream(Payload(cas, manifestChunk.Offset, (int)manifestChunk.Size)), Game).FileRecords);
+        Assert.Equal((ModExecutorHelperData.PlayerLuaHash, (uint)merged.Length), (record.NameHash, record.Size));
+    }
+
+    [Fact]
     public async Task An_added_ebx_is_listed_in_the_bundle_reference_table_it_asks_for()
     {
         Build(GameDir);
