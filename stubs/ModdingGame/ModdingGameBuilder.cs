@@ -6,10 +6,10 @@
  * file collector and the empty scoreboard overlay registry; two Res: one plain, one the bundle
  * reference table; one chunk; stored
  * uncompressed in CAS blocks) are in
- * Data/Win32/basegame/cas_01.cas, and one chunk of its own: the empty chunk file manifest the
- * collector points at. With the compression library stand-in given, it is copied into the folder.
+ * Data/Win32/basegame/cas_01.cas, and two chunks of its own: the chunk file manifest the
+ * collector points at, listing one legacy file, and that file's data. With the compression library stand-in given, it is copied into the folder.
  * FC27.exe is a script that only records its arguments in FC27.started. WriteMod writes a mod
- * file with OpenFM.Core's FifaModWriter. CollectorStandIn and ManifestRefStandIn stand in for
+ * file with OpenFM.Core's FifaModWriter. ChunkFileCollector and ChunkFileManifestRef stand in for
  * the game's generated types; a host registers them with TypeRegistry.
  */
 using System.Text;
@@ -40,6 +40,9 @@ public static class ModdingGameBuilder
     public static readonly Guid ChunkId = new("6a1f0c3e-2b47-4d1e-9c55-0f7e2a9b1d01");
     public const string CollectorName = "core/chunkfiles/chunkfilecollector";
     public static readonly Guid ManifestChunkId = new("6efb0577-e048-892a-22da-39b172653395");
+    public static readonly Guid CollectorPartitionGuid = new("510e9580-ba1d-03b6-22d9-f7960c7b7001");
+    public const string LegacyName = "data/ui/settings.ini";
+    public static readonly Guid LegacyChunkId = new("6a1f0c3e-2b47-4d1e-9c55-0f7e2a9b1d02");
     public static uint SuperBundleHash => FnvHash.HashString32Lower(SuperBundleName);
     public const string BundleRefTableName = "ui/scoreboard_brt";
     public static readonly Guid RegistryPartitionGuid = new("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b7a0");
@@ -56,8 +59,8 @@ public static class ModdingGameBuilder
     public static void Build(string gameDir, string? oodleLibrary = null)
     {
 
-        TypeRegistry.Register(typeof(CollectorStandIn));
-        TypeRegistry.Register(typeof(ManifestRefStandIn));
+        TypeRegistry.Register(typeof(ChunkFileCollector));
+        TypeRegistry.Register(typeof(ChunkFileManifestRef));
         TypeRegistry.Register(typeof(AttribsysDataAssetsCollection));
         TypeRegistry.Register(typeof(AttribsysDataAssetEntry));
         Directory.CreateDirectory(Path.Combine(gameDir, "Data", "Win32", "basegame"));
@@ -81,14 +84,8 @@ public static class ModdingGameBuilder
         }, Game.FrostbiteVersion).Data;
         var brt = Block(brtData);
         var chunk = Block(Original("chunk"));
-        // An empty chunk file manifest: its header with no records; the hashed layout adds a
-        // footer offset and 24 bytes after its (empty) GUID footer.
-        var hashed = Game.UsesHashedChunkFileManifestFormat;
-        var headerSize = (byte)(hashed ? 80 : 48);
-        var manifestHeader = new byte[hashed ? 104 : 48];
-        foreach (var at in hashed ? new[] { 4, 16, 28, 40, 48 } : [4, 16, 28, 40])
-            manifestHeader[at] = headerSize;
-        var manifest = Block(manifestHeader);
+        var manifest = Block(ChunkFileManifest());
+        var legacy = Block(Original("legacy"));
         using var cas = new MemoryStream();
         var entries = new List<MutableSuperBundleToc.InlineReadBundleEntry>();
         foreach (var payload in new[] { ebx, collector, registry, res, brt, chunk })
@@ -108,12 +105,18 @@ public static class ModdingGameBuilder
             null);
         var manifestOffset2 = (uint)cas.Position;
         cas.Write(manifest);
+        var legacyOffset = (uint)cas.Position;
+        cas.Write(legacy);
         File.WriteAllBytes(Path.Combine(gameDir, "Data", "Win32", "basegame", "cas_01.cas"), cas.ToArray());
 
         var bundle = new MutableSuperBundleToc.Bundle { Name = BundleName, Flags = SuperBundleTocBundleFlags.InlineRead };
         var toc = new MutableSuperBundleToc(new byte[256], new byte[289], 0,
             new() { [BundleName] = bundle },
-            new() { [ManifestChunkId] = new MutableSuperBundleToc.Chunk(ManifestChunkId, false, 0, 1, manifestOffset2, (uint)manifest.Length) { LoadPlanFlags = 0x80 } },
+            new()
+            {
+                [ManifestChunkId] = new MutableSuperBundleToc.Chunk(ManifestChunkId, false, 0, 1, manifestOffset2, (uint)manifest.Length) { LoadPlanFlags = 0x80 },
+                [LegacyChunkId] = new MutableSuperBundleToc.Chunk(LegacyChunkId, false, 0, 1, legacyOffset, (uint)legacy.Length) { LoadPlanFlags = 0x80 },
+            },
             [], [],
             new()
             {
@@ -132,10 +135,35 @@ public static class ModdingGameBuilder
             File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
     }
 
-    private static byte[] CollectorEbx() => Ebx(new EbxPartition(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7001"), [new CollectorStandIn
+    /// <summary>
+    /// The collector's hashed chunk file manifest, listing the one legacy file. Header: roots, file
+    /// records, cache indices and cache records (count and offset each), then the GUID pool offset
+    /// and three unused longs; the record at 80, the GUID pool at 112, then a 24-byte tail.
+    /// </summary>
+    public static byte[] ChunkFileManifest()
+    {
+        var stream = new MemoryStream();
+        var w = new FileWriter(stream, leaveOpen: true);
+        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(80);
+        w.WriteUInt32LittleEndian(1); w.WriteInt64LittleEndian(80);
+        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(112);
+        w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(112);
+        w.WriteInt64LittleEndian(112); w.WriteInt64LittleEndian(0); w.WriteInt64LittleEndian(0); w.WriteInt64LittleEndian(0);
+        w.WriteUInt64LittleEndian(FnvHash.HashString64Lower(LegacyName));
+        w.WriteUInt32LittleEndian(0); w.WriteUInt32LittleEndian(0);
+        w.WriteUInt32LittleEndian(0); w.WriteUInt32LittleEndian((uint)Original("legacy").Length);
+        w.WriteInt32LittleEndian(0);
+        w.Pad(16);
+        w.WriteGuid(LegacyChunkId);
+        w.Write(new byte[24]);
+        return stream.ToArray();
+    }
+
+    private static byte[] CollectorEbx() => Ebx(new EbxPartition(CollectorPartitionGuid, [new ChunkFileCollector
     {
         InstanceId = new EbxInstanceId(new Guid("510e9580-ba1d-03b6-22d9-f7960c7b7002"), 0),
-        Manifest = new ManifestRefStandIn { ChunkId = ManifestChunkId },
+        Manifest = new ChunkFileManifestRef { ChunkId = ManifestChunkId },
+        SuperBundle = SuperBundleName,
     }]));
 
     /// <summary>The scoreboard overlay registry partition, holding the given rows.</summary>
@@ -235,14 +263,15 @@ public static class ModdingGameBuilder
 }
 
 [TypeGuid("5b1a2c3d-0000-4000-8000-0000000000c1")]
-public class CollectorStandIn : IEbxInstance // the game's ChunkFileCollector
+public class ChunkFileCollector : IEbxInstance // stands in for the game's type of that name
 {
     public EbxInstanceId InstanceId { get; set; }
-    [NameHash(0xd7bf898e)] public ManifestRefStandIn Manifest { get; set; }
+    [NameHash(0xd7bf898e)] public ChunkFileManifestRef Manifest { get; set; }
+    [NameHash(0x98ab681e)] public string SuperBundle { get; set; }
 }
 
 [TypeGuid("5b1a2c3d-0000-4000-8000-0000000000c2")]
-public class ManifestRefStandIn // the game's ChunkFileManifestRef
+public class ChunkFileManifestRef // stands in for the game's type of that name
 {
     [NameHash(0x955a8093)] public Guid ChunkId { get; set; }
     [NameHash(0xe6fa47aa)] public uint DataSize { get; set; }

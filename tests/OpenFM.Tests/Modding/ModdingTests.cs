@@ -161,12 +161,12 @@ public sealed class ModdingTests : IDisposable
         Assert.Equal("teams data", Encoding.UTF8.GetString(Payload(cas, legacy.Offset, (int)legacy.Size)));
         var manifestChunk = toc.Chunks[ManifestChunkId];
         var manifestData = Payload(cas, manifestChunk.Offset, (int)manifestChunk.Size);
-        var record = Assert.Single(MutableChunkFileManifest.Read(new MemoryStream(manifestData), Game).FileRecords);
+        var record = MutableChunkFileManifest.Read(new MemoryStream(manifestData), Game).FileRecords.Single(r => r.ChunkId == legacyId);
         Assert.Equal((FnvHash.HashString64Lower("data/compdata/teams.txt"), legacyId), (record.NameHash, record.ChunkId));
         var collectorEntry = toc.InlineReadBundles[BundleName].Entries[1];
         Assert.True(collectorEntry.InPatch);
         using var reader = BaseEbxPartitionReader.CreateReader(new MemoryStream(Payload(cas, collectorEntry.Offset, (int)collectorEntry.Size)), fs, Game.FrostbiteVersion);
-        var collector = Assert.IsType<CollectorStandIn>(reader.ReadPartition<EbxPartition>().PrimaryInstance);
+        var collector = Assert.IsType<ChunkFileCollector>(reader.ReadPartition<EbxPartition>().PrimaryInstance);
         Assert.Equal((ManifestChunkId, (uint)manifestData.Length), (collector.Manifest.ChunkId, collector.Manifest.DataSize));
     }
 
@@ -196,7 +196,7 @@ public sealed class ModdingTests : IDisposable
         const string merged = "Base()\n-- a.fifamod\nAssignFace(1, 2)\n-- b.fifamod\nAssignKit(3)\n";
         Assert.Equal(merged, Encoding.UTF8.GetString(Payload(cas, chunk.Offset, (int)chunk.Size)));
         var manifestChunk = toc.Chunks[ManifestChunkId];
-        var record = Assert.Single(MutableChunkFileManifest.Read(new MemoryStream(Payload(cas, manifestChunk.Offset, (int)manifestChunk.Size)), Game).FileRecords);
+        var record = MutableChunkFileManifest.Read(new MemoryStream(Payload(cas, manifestChunk.Offset, (int)manifestChunk.Size)), Game).FileRecords.Single(r => r.ChunkId == scriptId);
         Assert.Equal((ModExecutorHelperData.PlayerLuaHash, (uint)merged.Length), (record.NameHash, record.Size));
     }
 

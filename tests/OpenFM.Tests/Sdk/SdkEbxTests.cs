@@ -12,15 +12,15 @@ public class SdkEbxTests
         var version = new FC27GameInfo().FrostbiteVersion;
         var note = new NoteData { InstanceId = new EbxInstanceId(Guid.Empty, 1), Name = "note", Value = 42 };
         var external = new EbxImportReference { PartitionGuid = Guid.NewGuid(), InstanceGuid = Guid.NewGuid() };
-        var root = new ChunkFileCollector
+        var root = new TestCollector
         {
             InstanceId = new EbxInstanceId(Guid.NewGuid(), 0),
             Name = "CORE/ChunkFiles/launch/CFC_GM_Launch",
-            Manifest = new ChunkFileManifestRef { ChunkId = Guid.NewGuid(), Weight = 1.5f },
+            Manifest = new TestManifestRef { ChunkId = Guid.NewGuid(), Weight = 1.5f },
             SuperBundle = "Game",
             Numbers = [3, 1, 4],
             Next = new PointerRef(note),
-            Extra = [new ChunkFileManifestRef { ChunkId = Guid.NewGuid() }, new ChunkFileManifestRef { Weight = 2 }],
+            Extra = [new TestManifestRef { ChunkId = Guid.NewGuid() }, new TestManifestRef { Weight = 2 }],
         };
         var second = new NoteData { InstanceId = new EbxInstanceId(Guid.NewGuid(), 2), Name = "second", Value = 7 };
         var partition = new EbxPartition(Guid.NewGuid(), [root, note, second], [external.PartitionGuid]);
@@ -33,13 +33,13 @@ public class SdkEbxTests
         stream.Position = 0;
         EbxPartitionIndexData index = BaseEbxPartitionReader.ReadIndexData(stream, null, version);
         Assert.Equal(partition.PartitionGuid, index.PartitionGuid);
-        Assert.Equal("ChunkFileCollector", index.RootType);
+        Assert.Equal(nameof(TestCollector), index.RootType);
         Assert.Equal(root.Name, index.RootInstanceName);
 
         stream.Position = 0;
         using var reader = BaseEbxPartitionReader.CreateReader(stream, null, version);
         EbxPartition read = reader.ReadPartition<EbxPartition>();
-        var readRoot = Assert.IsType<ChunkFileCollector>(read.PrimaryInstance);
+        var readRoot = Assert.IsType<TestCollector>(read.PrimaryInstance);
         Assert.Equal(root.InstanceId.InstanceGuid, read.PrimaryInstanceGuid);
         Assert.Equal(root.Manifest.ChunkId, readRoot.Manifest.ChunkId);
         Assert.Equal(1.5f, readRoot.Manifest.Weight);

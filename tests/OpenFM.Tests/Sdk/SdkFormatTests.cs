@@ -108,8 +108,7 @@ public class SdkFormatTests
         string root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "OpenFM.sln")))
             root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
-        using var folder = new TestGameFolder();
-        File.Copy(Path.Combine(root, "stubs", "out", Oodle.LibraryName), Path.Combine(folder.Root, Oodle.LibraryName));
+        using var folder = new TestGameFolder(Path.Combine(root, "stubs", "out", Oodle.LibraryName));
         _ = new global::Sdk.FileSystem(folder.Root);
         Assert.True(Oodle.IsLoaded);
 

@@ -1,3 +1,4 @@
+using OpenFM.Stubs.ModdingGame;
 using Sdk;
 using Sdk.ChunkFile;
 using Sdk.Games;
@@ -23,11 +24,11 @@ public class SdkGameFolderTests
         var fs = new FileSystem(folder.Root, key);
         Assert.Equal(new byte[] { 5 }, fs.GetInitFsFile("Scripts/boot.lua"));
         Assert.False(new FileSystem(folder.Root).HasInitFsFile("Scripts/boot.lua"));
-        Assert.Equal(7u, fs.Head);
+        Assert.Equal((uint)ModdingGameBuilder.Head, fs.Head);
         Assert.Equal(123456u, game.GetSdkVersionKey(fs));
-        Assert.Equal(["game", "globals"], fs.SuperBundles.Select(s => s.Name));
-        Assert.Equal(1, fs.GetSuperBundleIndex("GLOBALS"));
-        Assert.Equal(Path.Combine(folder.Root, "Patch", "Win32", "ic0", "cas_03.cas"), fs.GetCasFilePath(0, 3, inPatch: true));
+        Assert.Equal(["globals"], fs.SuperBundles.Select(s => s.Name));
+        Assert.Equal(0, fs.GetSuperBundleIndex("GLOBALS"));
+        Assert.Equal(Path.Combine(folder.Root, "Patch", "Win32", "basegame", "cas_03.cas"), fs.GetCasFilePath(0, 3, inPatch: true));
 
         Assert.Throws<KeyNotFoundException>(() => fs.GetSuperBundleIndex("missing"));
         Assert.Throws<KeyNotFoundException>(() => fs.GetCasFilePath(9, 1, false));
@@ -103,8 +104,7 @@ public class SdkGameFolderTests
     [Fact]
     public void ChunkFile_manifest_is_read_and_written_back()
     {
-        using var folder = new TestGameFolder();
-        var manifest = global::Modding.ChunkFile.MutableChunkFileManifest.Read(new MemoryStream(folder.BuildChunkFileManifest()), TestGameFolder.Game);
+        var manifest = global::Modding.ChunkFile.MutableChunkFileManifest.Read(new MemoryStream(ModdingGameBuilder.ChunkFileManifest()), TestGameFolder.Game);
         Guid added = Guid.NewGuid();
         manifest.AddFileRecord(new() { NameHash = 42, Offset = 16, Size = 8, ChunkId = added });
         var written = new MemoryStream();
@@ -112,7 +112,7 @@ public class SdkGameFolderTests
         written.Position = 0;
 
         ChunkFileManifest read = ChunkFileManifestReader.Read(written, TestGameFolder.Game);
-        Assert.Equal(folder.LegacyChunkId, read.Records.Single(r => r.NameHash != 42).ChunkId);
+        Assert.Equal(ModdingGameBuilder.LegacyChunkId, read.Records.Single(r => r.NameHash != 42).ChunkId);
         ChunkFileRecord record = read.Records.Single(r => r.NameHash == 42);
         Assert.Equal((16u, 8u, added), (record.Offset, record.Size, record.ChunkId));
         Assert.Contains(added, read.GuidPool);
