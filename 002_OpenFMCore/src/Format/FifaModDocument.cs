@@ -223,8 +223,7 @@ public sealed class FifaModDocument
             };
             if (e.Flags.HasFlag(ChunkFlags.HasLogicalOffset)) e.LogicalOffset = (uint)r.Read7BitEncodedInt();
             if (e.Flags.HasFlag(ChunkFlags.HasLogicalSize)) e.LogicalSize = (uint)r.Read7BitEncodedInt();
-            // H32 is 8 bytes from FC25 on, 4 bytes before.
-            if (e.Flags.HasFlag(ChunkFlags.HasH32)) e.H32 = dataVersion >= DataVersion.Fc25 ? r.ReadUInt64LittleEndian() : (uint)r.ReadInt32LittleEndian();
+            if (e.Flags.HasFlag(ChunkFlags.HasH32)) e.H32 = FifaModReader.H32Is64Bit(dataVersion) ? r.ReadUInt64LittleEndian() : (uint)r.ReadInt32LittleEndian();
             if (e.Flags.HasFlag(ChunkFlags.IsLegacy))
             {
                 e.LegacyFileNameHash = r.ReadUInt64LittleEndian();

@@ -130,7 +130,7 @@ public static class FifaModReader
         {
             // Last-chance check for legacy FIFATOOL containers.
             // These use a different layout and we don't parse them.
-            r.Position = 0;
+            r.Position = baseOffset;
             // Rereads the first eight bytes as one 64-bit value, because the legacy magic is wider
             // than the 32-bit value just read.
             var legacyProbe = r.ReadUInt64LittleEndian();
@@ -373,8 +373,7 @@ public static class FifaModReader
             ulong h32 = 0;
             if (flags.HasFlag(ChunkFlags.HasH32))
             {
-                // H32 is 64-bit on newer data versions and 32-bit before them.
-                h32 = dataVersion >= DataVersion.Fc27 ? r.ReadUInt64LittleEndian() : (uint)r.ReadInt32LittleEndian();
+                h32 = H32Is64Bit(dataVersion) ? r.ReadUInt64LittleEndian() : (uint)r.ReadInt32LittleEndian();
             }
             ulong legacyNameHash = 0;
             string legacyName = null;
@@ -560,6 +559,10 @@ public static class FifaModReader
         if (length < 0 || length > stream.Length - stream.Position)
             throw new EndOfStreamException($"Payload length {length} exceeds the remaining stream data.");
     }
+
+    /// <summary>Chunk H32 fields are 64-bit from FC26 (Frostbite 2024.1.2) on and 32-bit before; the writer and
+    /// FifaModDocument.CaptureFrom use the same rule.</summary>
+    internal static bool H32Is64Bit(DataVersion dataVersion) => dataVersion >= DataVersion.Fc26;
 
     /// <summary>Coarse data-version guess from the game name.</summary>
     static DataVersion InferDataVersion(string gameName) => gameName.ToUpperInvariant() switch

@@ -328,7 +328,7 @@ public static class FifaModWriter
                 // Older data versions store a four-byte value taken from the low 32 bits. For
                 // example, an H32 of 0x100000005 is written as 5. Newer versions store all eight
                 // bytes.
-                if (dataVersion < DataVersion.Fifa24)
+                if (!FifaModReader.H32Is64Bit(dataVersion))
                     w.WriteInt32LittleEndian(unchecked((int)chunk.H32));
                 else
                     w.WriteUInt64LittleEndian(chunk.H32);
