@@ -86,13 +86,9 @@ public class CliTests
     public void LaunchAnswersTheGamesHandoffAndCleansTheSupportFileOnceQuiet()
     {
         var game = Directory.CreateTempSubdirectory("openfm-game").FullName;
+        OpenFM.Stubs.PlayPack.BuildGame(game, AppContext.BaseDirectory);
         var support = Path.Combine(game, "Fet27.Support.4120.1.dll");
         File.WriteAllText(support, "support");
-        var exe = Path.Combine(game, "FC27.exe");
-        File.WriteAllText(exe, "#!/bin/sh\nt=$(( $(date +%s%N) / 100 + 116444736000000000 ))\n" +
-            "echo \"{\\\"phase\\\":\\\"openfm-host-handoff\\\",\\\"pid\\\":$$,\\\"hostPid\\\":4120,\\\"hostCreated\\\":\\\"$t\\\",\\\"gameCreated\\\":\\\"$t\\\"," +
-            "\\\"support\\\":\\\"Fet27.Support.4120.1.dll\\\",\\\"nonce\\\":\\\"0123456789abcdef0123456789ABCDEF\\\",\\\"utc\\\":\\\"$(date -u +%Y-%m-%dT%H:%M:%S.%3NZ)\\\"}\"\n");
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var io = new TestIo(support);
         Assert.Equal(0, Fc27Backend.Launch(game, "OpenFM27ModData", "FC27.exe", io, _ => true));
         Assert.Equal(1, io.Signals);
