@@ -152,10 +152,9 @@ public class FrostbiteFileTests
             Assert.Equal(name.ToLowerInvariant(), HuffmanNames.Decode(data, table, (int)indices[name]));
     }
 
-    [Fact]
-    public void CompressionRoundTripsThroughTheGameCompressionLibrary()
+    /// <summary>The code loads the compression library from a game folder by its file name; the stand-in is copied into one.</summary>
+    internal static void LoadCompressionFromGameFolder()
     {
-        // The code loads the library from a game folder by its file name; the stand-in is copied into one.
         var game = Directory.CreateTempSubdirectory().FullName;
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
         {
@@ -163,7 +162,12 @@ public class FrostbiteFileTests
             if (File.Exists(lib)) { File.Copy(lib, Path.Combine(game, "oo2core_9_win64.dll")); break; }
         }
         Assert.True(Oodle.TryLoadFromGame(game), "run bash stubs/build.sh");
+    }
 
+    [Fact]
+    public void CompressionRoundTripsThroughTheGameCompressionLibrary()
+    {
+        LoadCompressionFromGameFolder();
         var data = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("compressible text ", 20000)));
         var packed = Compression.CompressLeviathanFastest(data);
         Assert.True(packed.Length < data.Length / 4);
