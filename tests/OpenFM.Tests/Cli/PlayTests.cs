@@ -116,13 +116,16 @@ public class PlayTests
     }
 
     [Fact]
-    public void PlaysetRefusesNoPacksMixedVersionsAndAutorunAndTakesAnOutOfRangeBaseAsNone()
+    public void PlaysetRefusesNoPacksMixedVersionsAndAutorunExemptsTuFreePacksAndTakesAnOutOfRangeBaseAsNone()
     {
         var game = Game(versionedExe: false);
         var a = Pack(game, "a", 5, ("park.fifamod", PlayPack.Mod("Park", PlayPack.Park, 300)));
         var b = Pack(game, "b", 6, ("lake.fifamod", PlayPack.Mod("Lake", PlayPack.Lake, 400)));
         Assert.Equal(1, Openfm(KeyLine, "playset", game, "--no-launch", "--no-db-merge").Code);
         Assert.Equal(3, Openfm(KeyLine, "playset", game, a, b, "--no-launch").Code);
+        // A title-update-free pack is left out of both version checks.
+        var free = Pack(game, "free", 6, ("lake.fifamod", PlayPack.Mod("Lake", PlayPack.Lake, 400, gameVersion: 1000)));
+        Assert.Equal(0, Openfm(KeyLine, "playset", game, a, free, "--tu-free", "1", "--no-launch").Code);
         Assert.Contains("System.NotSupportedException", Openfm(KeyLine, "playset", game, a, "--autorun-out", game).Err);
 
         // With no base every pack is required, so the refused grant ends the launch instead of
