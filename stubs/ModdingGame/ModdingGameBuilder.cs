@@ -250,14 +250,9 @@ public static class ModdingGameBuilder
         return doc;
     }
 
-    /// <summary>
-    /// Writes the document with FifaModWriter. ModReader checks a version 2 mod's stored data end
-    /// against the file length, so the first pass lays the payloads out and the second stores it.
-    /// </summary>
+    /// <summary>Writes the document with FifaModWriter.</summary>
     public static void WriteMod(string path, FifaModDocument doc)
     {
-        FifaModWriter.ToBytes(doc);
-        doc.DataEndV2 = doc.DataBase + (ulong)doc.DataSection.Length;
         File.WriteAllBytes(path, FifaModWriter.ToBytes(doc));
     }
 }

@@ -72,6 +72,8 @@ public static class FifaModWriter
             // OverflowException if the length exceeds uint.
             doc.DataBase = checked((uint)counter.Length);
         }
+        // The v2 size field holds the whole container's length: tables plus the data pool.
+        if (doc.ModVersion >= 2) doc.DataEndV2 = doc.DataBase + (ulong)doc.DataSection.Length;
 
         var w = new FifaBinaryWriter(output);
         WriteHeaderAndTables(w, doc);
