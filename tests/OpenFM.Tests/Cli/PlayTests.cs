@@ -26,7 +26,7 @@ public class PlayTests
         return (p.ExitCode, output, err.Result);
     }
 
-    static (int Code, string Out, string Err) Openfm(string stdin, params string[] args) => Openfm(stdin, null, args);
+    internal static (int Code, string Out, string Err) Openfm(string stdin, params string[] args) => Openfm(stdin, null, args);
 
     /// <summary>The game folder; with <paramref name="versionedExe"/> FC27.exe is an assembly whose
     /// ProductVersion names changelist 123456 (a script reads as 0, which always reinstalls).</summary>

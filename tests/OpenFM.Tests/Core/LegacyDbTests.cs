@@ -10,7 +10,7 @@ namespace OpenFM.Tests.Core;
 public class LegacyDbTests
 {
     /// <summary>Schema: teams (Tm01) keyed by id, with a name string and a rating stored from 1.</summary>
-    static readonly DbMeta Meta = DbMeta.Parse(XDocument.Parse("""
+    internal const string MetaXml = """
         <database name="fifa_ng_db">
           <table name="teams" shortname="Tm01">
             <fields>
@@ -20,7 +20,8 @@ public class LegacyDbTests
             </fields>
           </table>
         </database>
-        """));
+        """;
+    internal static readonly DbMeta Meta = DbMeta.Parse(XDocument.Parse(MetaXml));
 
     /// <summary>A table block: the 40-byte header, the column descriptors, then room for <paramref name="capacity"/> records.</summary>
     static T3DbTable Block(string name, int count, int capacity, params (uint Type, int Bit, string Short, int Depth)[] fields)
@@ -45,7 +46,7 @@ public class LegacyDbTests
     }
 
     /// <summary>The vanilla database: teams 1 Alpha (80) and 2 Beta (70), one spare slot; and a table the schema lacks.</summary>
-    static byte[] Vanilla(int capacity = 3)
+    internal static byte[] Vanilla(int capacity = 3)
     {
         var teams = Block("Tm01", 2, capacity, (0, 0, "tmNm", 64), (1, 64, "tmId", 16), (1, 80, "tmRt", 7));
         var extra = Block("Xtra", 0, 0, (1, 0, "xxId", 8));
@@ -58,7 +59,7 @@ public class LegacyDbTests
         return bytes;
     }
 
-    static DbDocument Open(byte[] bytes) => DbDocument.Join(T3DbFile.Read(bytes), Meta);
+    internal static DbDocument Open(byte[] bytes) => DbDocument.Join(T3DbFile.Read(bytes), Meta);
 
     [Fact]
     public void TableExportsAsText()
@@ -94,7 +95,7 @@ public class LegacyDbTests
         Assert.Equal(("Gamma", "Delta", "50"), (teams.GetText(2, teams.RequireColumn("teamname")), teams.GetText(3, teams.RequireColumn("teamname")), teams.GetText(3, teams.RequireColumn("rating"))));
     }
 
-    static byte[] Edit(byte[] db, Action<DbTableView> edit)
+    internal static byte[] Edit(byte[] db, Action<DbTableView> edit)
     {
         var doc = Open(db);
         edit(doc.RequireTable("teams"));
