@@ -37,6 +37,7 @@ public class DbMergePlayTests
     static DbTableView Installed(string game, Guid id)
     {
         string root = Path.Combine(game, "OpenFM27ModData");
+        Assert.True(Oodle.TryLoadFromGame(game), "run bash stubs/build.sh");
         TocChunk row = SuperBundleToc.Load(Path.Combine(root, "Patch", "Win32", "globals.toc"), true, true).Chunks.Single(c => c.Id == id);
         byte[] cas = File.ReadAllBytes(Path.Combine(root, "Patch", "Win32", "win32", "globals", $"cas_{row.CasIndex:D2}.cas"));
         return LegacyDbTests.Open(Decompression.DecompressResource(cas.AsSpan((int)row.DataOffset, (int)row.Size).ToArray())).RequireTable("teams");

@@ -152,11 +152,8 @@ public sealed class ModdingTests : IDisposable
 
         await executor.ExecuteAsync([ModReader.Read(path, Game, "FC27")]);
 
-        var modData = Path.Combine(GameDir, "ModData");
-        MutableSuperBundleToc toc;
-        using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
-            toc = MutableSuperBundleTocReader.Read(stream, Game);
-        using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
+        var (toc, cas) = OpenModData();
+        using var _ = cas;
         var legacy = toc.Chunks[legacyId];
         Assert.Equal("teams data", Encoding.UTF8.GetString(Payload(cas, legacy.Offset, (int)legacy.Size)));
         var manifestChunk = toc.Chunks[ManifestChunkId];
@@ -187,11 +184,8 @@ public sealed class ModdingTests : IDisposable
 
         await executor.ExecuteAsync([ModReader.Read(Path.Combine(_dir, "a.fifamod"), Game, "FC27"), ModReader.Read(Path.Combine(_dir, "b.fifamod"), Game, "FC27")]);
 
-        var modData = Path.Combine(GameDir, "ModData");
-        MutableSuperBundleToc toc;
-        using (var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc")))
-            toc = MutableSuperBundleTocReader.Read(stream, Game);
-        using var cas = File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas"));
+        var (toc, cas) = OpenModData();
+        using var _ = cas;
         var chunk = toc.Chunks[scriptId];
         const string merged = "Base()\n-- a.fifamod\nAssignFace(1, 2)\n-- b.fifamod\nAssignKit(3)\n";
         Assert.Equal(merged, Encoding.UTF8.GetString(Payload(cas, chunk.Offset, (int)chunk.Size)));
@@ -287,5 +281,12 @@ public sealed class ModdingTests : IDisposable
         await Assert.ThrowsAsync<DirectoryNotFoundException>(() => executor.RevertInstallation("ModData"));
         Assert.True(File.Exists(Path.Combine(GameDir, "Data", "layout.toc")));
         Assert.False(Directory.Exists(Path.Combine(GameDir, "original_Data")));
+    }
+
+    private (MutableSuperBundleToc Toc, FileStream Cas) OpenModData()
+    {
+        var modData = Path.Combine(GameDir, "ModData");
+        using var stream = File.OpenRead(Path.Combine(modData, "Data", "Win32", SuperBundleName + ".toc"));
+        return (MutableSuperBundleTocReader.Read(stream, Game), File.OpenRead(Path.Combine(modData, "Patch", "Win32", "basegame", "cas_01.cas")));
     }
 }
