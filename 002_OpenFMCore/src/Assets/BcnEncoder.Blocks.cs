@@ -40,7 +40,7 @@ public static partial class BcnEncoder
 
     /// <summary>
     /// Writes one opaque BC7 Mode 6 block: mode bit, 7-bit RGBA endpoints, one p-bit per endpoint
-    /// and 4-bit indices, the anchor (pixel 0) index stored in 3 bits with its top bit clear.
+    /// (always 1, so alpha is 255) and 4-bit indices, the anchor (pixel 0) index stored in 3 bits with its top bit clear.
     /// </summary>
     private static void EncodeBc7Mode6Block(ReadOnlySpan<int> R, ReadOnlySpan<int> G, ReadOnlySpan<int> B, Span<byte> outBlk)
     {
@@ -50,8 +50,10 @@ public static partial class BcnEncoder
         int p0 = 0, p1 = 0, q0r = 0, q0g = 0, q0b = 0, q1r = 0, q1g = 0, q1b = 0;
         for (int iter = 0; ; iter++)
         {
-            BestPbit((int)Math.Round(e0r), (int)Math.Round(e0g), (int)Math.Round(e0b), out p0, out q0r, out q0g, out q0b);
-            BestPbit((int)Math.Round(e1r), (int)Math.Round(e1g), (int)Math.Round(e1b), out p1, out q1r, out q1g, out q1b);
+            // Both p-bits stay 1: they are shared with the alpha code 127, which rebuilds as 255.
+            p0 = p1 = 1;
+            q0r = Quant7((int)Math.Round(e0r), 1); q0g = Quant7((int)Math.Round(e0g), 1); q0b = Quant7((int)Math.Round(e0b), 1);
+            q1r = Quant7((int)Math.Round(e1r), 1); q1g = Quant7((int)Math.Round(e1g), 1); q1b = Quant7((int)Math.Round(e1b), 1);
             for (int i = 0; i < 16; i++)
                 idx[i] = NearestBc7(R[i], G[i], B[i],
                     (q0r << 1) | p0, (q0g << 1) | p0, (q0b << 1) | p0,

@@ -367,6 +367,61 @@ public static class TextureExport
     }
 
     /// <summary>
+    /// Writes BGRA pixels as an 8-bit RGBA PNG: each row takes the filter with the smallest
+    /// residual sum, the filtered rows go zlib-compressed into one IDAT, and every chunk ends with
+    /// its CRC over type and body.
+    /// </summary>
+    public static byte[] ToPng(ReadOnlySpan<byte> bgra, int width, int height)
+    {
+        int stride = width * 4;
+        var raw = new byte[(stride + 1) * height];
+        var cur = new byte[stride];
+        var prev = new byte[stride];
+        var line = new byte[stride];
+        var best = new byte[stride];
+        for (int y = 0; y < height; y++)
+        {
+            for (int x = 0; x < stride; x += 4)
+            {
+                int s = y * stride + x;
+                cur[x] = bgra[s + 2]; cur[x + 1] = bgra[s + 1]; cur[x + 2] = bgra[s]; cur[x + 3] = bgra[s + 3];
+            }
+            long bestSum = long.MaxValue;
+            for (int f = 0; f <= 4; f++)
+            {
+                long sum = ApplyFilter(f, cur, prev, 4, line);
+                if (sum < bestSum) { bestSum = sum; raw[y * (stride + 1)] = (byte)f; line.CopyTo(best, 0); }
+            }
+            best.CopyTo(raw, y * (stride + 1) + 1);
+            (cur, prev) = (prev, cur);
+        }
+
+        using var ms = new MemoryStream();
+        ms.Write(Signature);
+        var ihdr = new byte[13];
+        BinaryPrimitives.WriteUInt32BigEndian(ihdr, (uint)width);
+        BinaryPrimitives.WriteUInt32BigEndian(ihdr.AsSpan(4), (uint)height);
+        ihdr[8] = 8; ihdr[9] = 6;   // 8-bit RGBA; compression, filter and interlace stay 0
+        WriteChunk(ms, "IHDR", ihdr);
+        WriteChunk(ms, "IDAT", ZlibCompress(raw));
+        WriteChunk(ms, "IEND", []);
+        return ms.ToArray();
+    }
+
+    private static void WriteChunk(Stream s, string type, byte[] body)
+    {
+        Span<byte> head = stackalloc byte[8];
+        BinaryPrimitives.WriteUInt32BigEndian(head, (uint)body.Length);
+        for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
+        s.Write(head);
+        s.Write(body);
+        uint crc = Crc32.Finish(Crc32.Update(Crc32.Update(Crc32.Start(), head[4..]), body));
+        Span<byte> tail = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(tail, crc);
+        s.Write(tail);
+    }
+
+    /// <summary>
     /// Returns null on a bad signature, a truncated chunk, a missing IHDR, a bit depth other than
     /// 8, interlacing, an unsupported color type, an oversized image, or data that fails to inflate
     /// or comes up short.

@@ -191,9 +191,9 @@ public static class TextureResource
         W32(hd, 12, (uint)h);
         W32(hd, 16, (uint)w);
 
-        // Offset 20 receives the byte size of the first written level; for BC1 at 256x256 that is
-        // 64*64 blocks * 8 = 32768.
-        W32(hd, 20, (uint)LevelBytes(fd, w, h));
+        // Offset 20 receives the byte size of the first written level for block formats (BC1 at
+        // 256x256: 64*64 blocks * 8 = 32768), or the row pitch otherwise (RGBA8 at 8 wide: 32).
+        W32(hd, 20, (uint)(fd.BlockWidth > 1 ? LevelBytes(fd, w, h) : w * fd.BytesPerBlock));
 
         W32(hd, 24, (uint)(isVolume ? d3 : 0));
 
