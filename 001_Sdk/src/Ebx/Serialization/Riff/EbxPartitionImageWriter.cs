@@ -4,7 +4,7 @@
  * from its [NameHash] properties and added to the table (and its CLR type to the TypeRegistry)
  * first. Instance bodies come first, exported ones (with a GUID) at the front; arrays and strings
  * follow out of line, addressed relative to their field, and the root instance name opens the
- * string table. Boxed values and delegates are written as null.
+ * string table. A boxed value's data follows out of line too, listed in the EBXX chunk.
  */
 using System.Collections;
 using System.Reflection;
@@ -30,6 +30,7 @@ public sealed class EbxPartitionImageWriter : BaseEbxPartitionWriter
     private readonly Queue<Action> _deferred = new();
     private readonly List<(long FieldPosition, IEbxInstance Target)> _internalPointers = [];
     private readonly Dictionary<IEbxInstance, uint> _instanceOffsets = new(ReferenceEqualityComparer.Instance);
+    private readonly List<EbxAllocDescriptor> _boxedValues = [];
 
     public EbxPartitionImageWriter(Stream outStream, FileSystem? fs, bool leaveOpen) : base(outStream, leaveOpen)
     {
@@ -116,7 +117,16 @@ public sealed class EbxPartitionImageWriter : BaseEbxPartitionWriter
         long boxedSizePosition = riff.Position;
         writer.WriteUInt32LittleEndian(0);
         writer.WriteInt32LittleEndian(0);
-        writer.WriteInt32LittleEndian(0);
+        writer.WriteInt32LittleEndian(_boxedValues.Count);
+        foreach (EbxAllocDescriptor boxed in _boxedValues)
+        {
+            writer.WriteUInt32LittleEndian(boxed.Offset);
+            writer.WriteInt32LittleEndian(boxed.ElementCount);
+            writer.WriteUInt32LittleEndian(boxed.PathHash);
+            writer.WriteUInt16LittleEndian(boxed.TypeFlags);
+            writer.WriteUInt16LittleEndian(boxed.TypeId);
+        }
+
         EndChunk(writer, boxedSizePosition);
 
         riff.Position = 4;
@@ -303,12 +313,15 @@ public sealed class EbxPartitionImageWriter : BaseEbxPartitionWriter
                 WritePointer(position, value is PointerRef pointer ? pointer : new PointerRef());
                 break;
             case MemberInfoFlags.TypeCode.TypeRef:
-            {
-                var typeValue = value is TypeRef t ? t : new TypeRef();
-                uint flags = typeValue.ClrType is { } clr && clr.GetGuid() != Guid.Empty ? (uint)GetTypeIndex(clr) << 2 : 0;
-                Write(BitConverter.GetBytes(flags));
+                Write(BitConverter.GetBytes(TypeRefFlags(value is TypeRef t ? t : new TypeRef())));
                 break;
-            }
+            case MemberInfoFlags.TypeCode.Delegate:
+                Write(BitConverter.GetBytes(TypeFlags((value as IDelegate)?.FunctionType)));
+                break;
+            case MemberInfoFlags.TypeCode.BoxedValueRef:
+                if (value is BoxedValueRef { IsNull: false } boxed)
+                    WriteBoxedValue(position, boxed);
+                break;
             case MemberInfoFlags.TypeCode.Struct:
             {
                 EbxPartitionTypeDescriptor structType = EbxPartitionTypeResolver.ResolveTypeFromField(typeRef);
@@ -316,12 +329,63 @@ public sealed class EbxPartitionImageWriter : BaseEbxPartitionWriter
                     WriteType(structType, value, position);
                 break;
             }
-            default:
-                // Boxed values and delegates stay null (zero bytes).
-                break;
         }
 
         _payload.Position = _payload.Length;
+    }
+
+    /// <summary>A type as the readers decode it: 0 for none, 0x80000000 | member flags for a primitive, else its type index &lt;&lt; 2.</summary>
+    private uint TypeRefFlags(TypeRef type) =>
+        type._isPrimitiveEncoding ? 0x80000000 | type._originalPrimitiveEncoding : TypeFlags(type._type);
+
+    private uint TypeFlags(ITypeInfo? type)
+    {
+        if (type?.ClrType is not { } clr)
+            return 0;
+        bool isArray = clr.IsListType(out Type? elementType);
+        if (PrimitiveTypes.GetTypeCode(isArray ? elementType! : clr) is { } code)
+            return 0x80000000 | new MemberInfoFlags(code, isArray ? MemberInfoFlags.TypeCategory.Array : MemberInfoFlags.TypeCategory.Primitive);
+        return clr.GetGuid() != Guid.Empty ? (uint)GetTypeIndex(isArray ? elementType! : clr) << 2 : 0;
+    }
+
+    /// <summary>
+    /// The type ref, then the value out of line, addressed relative to the 32-bit field after the
+    /// type ref; an EBXX entry gives its place, flags and, for a struct, its type index.
+    /// </summary>
+    private void WriteBoxedValue(long position, BoxedValueRef boxed)
+    {
+        MemberInfoFlags flags = boxed.TypeFlags;
+        MemberInfoFlags.TypeCode code = flags.GetTypeCode();
+        bool isArray = flags.GetTypeCategory() == MemberInfoFlags.TypeCategory.Array;
+        ushort sharedIndex = ushort.MaxValue, typeIndex = 0;
+        if (code == MemberInfoFlags.TypeCode.Struct && boxed.Type.ClrType is { } clr)
+        {
+            Type structType = clr.IsListType(out Type? elementType) ? elementType! : clr;
+            sharedIndex = Describe(structType).TypeRef;
+            typeIndex = (ushort)GetTypeIndex(structType);
+        }
+
+        Patch(position, BitConverter.GetBytes(TypeRefFlags(boxed.Type)));
+        _deferred.Enqueue(() =>
+        {
+            (int size, int align) = (4, 4);
+            if (!isArray && code == MemberInfoFlags.TypeCode.Struct)
+                (size, align) = (EbxPartitionTypeResolver.ResolveTypeFromField(sharedIndex).InstanceSize, EbxPartitionTypeResolver.ResolveTypeFromField(sharedIndex).Alignment);
+            else if (!isArray)
+                (_, size, align, _) = ElementSize(code);
+            Align(align);
+            long target = _payload.Length;
+            _payload.SetLength(target + size);
+            Patch(position + 8, BitConverter.GetBytes((int)(target - position - 8)));
+            _boxedValues.Add(new EbxAllocDescriptor
+            {
+                Offset = (uint)target, ElementCount = isArray ? ((IList?)boxed.Value)?.Count ?? 0 : 1, TypeFlags = flags, TypeId = typeIndex,
+            });
+            if (isArray)
+                DeferArray(target, new EbxPartitionFieldDescriptor { Flags = flags, TypeDescriptorRef = sharedIndex }, (IList?)boxed.Value);
+            else
+                WriteValue(target, code, sharedIndex, boxed.Value);
+        });
     }
 
     private void WritePointer(long position, PointerRef pointer)
