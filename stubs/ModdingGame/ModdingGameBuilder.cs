@@ -9,8 +9,10 @@
  * Data/Win32/basegame/cas_01.cas, and two chunks of its own: the chunk file manifest the
  * collector points at, listing one legacy file, and that file's data. With the compression library stand-in given, it is copied into the folder.
  * FC27.exe is a script that only records its arguments in FC27.started. WriteMod writes a mod
- * file with OpenFM.Core's FifaModWriter. ChunkFileCollector and ChunkFileManifestRef stand in for
- * the game's generated types; a host registers them with TypeRegistry.
+ * file with OpenFM.Core's FifaModWriter; SampleMod is a mod changing the legacy file, adding a
+ * player Lua target and an overlay registry row. ChunkFileCollector, ChunkFileManifestRef and
+ * ScoreboardOverlay stand in for the game's generated types; RegisterTypes registers them with
+ * TypeRegistry, as a host does.
  */
 using System.Text;
 using Modding;
@@ -42,6 +44,7 @@ public static class ModdingGameBuilder
     public static readonly Guid ManifestChunkId = new("6efb0577-e048-892a-22da-39b172653395");
     public static readonly Guid CollectorPartitionGuid = new("510e9580-ba1d-03b6-22d9-f7960c7b7001");
     public const string LegacyName = "data/ui/settings.ini";
+    public const string PlayerScriptName = "data/fifarna/lua/assets/player.lua";
     public static readonly Guid LegacyChunkId = new("6a1f0c3e-2b47-4d1e-9c55-0f7e2a9b1d02");
     public static uint SuperBundleHash => FnvHash.HashString32Lower(SuperBundleName);
     public const string BundleRefTableName = "ui/scoreboard_brt";
@@ -56,13 +59,19 @@ public static class ModdingGameBuilder
 
     public static byte[] Block(byte[] data) => Compression.Compress(data, Game, CodecMethod.None, CompressionLevel.Level1);
 
-    public static void Build(string gameDir, string? oodleLibrary = null)
+    /// <summary>Registers the game's stand-in types, as a host registers the game's generated types.</summary>
+    public static void RegisterTypes()
     {
-
         TypeRegistry.Register(typeof(ChunkFileCollector));
         TypeRegistry.Register(typeof(ChunkFileManifestRef));
         TypeRegistry.Register(typeof(AttribsysDataAssetsCollection));
         TypeRegistry.Register(typeof(AttribsysDataAssetEntry));
+        TypeRegistry.Register(typeof(ScoreboardOverlay));
+    }
+
+    public static void Build(string gameDir, string? oodleLibrary = null)
+    {
+        RegisterTypes();
         Directory.CreateDirectory(Path.Combine(gameDir, "Data", "Win32", "basegame"));
         Directory.CreateDirectory(Path.Combine(gameDir, "Patch", "Win32"));
         if (oodleLibrary is not null && File.Exists(oodleLibrary))
@@ -171,6 +180,34 @@ public static class ModdingGameBuilder
         => new(RegistryPartitionGuid, [new AttribsysDataAssetsCollection { InstanceId = new EbxInstanceId(RegistryInstanceGuid, 0), AttribsysDataAssets = [.. rows] }],
             rows.Select(row => row.DataAsset.External.PartitionGuid).Distinct());
 
+    /// <summary>
+    /// A scoreboard overlay claiming the slot and the registry row that routes the key to it.
+    /// </summary>
+    public static ModAsset[] Scoreboard(string key = "tournament_cup", int slot = 31, string overlayName = "cup")
+    {
+        var overlay = new EbxPartition(Guid.NewGuid(), [new ScoreboardOverlay { InstanceId = new EbxInstanceId(Guid.NewGuid(), 0), overlay_basic_set = slot }]);
+        var pointer = new EbxImportReference { PartitionGuid = overlay.PartitionGuid, InstanceGuid = overlay.PrimaryInstanceGuid };
+        var registry = Registry(new AttribsysDataAssetEntry { AccessKey = key, DataAsset = new PointerRef(pointer) });
+        return [new("ebx", OverlayRegistryMerger.RegistryName, Ebx(registry)), new("ebx", "broadcasting/attribsys/presentation/overlays/" + overlayName, Ebx(overlay))];
+    }
+
+    /// <summary>
+    /// The sample mod: replaces the legacy file listed by the collector, ships the player script
+    /// with one Lua target appended to it, and routes tournament_sample to an overlay in slot 45.
+    /// </summary>
+    public static FifaModDocument SampleMod()
+    {
+        var doc = NewMod("Sample",
+        [
+            new("chunk", "", "settings from the sample mod"u8.ToArray(), new Guid("6a1f0c3e-2b47-4d1e-9c55-0f7e2a9b1d03"), LegacyName, SuperBundleHash: SuperBundleHash),
+            new("chunk", "", "Base()\n"u8.ToArray(), new Guid("6a1f0c3e-2b47-4d1e-9c55-0f7e2a9b1d04"), PlayerScriptName, Added: true, SuperBundleHash: SuperBundleHash),
+            .. Scoreboard("tournament_sample", 45, "sample"),
+        ]);
+        doc.Collectors.Add(new DocCollector { Key = CollectorName, ManifestChunkId = ManifestChunkId, SuperBundleHash = SuperBundleHash });
+        doc.PlayerLua.Add(new LuaTarget { Key = "Faces", Scripts = { "AssignFace" }, Args = { new() { "1", "2" } } });
+        return doc;
+    }
+
     public static byte[] Ebx(EbxPartition partition)
     {
         using var stream = new MemoryStream();
@@ -271,4 +308,11 @@ public class ChunkFileManifestRef // stands in for the game's type of that name
     [NameHash(0x955a8093)] public Guid ChunkId { get; set; }
     [NameHash(0xe6fa47aa)] public uint DataSize { get; set; }
     [NameHash(0xbbebba2a)] public uint FixupSize { get; set; }
+}
+
+[TypeGuid("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b703")]
+public class ScoreboardOverlay : IEbxInstance // stands in for the game's scoreboard overlay type
+{
+    public EbxInstanceId InstanceId { get; set; }
+    [NameHash(0x831cd475)] public int overlay_basic_set { get; set; }
 }

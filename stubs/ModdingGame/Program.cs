@@ -1,5 +1,6 @@
 // Builds the made-up game folder that the ModHost example opens: ModdingGame <game dir> [mod dir]
-// With a mod folder, also writes two sample mods that both change the scoreboard layout Ebx.
+// With a mod folder, also writes two sample mods that both change the scoreboard layout Ebx, and
+// c.fifamod, which changes a legacy file, adds a player Lua target and an overlay registry row.
 // Run from the repository root, it copies the compression library stand-in from stubs/out.
 using OpenFM.Stubs.ModdingGame;
 
@@ -18,6 +19,7 @@ if (args.Length > 1)
     ModdingGameBuilder.WriteMod(Path.Combine(args[1], "b.fifamod"), "Scoreboard B",
         new("ebx", ModdingGameBuilder.EbxName, "scoreboard from mod B"u8.ToArray()),
         new("chunk", "", "chunk from mod B"u8.ToArray(), ModdingGameBuilder.ChunkId));
+    ModdingGameBuilder.WriteMod(Path.Combine(args[1], "c.fifamod"), ModdingGameBuilder.SampleMod());
 }
 Console.WriteLine($"game folder written to {args[0]}");
 return 0;

@@ -223,8 +223,8 @@ public sealed class ModdingTests : IDisposable
     public async Task Registries_routing_one_key_to_different_overlays_stop_the_apply()
     {
         Build(GameDir);
-        var a = Mod("a.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_a", 31, "a"));
-        var b = Mod("b.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_a", 32, "b"));
+        var a = Mod("a.fifamod", Scoreboard("tournament_a", 31, "a"));
+        var b = Mod("b.fifamod", Scoreboard("tournament_a", 32, "b"));
         using var executor = new ModExecutor(new FileSystem(GameDir), Game) { OfflineQaSkipBaseFileLinks = true };
 
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => executor.ExecuteAsync([ModReader.Read(a, Game, "FC27"), ModReader.Read(b, Game, "FC27")]));
@@ -238,8 +238,8 @@ public sealed class ModdingTests : IDisposable
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null && !File.Exists(library); dir = dir.Parent)
             library = Path.Combine(dir.FullName, "stubs", "out", "oo2core_9_win64.dll");
         Build(GameDir, library);
-        var a = Mod("a.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_a", 31, "a"));
-        var b = Mod("b.fifamod", OverlayLaunchPluginTests.Scoreboard("tournament_b", 32, "b"));
+        var a = Mod("a.fifamod", Scoreboard("tournament_a", 31, "a"));
+        var b = Mod("b.fifamod", Scoreboard("tournament_b", 32, "b"));
         var fs = new FileSystem(GameDir);
         using var executor = new ModExecutor(fs, Game) { OfflineQaSkipBaseFileLinks = true };
 

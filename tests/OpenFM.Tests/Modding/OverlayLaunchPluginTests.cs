@@ -1,10 +1,7 @@
 using Modding;
 using OpenFM.OverlayLaunchPlugin;
 using Sdk;
-using Sdk.Ebx;
 using Sdk.Games;
-using Sdk.NativeObjects.Default;
-using Sdk.Reflection;
 using static OpenFM.Stubs.ModdingGame.ModdingGameBuilder;
 
 namespace OpenFM.Tests.Modding;
@@ -16,18 +13,6 @@ public sealed class OverlayLaunchPluginTests : IDisposable
     private string PreparedPatch => Path.Combine(GameDir, "ModData", "Patch");
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    /// <summary>
-    /// A scoreboard overlay claiming slot 31 and the registry row that routes tournament_cup to it.
-    /// </summary>
-    internal static ModAsset[] Scoreboard(string key = "tournament_cup", int slot = 31, string overlayName = "cup")
-    {
-        TypeRegistry.Register(typeof(ScoreboardOverlay));
-        var overlay = new EbxPartition(Guid.NewGuid(), [new ScoreboardOverlay { InstanceId = new EbxInstanceId(Guid.NewGuid(), 0), overlay_basic_set = slot }]);
-        var pointer = new EbxImportReference { PartitionGuid = overlay.PartitionGuid, InstanceGuid = overlay.PrimaryInstanceGuid };
-        var registry = Registry(new AttribsysDataAssetEntry { AccessKey = key, DataAsset = new PointerRef(pointer) });
-        return [new("ebx", OverlayRegistryMerger.RegistryName, Ebx(registry)), new("ebx", "broadcasting/attribsys/presentation/overlays/" + overlayName, Ebx(overlay))];
-    }
 
     /// <summary>Applies one mod through the plug-in's hooks, as a host prepares a launch.</summary>
     private async Task<ModExecutor> PrepareAsync(GameInfo game, params ModAsset[] assets)
