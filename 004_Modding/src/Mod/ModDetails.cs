@@ -7,7 +7,7 @@ using Modding.Categories;
 
 namespace Modding;
 
-public sealed class ModDetails(string buildNumber, string authors, ModMainCategory mainCategory, Enum subCategory, string title,
+public sealed partial class ModDetails(string buildNumber, string authors, ModMainCategory mainCategory, Enum subCategory, string title,
     string customCategory, string secondCustomCategory, string version, LocaleIniSettings localeSettings,
     InitFsSettings initFsSettings, LuaModifications luaModifications)
 {
@@ -39,6 +39,7 @@ public sealed class ModDetails(string buildNumber, string authors, ModMainCatego
     public string? ScreenshotFilePath { get; private set; }
     public IReadOnlyList<byte[]> Screenshots => _screenshots;
 
+#if !WINDOWS
     /// <summary>
     /// With a cache, mods that share an icon hash share one buffer.
     /// </summary>
@@ -47,6 +48,7 @@ public sealed class ModDetails(string buildNumber, string authors, ModMainCatego
         Icon = cache is not null && hash != 0 && icon.Length > 0 ? cache.GetOrAddBuffer(hash, icon) : icon;
         IconHash = hash;
     }
+#endif
 
     public void AddScreenshot(byte[] screenshot) => _screenshots.Add(screenshot);
 
