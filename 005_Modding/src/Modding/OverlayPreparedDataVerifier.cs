@@ -9,6 +9,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Sdk;
+using Sdk.Assets;
 using Sdk.Games;
 
 namespace Modding;
@@ -91,6 +92,7 @@ internal static class OverlayPreparedDataVerifier
             if (proof is null || proof.Version != 1 || proof.Identity != Identity || proof.GameHead != fs.Head || proof.ExeChangelist != fs.ExeChangelist
                 || proof.ModsJsonSha256 != LegacyRuntimeProfileContract.Sha(File.ReadAllBytes(Path.Combine(root, "Patch", "mods.json")))
                 || proof.ProbeSha256 != ProbeSha(probePath)
+                || proof.RegistrySha256 != PreparedRegistrySha(fs, game, root)
                 || !OverlayRangeContract.IsSupported(proof.MaxSet) || proof.Routes.Count == 0
                 || proof.Routes.Any(route => route.Slot is < 30 or > 99)
                 || proof.Routes.Max(route => route.Slot).ToString(System.Globalization.CultureInfo.InvariantCulture) != proof.MaxSet)
@@ -103,11 +105,43 @@ internal static class OverlayPreparedDataVerifier
             Verified[key] = proof.MaxSet;
             return proof.MaxSet;
         }
-        catch (Exception ex) when (ex is IOException or JsonException)
+        catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException)
         {
             LastCacheResult = "stale";
             return null;
         }
+    }
+
+    /// <summary>
+    /// SHA-256 of the registry EBX the prepared folder serves: patch TOCs are read before data TOCs,
+    /// as the game loads them, and the first bundle listing the registry gives it; "" when none does.
+    /// </summary>
+    private static string PreparedRegistrySha(FileSystem fs, GameInfo game, string root)
+    {
+        foreach (var toc in new[] { "Patch", "Data" }.Select(part => Path.Combine(root, part, "Win32")).Where(Directory.Exists)
+            .SelectMany(dir => Directory.EnumerateFiles(dir, "*.toc", SearchOption.AllDirectories)))
+        {
+            using var tocStream = File.OpenRead(toc);
+            foreach (var bundle in Sdk.SuperBundles.Toc.MutableSuperBundleTocReader.Read(tocStream, game).InlineReadBundles.Values)
+            {
+                var path = LegacyRuntimeProfileVerifier.CasPath(fs, root, bundle.InstallChunkPersistentIndex, bundle.CasFileNumber, bundle.InPatch);
+                if (bundle.ManifestSize is < 4 or > 16 * 1024 * 1024 || !File.Exists(path))
+                    continue;
+                var manifest = new byte[bundle.ManifestSize];
+                using (var cas = File.OpenRead(path))
+                {
+                    cas.Position = bundle.ManifestOffset;
+                    cas.ReadExactly(manifest);
+                }
+                var names = Sdk.BundleManifests.BundleManifestReader.Read(manifest.AsSpan(4), false).EbxEntries.Select(entry => ((AssetEntry)entry).Name).ToList();
+                var index = names.FindIndex(name => name.Equals(OverlayRegistryMerger.RegistryName, StringComparison.OrdinalIgnoreCase));
+                if (index < 0 || index >= bundle.Entries.Count)
+                    continue;
+                var item = bundle.Entries[index];
+                return LegacyRuntimeProfileContract.Sha(LegacyRuntimeProfileVerifier.ReadCas(fs, root, item.InstallChunkPersistentIndex, item.CasFileNumber, item.InPatch, item.Offset, item.Size, 16 * 1024 * 1024));
+            }
+        }
+        return "";
     }
 
     private static string ProofPath(string root) => Path.Combine(root, "Patch", ProofName);
