@@ -1,7 +1,8 @@
 /*
  * Common entry of the partition writers. CreateWriter picks the layout from the engine version,
- * the same threshold the readers use; only the RIFF layout (2020 and later) is written.
+ * the same threshold the readers use: the pre-2020 layout below 2020, RIFF from then on.
  */
+using Sdk.Ebx.Serialization.Legacy;
 using Sdk.Ebx.Serialization.Riff;
 using Sdk.Games;
 
@@ -23,7 +24,7 @@ public abstract class BaseEbxPartitionWriter : IDisposable
     public static BaseEbxPartitionWriter CreateWriter(Stream outStream, FileSystem? fs, Version frostbiteVersion, bool leaveOpen = true)
     {
         if (frostbiteVersion < FrostbiteVersions.V2020_0)
-            throw new NotSupportedException("EBX partitions in the pre-2020 layout are not supported.");
+            return new EbxPartitionWriter(outStream, leaveOpen);
         return new EbxPartitionImageWriter(outStream, fs, leaveOpen);
     }
 
