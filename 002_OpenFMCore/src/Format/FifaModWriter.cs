@@ -1,7 +1,7 @@
 /*
  * Serializes a mod document into its binary layout: a header, then entry tables, then a data
  * section. Write first runs Layout, which hashes every payload and packs the unique ones into a
- * fresh pool. It then measures the header and tables to settle DataBase before emitting for real.
+ * pool, behind the old data section while captured entries still point into it. It then measures the header and tables to settle DataBase before emitting for real.
  * WriteVerbatim instead re-emits the stored tables, gap and data section as they are. All entry
  * points share WriteHeaderAndTables, whose field order and version checks must match the reader
  * exactly. Write and BuildIndexHeader change the document passed to them.
@@ -18,7 +18,7 @@ namespace OpenFM.Core.Format;
 /// <para>
 /// <b>Re-layout vs. verbatim.</b> <see cref="Write"/> does a self-consistent round-trip: it
 /// rebuilds the data pool from the document's payloads (deduping identical ones) and regenerates
-/// every offsetDelta/length/sha1, so offsets are self-consistent regardless of how
+/// their offsetDelta/length/sha1; captured entries keep theirs and their bytes, so offsets are self-consistent regardless of how
 /// the document was produced. <see cref="WriteVerbatim"/> instead reproduces a read document
 /// byte-for-byte by keeping its original offsets (and the data section, unchanged).
 /// </para>
@@ -114,20 +114,24 @@ public static class FifaModWriter
     }
 
     /// <summary>
-    /// Recompute every offsetDelta/length/sha1 by concatenating each unique payload.
+    /// Recompute the offsetDelta/length/sha1 of every entry with a payload by concatenating each unique payload.
     /// Payloads with identical sha1 share one copy in the data pool.
     /// </summary>
     private static void Layout(FifaModDocument doc)
     {
         Dictionary<string, long> seen;
         // The pool buffer's current position is always the offset that the next unique payload
-        // will receive.
+        // will receive. Entries without a payload (those of a captured mod) keep their offsets
+        // into the old data section, so while any is left the pool starts with that section and
+        // the new payloads follow it.
         var data = new MemoryStream();
+        if (doc.Ebx.Concat<DocResourceEntry>(doc.Res).Concat(doc.Chunks).Any(h => h.Payload is null))
+            data.Write(doc.DataSection);
 
         void Place(DocResourceEntry h)
         {
-            // Entries without a payload keep their existing Sha1, Length and OffsetDelta and add
-            // nothing to the pool.
+            // Entries without a payload keep their existing Sha1, Length and OffsetDelta; their
+            // bytes stay where they were in the old data section at the pool's start.
             if (h.Payload is null) return;
 
             h.Sha1 = SHA1.HashData(h.Payload);
@@ -142,9 +146,9 @@ public static class FifaModWriter
                 return;
             }
 
-            // Offsets are positions within the pool, not within the file. For example, a 10-byte
-            // payload A, a 20-byte payload B, then A again get offsets 0, 10 and 0, and the pool
-            // is 30 bytes.
+            // Offsets are positions within the pool, not within the file. For example, in a new
+            // document a 10-byte payload A, a 20-byte payload B, then A again get offsets 0, 10
+            // and 0, and the pool is 30 bytes.
             long offset = data.Position;
             seen[key] = offset;
             h.OffsetDelta = offset;

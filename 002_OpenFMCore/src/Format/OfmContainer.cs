@@ -24,12 +24,13 @@ public static class OfmContainer
     /// <summary>
     /// Reads the header of <paramref name="file"/> and returns a seekable stream of the plaintext
     /// (position 0 = the first plaintext byte). The stream owns <paramref name="file"/> and keeps
-    /// its own copy of <paramref name="key"/>.
+    /// its own copy of <paramref name="key"/>; an unencrypted pack is <paramref name="file"/> itself.
     /// </summary>
     public static Stream OpenDecryptingStream(Stream file, byte[] key)
     {
         file.Position = 0;
         ReadHeader(file, out long dataStart);
+        if (dataStart == 0) { file.Position = 0; return file; }
         return new OfmDecryptingStream(file, dataStart, key);
     }
 

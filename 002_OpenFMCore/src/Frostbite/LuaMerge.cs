@@ -36,12 +36,16 @@ public static class LuaMerge
             foreach (var (targets, path, functions) in lists)
                 foreach (LuaTarget t in targets)
                 {
-                    string file = !t.Key.EndsWith(".lua", StringComparison.OrdinalIgnoreCase) ? path
+                    // A version 2 mod holds all its targets in one block, so a kit key there goes
+                    // to the kit script as it does from a version 1 mod's kit block.
+                    bool kit = !functions.ContainsKey(t.Key) && LegacyLuaMap.PlayerKitKeyToFunction.ContainsKey(t.Key);
+                    var (scriptPath, map) = kit ? (LegacyLuaMap.PlayerKitLuaPath, LegacyLuaMap.PlayerKitKeyToFunction) : (path, functions);
+                    string file = !t.Key.EndsWith(".lua", StringComparison.OrdinalIgnoreCase) ? scriptPath
                         : t.Key.Contains('/') ? t.Key.ToLowerInvariant()
                         : path[..(path.LastIndexOf('/') + 1)] + t.Key.ToLowerInvariant();
                     if (!appended.TryGetValue(file, out var a)) a = (new StringBuilder(), 0);
                     if (headed.Add(file)) a.Text.Append("-- ").Append(stem).Append('\n');
-                    functions.TryGetValue(t.Key, out string? function);
+                    map.TryGetValue(t.Key, out string? function);
                     for (int i = 0; i < t.Scripts.Count; i++)
                     {
                         List<string> args = i < t.Args.Count ? t.Args[i] : [];

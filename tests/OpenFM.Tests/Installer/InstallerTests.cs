@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using OpenFM.Core.Assets;
+using OpenFM.Core.Format;
 using OpenFM.Core.Frostbite;
 using OpenFM.Examples.Assets;
 using OpenFM.Tests.Assets;
@@ -106,5 +107,26 @@ public class InstallerTests
         TocChunk row = Assert.Single(toc.Chunks);
         byte[] script = Decompression.DecompressResource(ReadCas(outDir, new CasEntry(row.CatalogId, row.CasIndex, row.Patch, row.DataOffset, row.Size)));
         Assert.Equal("function AssignWarmupKit(t, k) end\n-- kits\nAssignWarmupKit(12, 3)\n", Encoding.UTF8.GetString(script));
+    }
+
+    [Fact]
+    public void AVersion2ModsKitKeyIsMergedIntoTheKitScript()
+    {
+        var (game, outDir) = Game(patch: true);
+        string kits = Mod(game, "kits", new LegacyEdit { LegacyPath = "Data/FifaRNA/Lua/Assets/player_kit.lua",
+            Data = "function AssignWarmupKit(t, k) end"u8.ToArray(), Collector = new CollectorRef("core/chunkfiles/none", Guid.Empty, 0, true) });
+        // Version 2 keeps every target in the one player block.
+        var doc = FifaModDocument.NewMod("FC27", 0, "Warmup", "me");
+        doc.ModVersion = 2;
+        var target = new LuaTarget { Key = "WarmupKits" };
+        target.Scripts.Add("3, 4");
+        doc.PlayerLua.Add(target);
+        string warmup = Path.Combine(Path.GetDirectoryName(game)!, "warmup.fifamod");
+        File.WriteAllBytes(warmup, FifaModWriter.ToBytes(doc));
+        ModInstaller.Install(game, [kits, warmup], outDir);
+
+        TocChunk row = Assert.Single(SuperBundleToc.Load(Path.Combine(outDir, "Patch", "Win32", "globals.toc")).Chunks);
+        byte[] script = Decompression.DecompressResource(ReadCas(outDir, new CasEntry(row.CatalogId, row.CasIndex, row.Patch, row.DataOffset, row.Size)));
+        Assert.Equal("function AssignWarmupKit(t, k) end\n-- warmup\nAssignWarmupKit(3, 4)\n", Encoding.UTF8.GetString(script));
     }
 }
