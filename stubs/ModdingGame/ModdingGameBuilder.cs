@@ -52,7 +52,11 @@ public static class ModdingGameBuilder
     public static readonly Guid RegistryInstanceGuid = new("8d3c6f41-27a4-4b7e-9f0d-5a61c2e8b7a1");
     public const int Head = 1001;
 
-    public static readonly GameInfo Game = new FC27GameInfo();
+    private static readonly AsyncLocal<GameInfo?> Profile = new();
+
+    /// <summary>The game profile the folder is written for: FC27, or the one handed to Build while it runs.</summary>
+    public static GameInfo Game => Profile.Value ?? Fc27;
+    private static readonly GameInfo Fc27 = new FC27GameInfo();
 
     /// <summary>The bytes each stored asset holds before any mod changes it.</summary>
     public static byte[] Original(string what) => Encoding.UTF8.GetBytes("original " + what);
@@ -67,6 +71,13 @@ public static class ModdingGameBuilder
         TypeRegistry.Register(typeof(AttribsysDataAssetsCollection));
         TypeRegistry.Register(typeof(AttribsysDataAssetEntry));
         TypeRegistry.Register(typeof(ScoreboardOverlay));
+    }
+
+    public static void Build(string gameDir, string? oodleLibrary, GameInfo profile)
+    {
+        Profile.Value = profile;
+        try { Build(gameDir, oodleLibrary); }
+        finally { Profile.Value = null; }
     }
 
     public static void Build(string gameDir, string? oodleLibrary = null)
@@ -153,6 +164,22 @@ public static class ModdingGameBuilder
     {
         var stream = new MemoryStream();
         var w = new FileWriter(stream, leaveOpen: true);
+        if (!Game.UsesHashedChunkFileManifestFormat)
+        {
+            // The name-string layout of older profiles: the header without the GUID pool fields,
+            // the record at 48 (name offset, group, index, offset, size, chunk), its name at 104.
+            foreach ((uint count, long offset) in new[] { (0u, 48L), (1u, 48L), (0u, 104L), (0u, 104L) })
+            {
+                w.WriteUInt32LittleEndian(count); w.WriteInt64LittleEndian(offset);
+            }
+
+            foreach (long value in new[] { 104L, 0, 0, 0, Original("legacy").Length })
+                w.WriteInt64LittleEndian(value);
+            w.WriteGuid(LegacyChunkId);
+            w.WriteNullTerminatedString(LegacyName);
+            return stream.ToArray();
+        }
+
         w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(80);
         w.WriteUInt32LittleEndian(1); w.WriteInt64LittleEndian(80);
         w.WriteUInt32LittleEndian(0); w.WriteInt64LittleEndian(112);

@@ -1,6 +1,11 @@
+using Microsoft.IO;
+using Sdk;
+using Sdk.Assets;
 using Sdk.Ebx;
 using Sdk.Ebx.Serialization;
 using Sdk.Games;
+using Sdk.Managers;
+using OpenFM.Stubs.ModdingGame;
 using Sdk.Reflection;
 
 namespace OpenFM.Tests.Sdk;
@@ -127,5 +132,62 @@ public class SdkEbxBoxedAndLegacyTests
 
         // A stream in neither layout is refused.
         Assert.Throws<InvalidDataException>(() => BaseEbxPartitionReader.CreateReader(new MemoryStream(new byte[64]), null, Fifa21));
+    }
+
+    [Fact]
+    public async Task AssetManager_of_a_fifa21_game_reads_changes_and_writes_ebx_assets_in_the_pre_2020_layout()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "openfm-fifa21-" + Guid.NewGuid().ToString("N"));
+        var fifa21 = new FIFA21GameInfo();
+        ModdingGameBuilder.Build(root, null, fifa21);
+        try
+        {
+            var manager = new AssetManager(fifa21, new ResourceManager(), new FileSystem(root), new RecyclableMemoryStreamManager());
+            await manager.InitializeAsync(true, []);
+            File.Delete(Path.Combine(AppContext.BaseDirectory, fifa21.CacheName));
+
+            // The game's own collector, stored in the pre-2020 layout, read, changed, written and read back.
+            EbxAssetEntry entry = manager.GetEbxEntry(ModdingGameBuilder.CollectorName);
+            Assert.Equal((nameof(ChunkFileCollector), ModdingGameBuilder.CollectorPartitionGuid), (entry.Type, entry.PartitionGuid));
+            EbxPartition partition = manager.GetEbxPartitionToModify(entry);
+            var collector = Assert.IsType<ChunkFileCollector>(partition.PrimaryInstance);
+            Assert.Equal((ModdingGameBuilder.ManifestChunkId, ModdingGameBuilder.SuperBundleName), (collector.Manifest.ChunkId, collector.SuperBundle));
+            collector.Manifest.DataSize = 77;
+            collector.SuperBundle = "changed";
+            manager.ModifyEbx(entry, partition);
+            manager.SerializeModifiedEbx(entry);
+            using (MemoryStream written = manager.GetEbxStream(entry))
+            {
+                Assert.Equal(0x0FB4D1CEu, BitConverter.ToUInt32(written.ToArray(), 0));
+                manager.ModifyEbx(entry, written);
+            }
+
+            var back = Assert.IsType<ChunkFileCollector>(manager.GetEbxPartition(entry).PrimaryInstance);
+            Assert.Equal((ModdingGameBuilder.ManifestChunkId, 77u, "changed"), (back.Manifest.ChunkId, back.Manifest.DataSize, back.SuperBundle));
+
+            // An added asset with pointers (internal and external) and arrays of values and structs.
+            var note = new NoteData { InstanceId = new EbxInstanceId(Guid.Empty, 1), Value = 42 };
+            var external = new EbxImportReference { PartitionGuid = Guid.NewGuid(), InstanceGuid = Guid.NewGuid() };
+            var added = new TestCollector
+            {
+                InstanceId = new EbxInstanceId(Guid.NewGuid(), 0), Name = "ui/added", Next = new PointerRef(note), Numbers = [3, 1, 4],
+                Extra = [new TestManifestRef { Weight = 2 }], Manifest = new TestManifestRef(),
+            };
+            var far = new LegacyNode { InstanceId = new EbxInstanceId(Guid.NewGuid(), 2), Target = new PointerRef(external), Numbers = [] };
+            EbxAssetEntry addedEntry = manager.AddEbx(added.Name, new EbxPartition(Guid.NewGuid(), [added, note, far]));
+            using (MemoryStream written = manager.GetEbxStream(addedEntry))
+                manager.ModifyEbx(addedEntry, written);
+            EbxPartition read = manager.GetEbxPartition(addedEntry);
+            var readAdded = Assert.IsType<TestCollector>(read.PrimaryInstance);
+            Assert.Equal([3, 1, 4], readAdded.Numbers);
+            Assert.Equal(2f, Assert.Single(readAdded.Extra).Weight);
+            Assert.Equal(42u, Assert.IsType<NoteData>(readAdded.Next.Internal).Value);
+            Assert.Equal(external, read.Instances.OfType<LegacyNode>().Single().Target.External);
+            Assert.Equal([external.PartitionGuid], read.Dependencies);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
     }
 }
