@@ -369,8 +369,8 @@ public sealed class EbxPartitionImageWriter : BaseEbxPartitionWriter
         _deferred.Enqueue(() =>
         {
             (int size, int align) = (4, 4);
-            if (!isArray && code == MemberInfoFlags.TypeCode.Struct)
-                (size, align) = (EbxPartitionTypeResolver.ResolveTypeFromField(sharedIndex).InstanceSize, EbxPartitionTypeResolver.ResolveTypeFromField(sharedIndex).Alignment);
+            if (!isArray && code == MemberInfoFlags.TypeCode.Struct && EbxPartitionTypeResolver.ResolveTypeFromField(sharedIndex) is var structType)
+                (size, align) = (structType.InstanceSize, structType.Alignment);
             else if (!isArray)
                 (_, size, align, _) = ElementSize(code);
             Align(align);
