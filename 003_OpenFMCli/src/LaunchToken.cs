@@ -29,9 +29,10 @@ public static class LaunchToken
     }
 }
 
-/// <summary>The accepted launch-token public keys. None is baked into this build, so the check is skipped.</summary>
+/// <summary>The accepted launch-token public keys. The check is in force in this build, and it holds no
+/// key: the authorisation server's key cannot be had here, so no token verifies.</summary>
 public static class LaunchTokenKey
 {
     public static IReadOnlyList<byte[]> PublicKeys { get; } = [];
-    public static bool Available => PublicKeys.Count > 0;
+    public static bool Available => true;
 }

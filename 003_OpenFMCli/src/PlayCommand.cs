@@ -123,6 +123,12 @@ public static class PlayCommand
             return 10;
         }
         catch (Exception ex) { Console.Error.WriteLine($"✗ OFM: {ex.Message}"); return 3; }
+        return RunWithKeys(gameDir, ofmPath, keys, data, exe, noLaunch, ignoreVersion, noDbMerge);
+    }
+
+    /// <summary>Run from the session open to the launch, with the keys already read and authorised.</summary>
+    internal static int RunWithKeys(string gameDir, string ofmPath, IOfmKeyProvider keys, string data, string exe, bool noLaunch, bool ignoreVersion, bool noDbMerge)
+    {
         var outDir = Path.Combine(gameDir, data);
         OfmSession session;
         try { session = OfmSession.Open(ofmPath, keys); }
@@ -266,7 +272,13 @@ public static class PlayCommand
             return 10;
         }
         catch (Exception ex) { Console.Error.WriteLine($"✗ OFM set: {ex.Message}"); return 3; }
+        return RunSetWithKeys(gameDir, ofmPaths, tuFreePaths, keys, data, exe, noLaunch, ignoreVersion, noDbMerge, autorunOut);
+    }
 
+    /// <summary>RunSet from the sessions open to the launch, with the usable packs' keys already read and authorised.</summary>
+    internal static int RunSetWithKeys(string gameDir, IReadOnlyList<string> ofmPaths, IReadOnlySet<string> tuFreePaths, IOfmKeyProvider keys,
+        string data, string exe, bool noLaunch, bool ignoreVersion, bool noDbMerge, string? autorunOut)
+    {
         var outDir = Path.Combine(gameDir, data);
         CompositeOfmSession session;
         // OpenSet leaves tu-free packs out of the game-version check. With none of them, it is

@@ -4,6 +4,7 @@ using OpenFM.Cli.Handoff;
 
 namespace OpenFM.Tests.Cli;
 
+[Collection("openfm console")]
 public class CliTests
 {
     const string Hex = "00112233445566778899AABBCCDDEEFF00112233445566778899AABBCCDDEEFF";

@@ -1,5 +1,5 @@
 // `openfm play` on a pack whose two mods each ship the game database: the legacy database merge,
-// run as the program itself in a child process, on the made-up FC27 game of stubs/PlayPack.
+// through the steps behind the launch-token check, on the made-up FC27 game of stubs/PlayPack.
 using System.Buffers.Binary;
 using System.Text;
 using OpenFM.Core.Format;
@@ -10,6 +10,7 @@ using OpenFM.Tests.Core;
 
 namespace OpenFM.Tests.Cli;
 
+[Collection("openfm console")]
 public class DbMergePlayTests
 {
     const string DbPath = "data/db/fifa_ng_db.db", Collector = "core/chunkfiles/launch/db";
@@ -54,14 +55,13 @@ public class DbMergePlayTests
         PlayPack.WritePack(pack, "play", Key, new OfmManifest { GameName = "FC27", Name = "db", Version = "1" },
             ("a.fifamod", PlayPack.LegacyMod("A", DbPath, a, DbA, Collector, Manifest)), ("b.fifamod", PlayPack.LegacyMod("B", DbPath, b, DbB, Collector, Manifest)));
 
-        var merged = PlayTests.Openfm($"play={Convert.ToHexString(Key)}", "play", game, pack, "--no-launch");
-        Assert.True(merged.Code == 0, merged.Err);
+        Assert.Equal(0, PlayTests.Play(game, pack).Code);
         // The pack's first mod wins, so it is installed last and its chunk carries the merged database.
         var teams = Installed(game, DbA);
         Assert.Equal(("90", "Bravo"), (teams.GetText(0, teams.RequireColumn("rating")), teams.GetText(1, teams.RequireColumn("teamname"))));
 
         // Without the merge the last installed mod's database (the first in the pack) stands as shipped.
-        var last = PlayTests.Openfm($"play={Convert.ToHexString(Key)}", "play", game, pack, "--no-launch", "--no-db-merge");
+        var last = PlayTests.Play(game, pack, noDbMerge: true);
         Assert.Contains("merge DISABLED", last.Out);
         teams = Installed(game, DbA);
         Assert.Equal(("90", "Beta"), (teams.GetText(0, teams.RequireColumn("rating")), teams.GetText(1, teams.RequireColumn("teamname"))));
