@@ -219,8 +219,9 @@ public sealed partial class ModExecutor
 
     /// <summary>
     /// Appends each mod's Lua changes, mod by mod under a comment naming the mod, to the legacy
-    /// script they go into, as the last mod shipping that script has it: player kit lists go into
-    /// the player kit script, a file name ending in .lua into the shipped script of that name, the
+    /// script they go into, as the last mod shipping that script has it: player kit lists and
+    /// version 2 targets named by a player kit key go into the player kit script, a file name
+    /// ending in .lua into the shipped script of that name, the
     /// rest into the player script. A change is a caller with its arguments, or a version 1 text.
     /// A script that no mod ships is not read here: its changes are logged and left out.
     /// </summary>
@@ -236,7 +237,8 @@ public sealed partial class ModExecutor
             {
                 foreach (var (caller, texts) in callers)
                 {
-                    var script = caller == LuaModifications.LegacyPlayerKitCaller ? ModExecutorHelperData.PlayerKitLuaHash
+                    var script = caller == LuaModifications.LegacyPlayerKitCaller
+                        || caller != LuaModifications.LegacyPlayerCaller && typeof(PlayerKitLuaModification.Keys).GetField(fileName) is not null ? ModExecutorHelperData.PlayerKitLuaHash
                         : !fileName.EndsWith(".lua", StringComparison.OrdinalIgnoreCase) ? ModExecutorHelperData.PlayerLuaHash
                         : legacyNames.FirstOrDefault(c => c.LegacyFileName!.Equals(fileName, StringComparison.OrdinalIgnoreCase)
                             || c.LegacyFileName.EndsWith("/" + fileName, StringComparison.OrdinalIgnoreCase)).LegacyFileNameHash;

@@ -10,7 +10,8 @@
  * collector points at, listing one legacy file, and that file's data. With the compression library stand-in given, it is copied into the folder.
  * FC27.exe is a script that only records its arguments in FC27.started. WriteMod writes a mod
  * file with OpenFM.Core's FifaModWriter; SampleMod is a mod changing the legacy file, adding a
- * player Lua target and an overlay registry row. ChunkFileCollector, ChunkFileManifestRef and
+ * player Lua target, an overlay and the registry row routing to it; WriteSampleMods writes the
+ * example's three mods. ChunkFileCollector, ChunkFileManifestRef and
  * ScoreboardOverlay stand in for the game's generated types; RegisterTypes registers them with
  * TypeRegistry, as a host does.
  */
@@ -208,14 +209,15 @@ public static class ModdingGameBuilder
             rows.Select(row => row.DataAsset.External.PartitionGuid).Distinct());
 
     /// <summary>
-    /// A scoreboard overlay claiming the slot and the registry row that routes the key to it.
+    /// A scoreboard overlay claiming the slot, added to the game's bundle, and the registry row that
+    /// routes the key to it.
     /// </summary>
     public static ModAsset[] Scoreboard(string key = "tournament_cup", int slot = 31, string overlayName = "cup")
     {
         var overlay = new EbxPartition(Guid.NewGuid(), [new ScoreboardOverlay { InstanceId = new EbxInstanceId(Guid.NewGuid(), 0), overlay_basic_set = slot }]);
         var pointer = new EbxImportReference { PartitionGuid = overlay.PartitionGuid, InstanceGuid = overlay.PrimaryInstanceGuid };
         var registry = Registry(new AttribsysDataAssetEntry { AccessKey = key, DataAsset = new PointerRef(pointer) });
-        return [new("ebx", OverlayRegistryMerger.RegistryName, Ebx(registry)), new("ebx", "broadcasting/attribsys/presentation/overlays/" + overlayName, Ebx(overlay))];
+        return [new("ebx", OverlayRegistryMerger.RegistryName, Ebx(registry)), new("ebx", "broadcasting/attribsys/presentation/overlays/" + overlayName, Ebx(overlay), Added: true, Bundle: BundleName)];
     }
 
     /// <summary>
@@ -233,6 +235,20 @@ public static class ModdingGameBuilder
         doc.Collectors.Add(new DocCollector { Key = CollectorName, ManifestChunkId = ManifestChunkId, SuperBundleHash = SuperBundleHash });
         doc.PlayerLua.Add(new LuaTarget { Key = "Faces", Scripts = { "AssignFace" }, Args = { new() { "1", "2" } } });
         return doc;
+    }
+
+    /// <summary>
+    /// Writes the example's mods into the folder: a.fifamod and b.fifamod both change the
+    /// scoreboard layout Ebx (and its Res, or the chunk), c.fifamod is the sample mod.
+    /// </summary>
+    public static void WriteSampleMods(string dir)
+    {
+        Directory.CreateDirectory(dir);
+        WriteMod(Path.Combine(dir, "a.fifamod"), "Scoreboard A",
+            new("ebx", EbxName, "scoreboard from mod A"u8.ToArray()), new("res", ResName, "scoreboard res from mod A"u8.ToArray()));
+        WriteMod(Path.Combine(dir, "b.fifamod"), "Scoreboard B",
+            new("ebx", EbxName, "scoreboard from mod B"u8.ToArray()), new("chunk", "", "chunk from mod B"u8.ToArray(), ChunkId));
+        WriteMod(Path.Combine(dir, "c.fifamod"), SampleMod());
     }
 
     public static byte[] Ebx(EbxPartition partition)
@@ -269,10 +285,10 @@ public static class ModdingGameBuilder
 
     /// <summary>
     /// One asset of a mod; an Ebx with a BundleRefPath asks table BundleRefTableId to list it
-    /// under that bundle.
+    /// under that bundle, one with a Bundle is added to that bundle.
     /// </summary>
     public sealed record ModAsset(string Kind, string Name, byte[] Data, Guid Id = default, string? LegacyFileName = null, bool Added = false,
-        uint SuperBundleHash = 0, uint BundleRefTableId = 0, string? BundleRefPath = null);
+        uint SuperBundleHash = 0, uint BundleRefTableId = 0, string? BundleRefPath = null, string? Bundle = null);
 
     public static void WriteMod(string path, string title, params ModAsset[] assets) => WriteMod(path, NewMod(title, assets));
 
@@ -293,8 +309,10 @@ public static class ModdingGameBuilder
                 doc.Ebx.Add(new DocEbx
                 {
                     Name = a.Name, Sha1 = sha1, Payload = block, OriginalSize = (uint)a.Data.Length,
-                    Flags = (a.Added ? EbxFlags.IsAdded : EbxFlags.IsDirectlyModified) | (a.BundleRefPath is null ? 0 : EbxFlags.AddToBundleRefTable),
+                    Flags = (a.Added ? EbxFlags.IsAdded : EbxFlags.IsDirectlyModified) | (a.BundleRefPath is null ? 0 : EbxFlags.AddToBundleRefTable)
+                        | (a.Bundle is null ? 0 : EbxFlags.HasAddedBundles),
                     BrtNameHash = a.BundleRefTableId, BundleRefPath = a.BundleRefPath,
+                    AddedBundleHashes = a.Bundle is null ? [] : [OpenFM.Core.Frostbite.Hashing.BundleNameHash(a.Bundle)],
                 });
             else if (a.Kind == "res")
                 doc.Res.Add(new DocRes { Name = a.Name, Sha1 = sha1, Payload = block, OriginalSize = (uint)a.Data.Length, Flags = ResFlags.IsDirectlyModified });

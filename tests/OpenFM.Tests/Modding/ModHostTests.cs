@@ -38,10 +38,9 @@ public sealed class ModHostTests : IDisposable
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null && !File.Exists(library); dir = dir.Parent)
             library = Path.Combine(dir.FullName, "stubs", "out", "oo2core_9_win64.dll");
         Build(GameDir, library);
-        var mod = Path.Combine(_dir, "c.fifamod");
-        WriteMod(mod, SampleMod());
+        WriteSampleMods(_dir);
 
-        var (result, output, _) = await RunAsync(GameDir, mod);
+        var (result, output, _) = await RunAsync(GameDir, Path.Combine(_dir, "a.fifamod"), Path.Combine(_dir, "b.fifamod"), Path.Combine(_dir, "c.fifamod"));
 
         Assert.Equal(0, result);
         Assert.Contains("wrote Patch/mods.json", output);
@@ -74,7 +73,10 @@ public sealed class ModHostTests : IDisposable
         Assert.Equal("settings from the sample mod", Legacy(LegacyName));
         Assert.Equal("Base()\n-- c.fifamod\nAssignFace(1, 2)\n", Legacy(PlayerScriptName));
         var registry = manager.GetEbxPartition(manager.GetEbxEntry(OverlayRegistryMerger.RegistryName));
-        Assert.Equal("tournament_sample", Assert.Single(((global::Sdk.NativeObjects.Default.AttribsysDataAssetsCollection)registry.PrimaryInstance).AttribsysDataAssets).AccessKey);
+        var row = Assert.Single(((global::Sdk.NativeObjects.Default.AttribsysDataAssetsCollection)registry.PrimaryInstance).AttribsysDataAssets);
+        Assert.Equal("tournament_sample", row.AccessKey);
+        var overlay = manager.GetEbxPartition(manager.GetEbxEntry(row.DataAsset.External.PartitionGuid));
+        Assert.Equal(45, Assert.IsType<OpenFM.Stubs.ModdingGame.ScoreboardOverlay>(overlay.PrimaryInstance).overlay_basic_set);
     }
 
     [Fact]

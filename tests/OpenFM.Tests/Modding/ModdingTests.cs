@@ -171,13 +171,15 @@ public sealed class ModdingTests : IDisposable
     public async Task Lua_changes_are_appended_to_the_player_script_a_mod_ships()
     {
         Build(GameDir);
-        var scriptId = Guid.NewGuid();
+        var (scriptId, kitScriptId) = (Guid.NewGuid(), Guid.NewGuid());
         const string script = "data/fifarna/lua/assets/player.lua";
-        var a = NewMod("a", new ModAsset("chunk", "", "Base()\n"u8.ToArray(), scriptId, script, Added: true, SuperBundleHash: SuperBundleHash));
+        var a = NewMod("a", new ModAsset("chunk", "", "Base()\n"u8.ToArray(), scriptId, script, Added: true, SuperBundleHash: SuperBundleHash),
+            new ModAsset("chunk", "", "Kit()\n"u8.ToArray(), kitScriptId, "data/fifarna/lua/assets/player_kit.lua", Added: true, SuperBundleHash: SuperBundleHash));
         a.Collectors.Add(new DocCollector { Key = CollectorName, ManifestChunkId = ManifestChunkId, SuperBundleHash = SuperBundleHash });
         a.PlayerLua.Add(new LuaTarget { Key = "Faces", Scripts = { "AssignFace" }, Args = { new() { "1", "2" } } });
         var b = NewMod("b");
         b.PlayerLua.Add(new LuaTarget { Key = "Kits", Scripts = { "AssignKit(3)" }, Args = { new() } });
+        b.PlayerLua.Add(new LuaTarget { Key = PlayerKitLuaModification.Keys.WarmupKits, Scripts = { "VcWarmup" }, Args = { new() { "4" } } });
         WriteMod(Path.Combine(_dir, "a.fifamod"), a);
         WriteMod(Path.Combine(_dir, "b.fifamod"), b);
         using var executor = new ModExecutor(new FileSystem(GameDir), new StoredFc27()) { OfflineQaSkipBaseFileLinks = true };
@@ -189,6 +191,8 @@ public sealed class ModdingTests : IDisposable
         var chunk = toc.Chunks[scriptId];
         const string merged = "Base()\n-- a.fifamod\nAssignFace(1, 2)\n-- b.fifamod\nAssignKit(3)\n";
         Assert.Equal(merged, Encoding.UTF8.GetString(Payload(cas, chunk.Offset, (int)chunk.Size)));
+        var kit = toc.Chunks[kitScriptId];
+        Assert.Equal("Kit()\n-- b.fifamod\nVcWarmup(4)\n", Encoding.UTF8.GetString(Payload(cas, kit.Offset, (int)kit.Size)));
         var manifestChunk = toc.Chunks[ManifestChunkId];
         var record = MutableChunkFileManifest.Read(new MemoryStream(Payload(cas, manifestChunk.Offset, (int)manifestChunk.Size)), Game).FileRecords.Single(r => r.ChunkId == scriptId);
         Assert.Equal((ModExecutorHelperData.PlayerLuaHash, (uint)merged.Length), (record.NameHash, record.Size));
