@@ -474,8 +474,12 @@ internal sealed partial class AssetManagerCacheReader {
         public void Dispose() {
             // Waits for the decompressor before the buffer is freed, so it never writes into freed
             // native memory.
-            _decompressTask.GetAwaiter().GetResult();
-            NativeMemory.Free(_buffer);
+            try {
+                _decompressTask.GetAwaiter().GetResult();
+            }
+            finally {
+                NativeMemory.Free(_buffer);
+            }
         }
     }
 
