@@ -611,7 +611,7 @@ public static class BundleRefTableWriter
         {
             var br = bundleRefList[i];
             var off = i * 8;
-            if (stringIndices.TryGetValue(br.Path, out var si))
+            if (br.Path != null && stringIndices.TryGetValue(br.Path, out var si))
             {
                 ref var info = ref stringInfos[si];
                 // Bit 23 marks an inline suffix, matching the reader's check; the top byte is the
