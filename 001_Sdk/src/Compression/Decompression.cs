@@ -147,10 +147,10 @@ public static class Decompression
             stream.ReadExactly(input);
 
             var output = outputPool.AsSpan(0, decompressedSize);
-            Oodle.Decompress(input, output);
+            int written = Oodle.Decompress(input, output);
 
-            // The full decompressedSize is written whatever Oodle.Decompress reports.
-            outputStream.Write(output);
+            // Only the count reported by Oodle.Decompress is written.
+            outputStream.Write(output[..written]);
         }
         finally
         {
@@ -196,9 +196,8 @@ public static class Decompression
             if (!success)
                 throw new InvalidDataException("Zstd decompression failed.");
 
-            // Writes decompressedSize bytes, not the written count, so a short result passes on
-            // stale pool bytes.
-            outputStream.Write(output);
+            // Writes only the written count, so a short result carries no stale pool bytes.
+            outputStream.Write(output[..written]);
         }
         finally
         {
