@@ -20,8 +20,8 @@ public sealed class HuffmanEncoder
 
     private readonly Dictionary<int, HuffmanCode> _codeMap = new();
     /// <summary>
-    /// Exactly one of _codeVec and _codeMap is filled. _codeVec is used when the tree has a max
-    /// symbol set, and _codeMap otherwise.
+    /// _codeVec is used when the tree has a max symbol set, and _codeMap otherwise and for the
+    /// symbols above it.
     /// </summary>
     private readonly HuffmanCode[] _codeVec = Array.Empty<HuffmanCode>();
 
@@ -120,11 +120,13 @@ public sealed class HuffmanEncoder
     /// </summary>
     public EncodeResult EncodeData(string data)
     {
-        // Null and empty strings write no terminator. The returned index points at whatever is
-        // encoded next, so decoding it does not yield an empty string.
+        // Null and empty strings write only the terminator, so decoding the returned index
+        // yields an empty string.
         if (string.IsNullOrEmpty(data))
         {
-            return new EncodeResult { BitIndex = Length };
+            uint emptyIndex = Length;
+            EncodeSymbol(0);
+            return new EncodeResult { BitIndex = emptyIndex };
         }
 
         // This is the bit position the decoder must be given to read this string back.
@@ -155,7 +157,12 @@ public sealed class HuffmanEncoder
             // The unsigned cast also rejects negative symbols in the same comparison.
             if ((uint)symbol >= (uint)fastLen.Length)
             {
-                // Symbol outside the code vector is skipped.
+                // A symbol outside the code vector takes its code from the map.
+                if (_codeMap.TryGetValue(symbol, out HuffmanCode? overflowCode))
+                {
+                    EmitCode(overflowCode);
+                }
+
                 return;
             }
 
@@ -283,13 +290,10 @@ public sealed class HuffmanEncoder
     {
         if (node.IsLeaf)
         {
-            if (_codeVec.Length > 0)
+            if (_codeVec.Length > 0 && node.Symbol >= 0 && node.Symbol < _codeVec.Length)
             {
                 // Dense ID path
-                if (node.Symbol >= 0 && node.Symbol < _codeVec.Length)
-                {
-                    _codeVec[node.Symbol] = new HuffmanCode(code);
-                }
+                _codeVec[node.Symbol] = new HuffmanCode(code);
             }
             else
             {
