@@ -89,8 +89,8 @@ public sealed class HuffmanTree
                 "Must set max symbol before adding any symbols");
         }
 
-        // At 0x110000 or above, no vector is allocated, but _maxSymbol is still set. Counting a
-        // symbol in that range would then index an empty vector.
+        // At 0x110000 or above, no vector is allocated, but _maxSymbol is still set. Counting then
+        // uses the map for every symbol.
         if (maxSymbol < 0x110000)
         {
             _symbolVec = new uint[maxSymbol + 1];
@@ -110,7 +110,7 @@ public sealed class HuffmanTree
             return;
         }
 
-        if (_maxSymbol >= 0)
+        if (_maxSymbol >= 0 && _symbolVec.Length > 0)
         {
             uint[] vec = _symbolVec;
             int max = _maxSymbol;
@@ -148,7 +148,7 @@ public sealed class HuffmanTree
     /// </summary>
     public void CountSymbol(int symbol)
     {
-        if (_maxSymbol >= 0 && symbol <= _maxSymbol)
+        if (_maxSymbol >= 0 && symbol <= _maxSymbol && symbol < _symbolVec.Length)
         {
             _symbolVec[symbol]++;
             return;
