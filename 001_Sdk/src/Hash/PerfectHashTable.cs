@@ -195,6 +195,16 @@ public class PerfectHashTable<TKey, TValue>
 
                 if (isUsed[candidateFreeIndex] || visitedThisAttempt[candidateFreeIndex] == currentAttemptId)
                 {
+                    if (!isUsed[candidateFreeIndex])
+                    {
+                        var currentKey = keys[bucketItems[currentBucketStart + processedCount]];
+                        var otherKey = keys[bucketItems[currentBucketStart + scratchFreeSlots.IndexOf(candidateFreeIndex)]];
+                        if (HashKey(currentKey, attemptSeed) == HashKey(otherKey, attemptSeed) &&
+                            HashKey(currentKey, PerfectHashSeed) == HashKey(otherKey, PerfectHashSeed))
+                            throw new ArgumentException(
+                                "Input contains keys that hash identically and cannot be distinguished.", nameof(keys));
+                    }
+
                     attemptSeed++;
                     if (attemptSeed == 0 || attemptSeed == PerfectHashSeed) attemptSeed++;
 
