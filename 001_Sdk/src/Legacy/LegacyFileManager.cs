@@ -415,6 +415,10 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public bool TryAddAssetInternal(string name, ChunkAssetEntry chunkEntry, uint originalSize, uint compressedSize, bool hasResolvedName, ulong nameHash)
 	{
+		if (_legacyEntriesHashes.ContainsKey(nameHash))
+		{
+			return false;
+		}
 		LegacyFileEntry legacyFileEntry = new LegacyFileEntry
 		{
 			Name = name,
