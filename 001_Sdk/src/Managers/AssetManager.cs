@@ -1542,13 +1542,14 @@ public sealed class AssetManager
 		{
 			foreach (AssetEntry linkedEntry in entry.LinkedAssets)
 			{
-				// Each linked asset is reverted as fully as its parent, using the same dataOnly
-				// and handleBundles values.
-				RevertAsset(linkedEntry, dataOnly, suppressOnModify, revertLinkedAssets: true, handleBundles: handleBundles);
+				// Each linked asset is reverted as fully as its parent, using the same dataOnly,
+				// transient and handleBundles values.
+				RevertAsset(linkedEntry, dataOnly, suppressOnModify, transient: transient, revertLinkedAssets: true, handleBundles: handleBundles);
 			}
 		}
 
 		bool removedFromManager = false;
+		bool isBundleAssignmentOnly = entry.Modification is { IsBundleAssignmentOnly: true };
 
 		entry.ClearModifications();
 		if (!dataOnly)
@@ -1591,7 +1592,7 @@ public sealed class AssetManager
 			}
 
 			// Decrement added bundle count before clearing added bundles
-			if (handleBundles && (entry.Modification is not { IsBundleAssignmentOnly: true }))
+			if (handleBundles && !isBundleAssignmentOnly)
 			{
 				foreach (int bundleId in entry.AddedBundleIds)
 				{
@@ -1883,6 +1884,12 @@ public sealed class AssetManager
 
 	private void ApplyModifiedResData(ResAssetEntry resAssetEntry, uint uncompressedSize, byte[] compressedData, CodecMethod codec, byte[] meta)
 	{
+		// Meta must be null or exactly 16 bytes.
+		if (meta != null && meta.Length != 16)
+		{
+			throw new ArgumentException($@"Meta must be 16 bytes long, got {meta.Length} bytes for resource ""{resAssetEntry.Name}"".");
+		}
+
 		if (resAssetEntry.Modification == null)
 		{
 			resAssetEntry.Modification = new ResAssetModification();
@@ -1897,12 +1904,6 @@ public sealed class AssetManager
 		resAssetEntry.Modification.IsBundleAssignmentOnly = false;
 
 		resAssetEntry.Modification.ResMeta = meta;
-
-		// Meta must be null or exactly 16 bytes.
-		if (meta != null && meta.Length != 16)
-		{
-			throw new ArgumentException($@"Meta must be 16 bytes long, got {meta.Length} bytes for resource ""{resAssetEntry.Name}"".");
-		}
 
 		resAssetEntry.IsDirty = true;
 
