@@ -34,13 +34,13 @@ namespace Sdk.Reflection
 
                 // Try to get flags from TypeInfoAttribute on the type
                 var attr = type.GetTypeInfoAttribute();
-                // Category comes from the attribute, not from typeCategory, so a list of an
-                // attributed type does not get Array here.
+                // Category comes from the attribute, except that a list of an attributed type
+                // gets Array here.
                 if (attr?.Flags is { } attrFlags)
                 {
                     return new MemberInfoFlags(
                         attrFlags.GetTypeCode(),
-                        attrFlags.GetTypeCategory(),
+                        typeCategory == MemberInfoFlags.TypeCategory.Array ? typeCategory : attrFlags.GetTypeCategory(),
                         MemberInfoFlags.ModifierFlags.None,
                         MemberInfoFlags.MemberType.NativeType
                     );
