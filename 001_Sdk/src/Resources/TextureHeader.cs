@@ -153,8 +153,8 @@ public sealed class TextureHeader
     public byte[] ToByteArray(GameInfo gameInfo)
     {
         using var stream = ToStream(gameInfo);
-        // GetBuffer returns the whole internal buffer, which can be longer than the bytes written.
-        return stream.GetBuffer();
+        // ToArray copies only the bytes written, not the whole internal buffer.
+        return stream.ToArray();
     }
 
     internal ulong ComputeMipStreamingInfo() => MipmapCount;
