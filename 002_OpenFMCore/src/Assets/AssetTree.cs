@@ -105,7 +105,7 @@ public sealed class AssetTree
                     next = new AssetTreeNode
                     {
                         Name = seg,
-                        FullPath = cur.FullPath.Length == 0 ? seg : cur.FullPath + '/' + seg,
+                        FullPath = ReferenceEquals(cur, root) ? seg : cur.FullPath + '/' + seg,
                         Parent = cur,
                     };
                     cur.Children.Add(seg, next);
