@@ -308,12 +308,14 @@ public static class AudioResource
                 RedirectStandardOutput = true, RedirectStandardError = true,
             };
             using var p = Process.Start(psi)!;
-            // Standard output is read to its end before standard error, and both are joined into
-            // log.
-            log = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            // Standard output and standard error are read concurrently, and both are joined into
+            // log once the process has exited.
+            var stdoutTask = p.StandardOutput.ReadToEndAsync();
+            var stderrTask = p.StandardError.ReadToEndAsync();
             // The wait is capped at 60 seconds; a process still running then leaves HasExited
             // false, and the call returns false.
             p.WaitForExit(60_000);
+            if (p.HasExited) log = stdoutTask.Result + stderrTask.Result;
             // A zero exit code is not enough on its own; the WAV must also exist at wavPath.
             return p.HasExited && p.ExitCode == 0 && File.Exists(wavPath);
         }
