@@ -73,7 +73,7 @@ public static class CaseSweep
         {
             // The budget and cancellation are checked before each asset. Stop prevents new
             // iterations from starting, while iterations already running still finish and count.
-            if (ct.IsCancellationRequested || sw.ElapsedTicks > budgetTicks) { state.Stop(); return 0; }
+            if (ct.IsCancellationRequested || sw.Elapsed.Ticks > budgetTicks) { state.Stop(); return 0; }
             var asset = ebx[i];
             try
             {
