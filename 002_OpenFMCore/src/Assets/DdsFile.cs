@@ -154,15 +154,15 @@ public static class DdsFile
         // For BC formats, the size is the number of 4×4 blocks times the block size. For example,
         // a 5×5 BC1 image has 2×2 blocks of 8 bytes, which is 32. For linear formats, the last row
         // needs only its tight width, so a 4×2 image with pitch 16 needs 16 + 16 = 32 bytes.
-        int pitch = blockSize > 0
-            ? Math.Max(1, (headerWidth + 3) / 4) * Math.Max(1, (headerHeight + 3) / 4) * blockSize
-            : (headerHeight - 1) * RowPitch(file, headerWidth) + headerWidth * 4;
+        long pitch = blockSize > 0
+            ? (long)Math.Max(1, (headerWidth + 3) / 4) * Math.Max(1, (headerHeight + 3) / 4) * blockSize
+            : (long)(headerHeight - 1) * RowPitch(file, headerWidth) + (long)headerWidth * 4;
         // The sum is computed as a long to avoid overflow. Rejecting the file here ensures the
         // later payload slice never goes past the end of the file.
         if ((long)payloadOffset + pitch > file.Length)
             return false;
 
-        info = new DdsInfo(headerWidth, headerHeight, mipCount, format, payloadOffset, pitch);
+        info = new DdsInfo(headerWidth, headerHeight, mipCount, format, payloadOffset, (int)pitch);
         return true;
     }
 
