@@ -199,7 +199,7 @@ public static class EbxArenaWriter
     {
         switch (t)
         {
-            case EbxBaseType.Float64: BinaryPrimitives.WriteSingleLittleEndian(dst4, Convert.ToSingle(v)); break;
+            case EbxBaseType.Float32: BinaryPrimitives.WriteSingleLittleEndian(dst4, Convert.ToSingle(v)); break;
             case EbxBaseType.UInt32: BinaryPrimitives.WriteUInt32LittleEndian(dst4, Convert.ToUInt32(v)); break;
             case EbxBaseType.Int32:
             case EbxBaseType.Enum:
