@@ -201,6 +201,11 @@ public sealed class EbxFixup
             i += 16;
 
             uint classCount = U(b, ref i, end);
+            if (i + (long)classCount * 16 > end)
+            {
+                error = "class count out of range";
+                return false;
+            }
             var typeGuids   = new Guid[classCount];
             for (int k = 0; k < classCount; k++)
             {
