@@ -1,8 +1,6 @@
 /*
  * The five-bit kind code that EbxField.BaseType and EbxType.BaseType take from bits 4 to 8 of the
- * type flags; the numbers follow the game's own type codes (Sdk.Reflection.MemberInfoFlags.TypeCode),
- * except that the readers and writers here take Float64 for the 4-byte float code and Float32 for
- * the 8-byte one, so those two names carry the codes of the sizes they are read with.
+ * type flags; the numbers follow the game's own type codes (Sdk.Reflection.MemberInfoFlags.TypeCode).
  */
 namespace OpenFM.Core.Assets;
 
@@ -28,8 +26,8 @@ public enum EbxBaseType
     UInt32 = 16,
     Int64 = 17,
     UInt64 = 18,
-    Float64 = 19,
-    Float32 = 20,
+    Float32 = 19,
+    Float64 = 20,
     Guid = 21,
     Sha1 = 22,
     ResourceRef = 23,

@@ -267,7 +267,7 @@ public static class EbxReader
             EbxBaseType.Int16 or EbxBaseType.UInt16 => 2,
             EbxBaseType.Guid or EbxBaseType.Sha1 => 16,
             EbxBaseType.Int64 or EbxBaseType.UInt64 or EbxBaseType.ResourceRef or EbxBaseType.TypeRef => 8,
-			EbxBaseType.Float32 => 8,
+			EbxBaseType.Float64 => 8,
             _ => 4,
         };
         if (at < 0 || at + size > b.Length) return "<oob>";
@@ -285,8 +285,8 @@ public static class EbxReader
             EbxBaseType.UInt8              => b[at],
             EbxBaseType.Int16              => BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(at)),
             EbxBaseType.UInt16             => BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(at)),
-            EbxBaseType.Float64            => BinaryPrimitives.ReadSingleLittleEndian(b.AsSpan(at)),
-            EbxBaseType.Float32            => BinaryPrimitives.ReadDoubleLittleEndian(b.AsSpan(at)),
+            EbxBaseType.Float64            => BinaryPrimitives.ReadDoubleLittleEndian(b.AsSpan(at)),
+            EbxBaseType.Float32            => BinaryPrimitives.ReadSingleLittleEndian(b.AsSpan(at)),
             EbxBaseType.Guid or EbxBaseType.Sha1 => ReadGuid(b, at),
             EbxBaseType.ResourceRef        => BinaryPrimitives.ReadUInt64LittleEndian(b.AsSpan(at)),
             EbxBaseType.TypeRef            => BinaryPrimitives.ReadUInt64LittleEndian(b.AsSpan(at)),
