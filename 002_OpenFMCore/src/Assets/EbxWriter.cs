@@ -265,7 +265,7 @@ public static class EbxWriter
         EbxBaseType.Int16 or EbxBaseType.UInt16 => 2,
         EbxBaseType.Guid or EbxBaseType.Sha1 => 16,
         EbxBaseType.Int64 or EbxBaseType.UInt64 or EbxBaseType.ResourceRef or EbxBaseType.TypeRef => 8,
-        EbxBaseType.Float32 => 8,
+        EbxBaseType.Float64 => 8,
         _ => 4,
     };
 
@@ -298,8 +298,8 @@ public static class EbxWriter
                 case EbxBaseType.Int64: BinaryPrimitives.WriteInt64LittleEndian(d, Convert.ToInt64(value)); break;
                 case EbxBaseType.UInt64: BinaryPrimitives.WriteUInt64LittleEndian(d, Convert.ToUInt64(value)); break;
                 case EbxBaseType.ResourceRef: case EbxBaseType.TypeRef: BinaryPrimitives.WriteUInt64LittleEndian(d, Convert.ToUInt64(value)); break;
-                case EbxBaseType.Float64: BinaryPrimitives.WriteSingleLittleEndian(d, Convert.ToSingle(value)); break; // Float64 field is 4 bytes (float)
-                case EbxBaseType.Float32: BinaryPrimitives.WriteDoubleLittleEndian(d, Convert.ToDouble(value)); break;   // Float32 field is 8 bytes (double)
+                case EbxBaseType.Float64: BinaryPrimitives.WriteDoubleLittleEndian(d, Convert.ToDouble(value)); break; // Float64 field is 8 bytes (double)
+                case EbxBaseType.Float32: BinaryPrimitives.WriteSingleLittleEndian(d, Convert.ToSingle(value)); break;   // Float32 field is 4 bytes (float)
                 case EbxBaseType.Guid: case EbxBaseType.Sha1:
                     // Only a boxed Guid is accepted here; TryWriteBytes fills the 16 bytes in
                     // Guid's own byte layout.
