@@ -137,6 +137,7 @@ public static class MeshImport {
         // the low 32 bits, so each (vi, vti) pair maps to at most one appended copy.
         var split = new Dictionary<long, int>();           // (vi,vti) -> model vertex
         var face  = new List<int>(8);
+        var vMap  = new List<int>();                       // OBJ vertex index -> model vertex
 
         // Counts every physical line from 1, blank and comment lines included, so error messages
         // point at the real line of the file.
@@ -153,6 +154,7 @@ public static class MeshImport {
                 // Only the first three coordinates are used. Extra values after them are ignored.
                 var t = SplitWs(line[1..]);
                 if (t.Count < 3) throw new FormatException($"OBJ line {ln}: 'v' needs 3 coordinates.");
+                vMap.Add(pos.Count);
                 pos.Add((PF(t[0], ln, ci), PF(t[1], ln, ci), PF(t[2], ln, ci)));
                 vUv.Add(-1);
             } else if (line.StartsWith("vt ") || line.StartsWith("vt\t")) {
@@ -167,8 +169,8 @@ public static class MeshImport {
                     // Corners resolve against the counts seen so far. A face can only reference
                     // vertices and UVs declared above it, and negative relative indices count back
                     // from those running totals.
-                    var (vi, vti) = ParseCorner(tok, pos.Count, uv.Count, ln);
-                    face.Add(ResolveVertex(vi, vti, pos, vUv, split));
+                    var (vi, vti) = ParseCorner(tok, vMap.Count, uv.Count, ln);
+                    face.Add(ResolveVertex(vMap[vi], vti, pos, vUv, split));
                 }
                 // Fan triangulation: corners a,b,c,d give (a,b,c) and (a,c,d). A triangle yields
                 // exactly one.

@@ -20,6 +20,9 @@ public class MeshTests
         var split = MeshImport.ParseObj("v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvt 0 0\nvt 1 1\nf 1/1 2/1 3/1 4/1\nf 1/2 3/1 4/1\n");
         Assert.Equal(5, split.Positions.Count);
         Assert.Equal(9, split.Triangles.Count);
+        // A vertex declared after a split copy keeps its own OBJ number.
+        var later = MeshImport.ParseObj("v 0 0 0\nv 1 0 0\nv 0 1 0\nvt 0 0\nvt 1 1\nf 1/1 2/1 3/1\nf 1/2 2/1 3/1\nv 5 5 5\nf 2 3 4\n");
+        Assert.Equal((5f, 5f, 5f), later.Positions[later.Triangles[^1]]);
 
         const string fbx = "Geometry: 1, \"Geometry::q\", \"Mesh\" {\n Vertices: *9 {\n  a: 0,0,0,1,0,0,0,1,0\n }\n" +
                            " PolygonVertexIndex: *3 {\n  a: 0,1,-3\n }\n}\n";
