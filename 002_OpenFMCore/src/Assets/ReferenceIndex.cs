@@ -80,7 +80,7 @@ public sealed class ReferenceIndex
             {
                 // Checked before each file: once over budget, Stop keeps further iterations from
                 // starting, while those already running finish their file.
-                if (sw.ElapsedTicks > budgetTicks) { state.Stop(); return 0; }
+                if (sw.Elapsed.Ticks > budgetTicks) { state.Stop(); return 0; }
                 try
                 {
                     // Any exception from reading or parsing counts as a failure instead of
