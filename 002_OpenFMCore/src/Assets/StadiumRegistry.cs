@@ -227,7 +227,7 @@ public static class StadiumRegistry
         var ptrOffSet = new List<uint>(Shift(fx.PointerOffsets));
         // Adds the new element's entry and sorts the list so it stays ascending after the shifted
         // values are merged.
-        ptrOffSet.Add((uint)G);
+        ptrOffSet.Add((uint)(G + lay.OffName));
         ptrOffSet.Sort();
         uint w1 = fx.RegionWord1 >= (uint)G ? fx.RegionWord1 + (uint)gap : fx.RegionWord1;
         uint w2 = fx.RegionWord2 >= (uint)G ? fx.RegionWord2 + (uint)gap : fx.RegionWord2;
