@@ -97,12 +97,12 @@ public static class TextureDecoder
     private static Decoded? DecodeBc3(ReadOnlySpan<byte> src, int w, int h)
     {
         var dst = NewImage(w, h, out int bw, out int bh);
+        Span<byte> alpha = stackalloc byte[16];
         int off = 0;
         for (int by = 0; by < bh; by++)
             for (int bx = 0; bx < bw; bx++)
             {
                 // Alpha block (8 bytes) then color block (8 bytes, no 1-bit alpha).
-                Span<byte> alpha = stackalloc byte[16];
                 DecodeAlphaBlock(src.Slice(off, 8), alpha);
                 DecodeColorBlock(src.Slice(off + 8, 8), out var colors, allowAlpha: false);
                 // The index bits start at off+12, past the 8 alpha bytes and the 4 endpoint bytes
@@ -131,11 +131,11 @@ public static class TextureDecoder
     private static Decoded? DecodeBc4(ReadOnlySpan<byte> src, int w, int h)
     {
         var dst = NewImage(w, h, out int bw, out int bh);
+        Span<byte> v = stackalloc byte[16];
         int off = 0;
         for (int by = 0; by < bh; by++)
             for (int bx = 0; bx < bw; bx++)
             {
-                Span<byte> v = stackalloc byte[16];
                 DecodeAlphaBlock(src.Slice(off, 8), v);
                 for (int p = 0; p < 16; p++)
                 {
@@ -156,11 +156,11 @@ public static class TextureDecoder
     private static Decoded? DecodeBc5(ReadOnlySpan<byte> src, int w, int h)
     {
         var dst = NewImage(w, h, out int bw, out int bh);
+        Span<byte> rr = stackalloc byte[16], gg = stackalloc byte[16];
         int off = 0;
         for (int by = 0; by < bh; by++)
             for (int bx = 0; bx < bw; bx++)
             {
-                Span<byte> rr = stackalloc byte[16], gg = stackalloc byte[16];
                 DecodeAlphaBlock(src.Slice(off, 8), rr);
                 DecodeAlphaBlock(src.Slice(off + 8, 8), gg);
                 for (int p = 0; p < 16; p++)
@@ -438,7 +438,7 @@ public static class TextureExport
             // Each chunk is a big-endian length, a 4-byte type, the body and 4 CRC bytes, hence
             // the 12 + len stride. A length with the top bit set turns negative and is rejected.
             int len = (int)BinaryPrimitives.ReadUInt32BigEndian(png[off..]);
-            if (len < 0 || off + 12 + len > png.Length) return null;
+            if (len < 0 || (long)off + 12 + len > png.Length) return null;
             var type = png.Slice(off + 4, 4);
             var body = png.Slice(off + 8, len);
             if (Is(type, "IHDR"))

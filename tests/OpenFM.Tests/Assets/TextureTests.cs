@@ -59,6 +59,8 @@ public class TextureTests
         // BC4 and BC5 keep the red (and green) channel.
         var bc5 = TextureDecoder.DecodeBc5Pixels(BcnEncoder.EncodeBc5(src, 8, 8), 8, 8)!.Bgra;
         Assert.True(Enumerable.Range(0, 64).All(i => Math.Abs(bc5[i * 4 + 2] - 128) < 4 && Math.Abs(bc5[i * 4 + 1] - src[i * 4 + 1]) < 8));
+        // A 2048x2048 normal map decodes without running out of stack.
+        Assert.NotNull(TextureDecoder.DecodeBc5Pixels(new byte[2048 * 2048], 2048, 2048));
 
         byte[] dds = BcnEncoder.ToDds("BC1_UNORM", src, 8, 8);
         Assert.True(TextureResize.NeedsResize(dds, 4, 4, out _, out _));
