@@ -301,7 +301,7 @@ public static class FifaModWriter
             w.Write7BitEncodedInt((int)rs.OriginalSize);
 
             // Res entries always carry the addedBundles list (count 0 = absent).
-            WriteAddedBundleHashes(w, true, rs.AddedBundleHashes);
+            WriteAddedBundleHashes(w, true, rs.AddedBundleHashes ?? Array.Empty<ulong>());
 
             // Version 1 always writes ResType and ResRid. Version 2 writes them only when at least
             // one added bundle hash exists, and a null array counts as zero.
