@@ -451,7 +451,7 @@ public sealed class BundleRefTable
 
                 int idx = prevResolved.LastIndexOf(prevTruncated, StringComparison.Ordinal);
                 result = idx >= 0
-                    ? prevResolved[..idx] + prevTruncated[..prevRef.Length] + result
+                    ? prevResolved[..idx] + prevTruncated + result
                     : prevResolved + result;
             }
         }
