@@ -39,8 +39,8 @@ public static class HuffmanNames
 
     /// <summary>
     /// Offsets are keyed by each name as given, but each name is encoded from its lowercase form. A
-    /// repeated name is encoded again and keeps the later offset. An empty name writes nothing and
-    /// gets the start of the next name.
+    /// repeated name is encoded again and keeps the later offset. An empty name writes only the
+    /// terminator.
     /// </summary>
     public static (uint[] Data, int[] DecodeTable, Dictionary<string, uint> Indices) Generate(
         IReadOnlyList<string> bundleNames)
@@ -251,6 +251,7 @@ public static class HuffmanNames
     {
         private readonly (List<uint> code, uint len)[] _codes;
         private readonly List<uint> _stream;
+        private readonly Dictionary<int, (List<uint> code, uint len)> _overflowCodes = new();
         private uint _length;
 
         public uint[] Data => _stream.ToArray();
@@ -279,6 +280,8 @@ public static class HuffmanNames
             {
                 if (node.Symbol >= 0 && node.Symbol < _codes.Length)
                     _codes[node.Symbol] = ([.. code], len);
+                else
+                    _overflowCodes[node.Symbol] = ([.. code], len);
                 return;
             }
 
@@ -304,10 +307,8 @@ public static class HuffmanNames
         /// </summary>
         public uint EncodeData(string? data)
         {
-            if (string.IsNullOrEmpty(data))
-                return _length;
             var result = _length;
-            foreach (var c in data)
+            foreach (var c in data ?? "")
                 EncodeSymbol(c);
             EncodeSymbol(0);
             return result;
@@ -315,9 +316,12 @@ public static class HuffmanNames
 
         private void EncodeSymbol(int symbol)
         {
-            if (symbol < 0 || symbol >= _codes.Length)
+            (List<uint> code, uint len) entry;
+            if (symbol >= 0 && symbol < _codes.Length)
+                entry = _codes[symbol];
+            else if (!_overflowCodes.TryGetValue(symbol, out entry))
                 return;
-            var (code, len) = _codes[symbol];
+            var (code, len) = entry;
             for (var i = 0; i < len; ++i)
             {
                 while (_stream.Count <= _length / 32)

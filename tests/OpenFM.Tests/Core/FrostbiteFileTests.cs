@@ -146,7 +146,7 @@ public class FrostbiteFileTests
     [Fact]
     public void HuffmanNamesDecodeToTheLowercasedNames()
     {
-        string[] names = ["Win32/UI/Menus", "win32/ui", "x"];
+        string[] names = ["Win32/UI/Menus", "win32/ui", "x", "ui/café"];
         var (data, table, indices) = HuffmanNames.Generate(names);
         foreach (var name in names)
             Assert.Equal(name.ToLowerInvariant(), HuffmanNames.Decode(data, table, (int)indices[name]));
