@@ -91,8 +91,10 @@ public static class DbTextInterop
         while ((ln = r.ReadLine()) != null)
         {
             line++;
-            // A blank line is skipped without using up a table row.
-            if (ln.Length == 0) continue;
+            // A quoted CSV field may span physical lines; join them until the quotes balance.
+            while (sep == ',' && ln.Count(ch => ch == '"') % 2 != 0 && r.ReadLine() is string more) { ln = ln.TrimEnd('\r') + "\n" + more; line++; }
+            // With more than one column, a blank line is skipped without using up a table row.
+            if (ln.Length == 0 && cols.Length > 1) continue;
             // The first surplus line adds one error and ends the import; no line after it is read.
             if (row >= view.RowCount)
             {
@@ -122,7 +124,7 @@ public static class DbTextInterop
                 }
             }
             // RowsUpdated counts rows with at least one change, while row advances for every
-            // non-empty line.
+            // line that is not skipped.
             if (any) rowsUpdated++;
             row++;
         }

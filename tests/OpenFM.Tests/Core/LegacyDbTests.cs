@@ -78,6 +78,11 @@ public class LegacyDbTests
         Assert.Equal((1, 1, 2, 1), (result.RowsUpdated, result.CellsChanged, result.ColumnsMatched, result.ColumnsIgnored));
         var back = Open(doc.Save()).RequireTable("teams");
         Assert.Equal("85", back.GetText(0, back.RequireColumn("rating")));
+
+        // A quoted CSV cell with a line break stays in its own record.
+        var teams = doc.RequireTable("teams");
+        DbTextInterop.ImportTable(teams, new StringReader("teamid,teamname\n1,\"Al\npha\"\n2,Bravo\n"), ',');
+        Assert.Equal(("Al\npha", "Bravo"), (teams.GetText(0, teams.RequireColumn("teamname")), teams.GetText(1, teams.RequireColumn("teamname"))));
     }
 
     [Fact]
