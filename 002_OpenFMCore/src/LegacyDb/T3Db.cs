@@ -134,6 +134,8 @@ public sealed class T3DbTable
     public void SetString(int row, T3DbField f, string value)
     {
         if (!f.IsString) throw new ArgumentException(f.ShortName + " is not a string field.");
+        if ((f.BitOffset & 7) != 0)
+            throw new InvalidDataException("String field " + f.ShortName + " not byte-aligned.");
         var dst = Record(row).Slice(f.BitOffset >> 3, f.DepthBits >> 3);
         // The limit is in UTF-8 bytes, not characters: a 4-byte field takes "abcd" but not "abcé",
         // which needs 5. A value exactly the field width is stored with no terminator.
