@@ -332,7 +332,10 @@ public sealed partial class ModExecutor : IDisposable {
                         File.Copy(sbFilePath, linkedSbPath);
                     }
                 }
-                catch (IOException) { }
+                catch (IOException ex) {
+                    Log.Error(ex, $"Failed to copy {sbFilePath} to {linkedSbPath}");
+                    throw;
+                }
 
                 using FileStream modifiedSbFileStream = File.Open(linkedSbPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
                 // The rewritten bundle is appended at the end of the file. Its old bytes stay in
