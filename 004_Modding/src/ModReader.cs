@@ -214,7 +214,7 @@ public static class ModReader
 		var gameName = reader.ReadLengthPrefixedString();
 
 		// Comparison ignores case; a mismatch stops the read before any further fields are parsed.
-		if (!gameName.Equals(expectedGameName, StringComparison.InvariantCultureIgnoreCase))
+		if (expectedGameName != null && !gameName.Equals(expectedGameName, StringComparison.InvariantCultureIgnoreCase))
 			throw new InvalidDataException($"Mod game mismatch. Expected {expectedGameName} but got {gameName}.");
 
 		var gameVersion = reader.ReadUInt24LittleEndian();

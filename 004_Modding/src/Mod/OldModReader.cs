@@ -22,7 +22,7 @@ internal static class OldModReader
         reader.ReadInt64LittleEndian();
         reader.ReadInt32LittleEndian();
         var gameName = reader.ReadLengthPrefixedString();
-        if (!gameName.Equals(expectedGameName, StringComparison.InvariantCultureIgnoreCase))
+        if (expectedGameName != null && !gameName.Equals(expectedGameName, StringComparison.InvariantCultureIgnoreCase))
             throw new InvalidDataException($"Mod game mismatch. Expected {expectedGameName} but got {gameName}.");
         throw new NotSupportedException($"Legacy FIFATOOL mod container \"{Path.GetFileName(filePath)}\" is not supported.");
     }
