@@ -92,7 +92,7 @@ public sealed class ModSettings
 		get => _subCategory;
 		set
 		{
-			if (!ReferenceEquals(_subCategory, value))
+			if (!Equals(_subCategory, value))
 			{
 				_subCategory = value;
 				IsDirty = true;
