@@ -4,8 +4,7 @@
  * exists, the user must confirm, and then every ModDataHelper process is killed. Each layer root
  * in Sdk.FileSystem.BuildLayerRootDirectories is then checked for the Modding.FET marker, and a
  * modded folder is moved into FIFAModData while its original_ folder takes its place. The method
- * returns true after the first layer it swaps, without checking later layers, and false if none is
- * modded.
+ * returns true if it swaps at least one layer, and false if none is modded.
  */
 using Serilog;
 using System;
@@ -47,6 +46,7 @@ public static class ModdedFilesHandler
             }
         }
 
+        var swapped = false;
         foreach (var layerRoot in Sdk.FileSystem.BuildLayerRootDirectories)
         {
             var originalInstall = Path.Combine(baseGamePath, "original_" + layerRoot);
@@ -93,7 +93,7 @@ public static class ModdedFilesHandler
                 }
 
                 Log.Information("Successfully swapped {Layer} folder with its backup.", layerRoot);
-                return true;
+                swapped = true;
             }
             catch (Exception ex)
             {
@@ -101,7 +101,7 @@ public static class ModdedFilesHandler
             }
         }
 
-        return false;
+        return swapped;
     }
 
     private static bool IsModDataHelperOpen(string gameName, string gameDir)
@@ -118,10 +118,16 @@ public static class ModdedFilesHandler
         {
             mutexExists = Mutex.TryOpenExisting(mutexName, out mutex);
         }
+        catch (UnauthorizedAccessException ex)
+        {
+            // The mutex exists but cannot be opened, so a helper is running.
+            Log.Warning(ex, $"Mutex {mutexName} exists but access was denied.");
+            return true;
+        }
         catch (Exception ex)
         {
             Log.Error(ex, $"Failed to check if mutex {mutexName} exists.");
-            // A failed check, such as denied access, counts as no helper running.
+            // Any other failed check counts as no helper running.
             return false;
         }
 
