@@ -93,8 +93,8 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public void AllocateCollections(int capacity)
 	{
-		int num = Math.Max(capacity, 1000);
-		_legacyEntriesHashes = new ObservableDictionary<ulong, LegacyFileEntry>(num);
+		int initialCapacity = Math.Max(capacity, 1000);
+		_legacyEntriesHashes = new ObservableDictionary<ulong, LegacyFileEntry>(initialCapacity);
 		this.Assets = new ReadOnlyObservableLegacyDictionaryValues(_legacyEntriesHashes);
 	}
 
@@ -131,12 +131,11 @@ public sealed class LegacyFileManager
 	public void Initialize(GameInfo gameInfo, Dictionary<ulong, string> legacyHashNameMapping, out HashSet<Guid> usedChunkGuids)
 	{
 		Setup();
-		EbxAssetEntry[] array = AssetManager.EnumerateEbx("ChunkFileCollector").ToArray();
-		ChunkFileManifestsByCollector = new Dictionary<EbxAssetEntry, (ChunkAssetEntry, uint)>(array.Length);
-		EbxAssetEntry[] array2 = array;
+		EbxAssetEntry[] collectors = AssetManager.EnumerateEbx("ChunkFileCollector").ToArray();
+		ChunkFileManifestsByCollector = new Dictionary<EbxAssetEntry, (ChunkAssetEntry, uint)>(collectors.Length);
 		// Collectors whose partition or manifest chunk can't be found are logged and left out, so
 		// their files never appear in the index.
-		foreach (EbxAssetEntry ebxAssetEntry in array2)
+		foreach (EbxAssetEntry ebxAssetEntry in collectors)
 		{
 			EbxPartition ebxPartition = AssetManager.GetEbxPartition(ebxAssetEntry);
 			if (ebxPartition == null)
@@ -163,7 +162,7 @@ public sealed class LegacyFileManager
 		usedChunkGuids = new HashSet<Guid>(500);
 		foreach (KeyValuePair<EbxAssetEntry, (ChunkAssetEntry, uint)> item in ChunkFileManifestsByCollector)
 		{
-			var (ebxAssetEntry2, (chunkAssetEntry, _)) = item;
+			var (collectorEntry, (chunkAssetEntry, _)) = item;
 			using MemoryStream stream = AssetManager.GetChunkStream(chunkAssetEntry);
 			ChunkFileManifest chunkFileManifest = ChunkFileManifestReader.Read(stream, gameInfo);
 			// With the hashed manifest format, used chunk IDs come from the manifest's GUID pool
@@ -181,24 +180,24 @@ public sealed class LegacyFileManager
 				}
 				// A name hash already indexed is skipped. The first collector to list a file owns
 				// it, and the order follows the collector dictionary's enumeration.
-				if (_legacyEntriesHashes.TryGetValue(chunkFileRecord.NameHash, out var value))
+				if (_legacyEntriesHashes.ContainsKey(chunkFileRecord.NameHash))
 				{
 					continue;
 				}
-				string text = chunkFileRecord.Name;
+				string name = chunkFileRecord.Name;
 				bool hasResolvedName = true;
 				// Name fallback order: the record's own name, then the supplied hash-to-name map,
 				// then the hash as decimal text. For example, an unmapped hash 1234 becomes the
 				// name "1234" with HasResolvedName false.
 				if (chunkFileRecord.Name == null)
 				{
-					hasResolvedName = legacyHashNameMapping.TryGetValue(chunkFileRecord.NameHash, out var value2);
-					text = (hasResolvedName ? value2 : chunkFileRecord.NameHash.ToString(CultureInfo.InvariantCulture));
+					hasResolvedName = legacyHashNameMapping.TryGetValue(chunkFileRecord.NameHash, out var mappedName);
+					name = hasResolvedName ? mappedName : chunkFileRecord.NameHash.ToString(CultureInfo.InvariantCulture);
 				}
-				ChunkAssetEntry chunkEntry2 = AssetManager.GetChunkEntry(chunkFileRecord.ChunkId);
+				ChunkAssetEntry chunkEntry = AssetManager.GetChunkEntry(chunkFileRecord.ChunkId);
 				// A record whose chunk is missing is dropped, even though its chunk ID was already
 				// counted as used above.
-				if (chunkEntry2 == null)
+				if (chunkEntry == null)
 				{
 					Log.Warning($"Skipping legacy file {chunkFileRecord.Name} (hash {chunkFileRecord.NameHash}) because its chunk does not exist");
 					continue;
@@ -207,16 +206,16 @@ public sealed class LegacyFileManager
 				// GetAsset later uses all three to cut out the file's bytes.
 				LegacyFileEntry legacyFileEntry = new LegacyFileEntry
 				{
-					Name = text,
+					Name = name,
 					NameHash = chunkFileRecord.NameHash,
 					HasResolvedName = hasResolvedName,
 					CompressedStartOffset = chunkFileRecord.CompressedStartOffset,
 					Offset = chunkFileRecord.Offset,
 					Size = chunkFileRecord.Size,
-					ChunkEntry = chunkEntry2,
-					ChunkFileCollectorEntry = ebxAssetEntry2
+					ChunkEntry = chunkEntry,
+					ChunkFileCollectorEntry = collectorEntry
 				};
-				value = (_legacyEntriesHashes[chunkFileRecord.NameHash] = legacyFileEntry);
+				_legacyEntriesHashes[chunkFileRecord.NameHash] = legacyFileEntry;
 			}
 		}
 	}
@@ -238,7 +237,7 @@ public sealed class LegacyFileManager
 
 	public LegacyFileEntry GetAssetEntry(string name)
 	{
-		ArgumentNullException.ThrowIfNull(name, "name");
+		ArgumentNullException.ThrowIfNull(name);
 		_legacyEntriesHashes.TryGetValue(FnvHash.HashString64Lower(name), out var value);
 		return value;
 	}
@@ -255,7 +254,7 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public MemoryStream GetAsset(AssetEntry entry, bool originalData = false, MemoryStream outputStream = null)
 	{
-		ArgumentNullException.ThrowIfNull(entry, "entry");
+		ArgumentNullException.ThrowIfNull(entry);
 		if (entry is not LegacyFileEntry legacyFileEntry)
 		{
 			throw new ArgumentException($"{"entry"} must be a {"LegacyFileEntry"} (got {entry.GetType().Name})", "entry");
@@ -295,7 +294,7 @@ public sealed class LegacyFileManager
 		// bytes are then copied out.
 		decompressionStream.Seek(legacyFileEntry.Offset, (long)legacyFileEntry.CompressedStartOffset);
 		decompressionStream.CopyCountTo(outputStream, legacyFileEntry.Size);
-		outputStream.Position = 0L;
+		outputStream.Position = 0;
 		return outputStream;
 	}
 
@@ -304,8 +303,8 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public LegacyFileEntry AddAsset(string name, MemoryStream data, string chunkFileCollectorEbxAssetName = null)
 	{
-		ArgumentNullException.ThrowIfNull(name, "name");
-		ArgumentNullException.ThrowIfNull(data, "data");
+		ArgumentNullException.ThrowIfNull(name);
+		ArgumentNullException.ThrowIfNull(data);
 		return AddAsset(name, PrepareAssetForSingleOperation(data), chunkFileCollectorEbxAssetName);
 	}
 
@@ -315,8 +314,8 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public LegacyFileEntry AddAsset(string name, ChunkAssetModification preparedEntry, string chunkFileCollectorEbxAssetName = null)
 	{
-		ArgumentNullException.ThrowIfNull(name, "name");
-		ArgumentNullException.ThrowIfNull(preparedEntry, "preparedEntry");
+		ArgumentNullException.ThrowIfNull(name);
+		ArgumentNullException.ThrowIfNull(preparedEntry);
 		ArgumentNullException.ThrowIfNull(preparedEntry.Data, "preparedEntry.Data");
 		if (DoesEntryExist(name, out ulong nameHash))
 		{
@@ -355,8 +354,8 @@ public sealed class LegacyFileManager
 
 	public LegacyFileEntry AddAsset(string name, byte[] data, string chunkFileCollectorEbxAssetName = null)
 	{
-		ArgumentNullException.ThrowIfNull(name, "name");
-		ArgumentNullException.ThrowIfNull(data, "data");
+		ArgumentNullException.ThrowIfNull(name);
+		ArgumentNullException.ThrowIfNull(data);
 		return AddAsset(name, PrepareAssetForSingleOperation(data), chunkFileCollectorEbxAssetName);
 	}
 
@@ -364,7 +363,7 @@ public sealed class LegacyFileManager
 	/// Links an existing chunk to a new name. A nameHash of 0 means the hash is computed from the
 	/// name instead.
 	/// </summary>
-	public LegacyFileEntry AddAsset(string name, Guid chunkId, uint originalSize, uint size, string chunkFileCollectorEbxAssetName = null, ulong nameHash = 0uL)
+	public LegacyFileEntry AddAsset(string name, Guid chunkId, uint originalSize, uint size, string chunkFileCollectorEbxAssetName = null, ulong nameHash = 0)
 	{
 		ChunkAssetEntry chunkAssetEntry = AssetManager.GetChunkEntry(chunkId);
 		if (chunkAssetEntry == null)
@@ -378,10 +377,10 @@ public sealed class LegacyFileManager
 	/// The shared end of every public add. The chunk must already have a Modification, since its
 	/// fields are written here. A null collector name selects the default collector from Setup.
 	/// </summary>
-	private LegacyFileEntry AddAsset(string name, ChunkAssetEntry chunkEntry, uint originalSize, uint size, string chunkFileCollectorEbxAssetName = null, ulong nameHash = 0uL)
+	private LegacyFileEntry AddAsset(string name, ChunkAssetEntry chunkEntry, uint originalSize, uint size, string chunkFileCollectorEbxAssetName = null, ulong nameHash = 0)
 	{
-		ArgumentNullException.ThrowIfNull(name, "name");
-		ulong key = ((nameHash != 0L) ? nameHash : FnvHash.HashString64Lower(name));
+		ArgumentNullException.ThrowIfNull(name);
+		ulong key = nameHash != 0 ? nameHash : FnvHash.HashString64Lower(name);
 		if (_legacyEntriesHashes.ContainsKey(key))
 		{
 			throw new ArgumentException("A legacy asset with this name (" + name + ") already exists.", "name");
@@ -447,15 +446,15 @@ public sealed class LegacyFileManager
 	/// Same as the private AddAsset, except that it records whether the name was resolved and
 	/// always uses the default collector.
 	/// </summary>
-	public LegacyFileEntry AddAssetInternal(string name, ChunkAssetEntry chunkEntry, uint originalSize, uint compressedSize, bool hasResolvedName, ulong nameHash = 0uL)
+	public LegacyFileEntry AddAssetInternal(string name, ChunkAssetEntry chunkEntry, uint originalSize, uint compressedSize, bool hasResolvedName, ulong nameHash = 0)
 	{
-		ArgumentNullException.ThrowIfNull(name, "name");
-		ulong num = ((nameHash != 0L) ? nameHash : FnvHash.HashString64Lower(name));
+		ArgumentNullException.ThrowIfNull(name);
+		ulong key = nameHash != 0 ? nameHash : FnvHash.HashString64Lower(name);
 		LegacyFileEntry legacyFileEntry = new LegacyFileEntry
 		{
 			Name = name,
 			IsAdded = true,
-			NameHash = num,
+			NameHash = key,
 			HasResolvedName = hasResolvedName,
 			ChunkFileCollectorEntry = _chunkFileCollectorEbxAssetEntry,
 			Modification = new LegacyFileModification
@@ -469,7 +468,7 @@ public sealed class LegacyFileManager
 		chunkEntry.Modification.LegacyFileEntry = legacyFileEntry;
 		legacyFileEntry.AddLinkedAsset(chunkEntry);
 		legacyFileEntry.ChunkFileCollectorEntry.AddLinkedAsset(legacyFileEntry);
-		_legacyEntriesHashes.Add(num, legacyFileEntry);
+		_legacyEntriesHashes.Add(key, legacyFileEntry);
 		return legacyFileEntry;
 	}
 
@@ -479,19 +478,19 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public void ModifyAsset(AssetEntry legacyFileEntry, byte[] data, CodecMethod? codec = null)
 	{
-		ArgumentNullException.ThrowIfNull(legacyFileEntry, "legacyFileEntry");
-		ArgumentNullException.ThrowIfNull(data, "data");
-		LegacyFileEntry legacyFileEntry2 = (LegacyFileEntry)legacyFileEntry;
-		if (_legacyEntriesHashes.ContainsKey(legacyFileEntry2.NameHash))
+		ArgumentNullException.ThrowIfNull(legacyFileEntry);
+		ArgumentNullException.ThrowIfNull(data);
+		LegacyFileEntry entry = (LegacyFileEntry)legacyFileEntry;
+		if (_legacyEntriesHashes.ContainsKey(entry.NameHash))
 		{
-			ApplyModifiedAsset(legacyFileEntry2, PrepareAssetForSingleOperation(data, codec));
+			ApplyModifiedAsset(entry, PrepareAssetForSingleOperation(data, codec));
 		}
 	}
 
 	public void ModifyAsset(LegacyFileEntry legacyFileEntry, MemoryStream data, CodecMethod? codec = null)
 	{
-		ArgumentNullException.ThrowIfNull(legacyFileEntry, "legacyFileEntry");
-		ArgumentNullException.ThrowIfNull(data, "data");
+		ArgumentNullException.ThrowIfNull(legacyFileEntry);
+		ArgumentNullException.ThrowIfNull(data);
 		if (_legacyEntriesHashes.ContainsKey(legacyFileEntry.NameHash))
 		{
 			ApplyModifiedAsset(legacyFileEntry, PrepareAssetForSingleOperation(data, codec));
@@ -504,15 +503,14 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public void ModifyAssets(IEnumerable<LegacyFileEntry> legacyFileEntries, byte[] data, CodecMethod? codec = null)
 	{
-		ArgumentNullException.ThrowIfNull(legacyFileEntries, "legacyFileEntries");
-		ArgumentNullException.ThrowIfNull(data, "data");
-		LegacyFileEntry[] array = legacyFileEntries.ToArray();
-		if (array.Length == 0)
+		ArgumentNullException.ThrowIfNull(legacyFileEntries);
+		ArgumentNullException.ThrowIfNull(data);
+		LegacyFileEntry[] entries = legacyFileEntries.ToArray();
+		if (entries.Length == 0)
 		{
 			return;
 		}
-		LegacyFileEntry[] array2 = array;
-		foreach (LegacyFileEntry legacyFileEntry in array2)
+		foreach (LegacyFileEntry legacyFileEntry in entries)
 		{
 			ArgumentNullException.ThrowIfNull(legacyFileEntry, "entry");
 			if (!_legacyEntriesHashes.ContainsKey(legacyFileEntry.NameHash))
@@ -524,10 +522,9 @@ public sealed class LegacyFileManager
 		// LegacyFileEntry and SuperBundleHash onto the object it receives, so sharing one instance
 		// would leave them all pointing at the last entry.
 		ChunkAssetModification chunkAssetModification = PrepareAssetForSingleOperation(data, codec);
-		LegacyFileEntry[] array3 = array;
-		foreach (LegacyFileEntry legacyFileEntry2 in array3)
+		foreach (LegacyFileEntry legacyFileEntry in entries)
 		{
-			ApplyModifiedAsset(legacyFileEntry2, ClonePreparedAsset(chunkAssetModification));
+			ApplyModifiedAsset(legacyFileEntry, ClonePreparedAsset(chunkAssetModification));
 		}
 	}
 
@@ -537,37 +534,37 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public ChunkAssetModification PrepareAsset(MemoryStream data, CodecMethod? codec = null)
 	{
-		ArgumentNullException.ThrowIfNull(data, "data");
+		ArgumentNullException.ThrowIfNull(data);
 		// With no codec given, the game's LegacyCodecMethod is used.
-		CodecMethod codec2 = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
+		CodecMethod codecMethod = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
 		// A stream longer than uint.MaxValue throws OverflowException here instead of wrapping to
 		// a smaller size.
-		uint num = checked((uint)data.Length);
-		byte[] compressedData = Sdk.Compression.Compression.Compress(data, AssetManager.GameInfo, codec2, AssetManager.CompressionLevel);
-		return CreatePreparedAsset(num, compressedData, codec2);
+		uint originalSize = checked((uint)data.Length);
+		byte[] compressedData = Sdk.Compression.Compression.Compress(data, AssetManager.GameInfo, codecMethod, AssetManager.CompressionLevel);
+		return CreatePreparedAsset(originalSize, compressedData, codecMethod);
 	}
 
 	public ChunkAssetModification PrepareAsset(byte[] data, CodecMethod? codec = null)
 	{
-		ArgumentNullException.ThrowIfNull(data, "data");
-		CodecMethod codec2 = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
-		byte[] compressedData = Sdk.Compression.Compression.Compress(data, AssetManager.GameInfo, codec2, AssetManager.CompressionLevel);
-		return CreatePreparedAsset((uint)data.Length, compressedData, codec2);
+		ArgumentNullException.ThrowIfNull(data);
+		CodecMethod codecMethod = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
+		byte[] compressedData = Sdk.Compression.Compression.Compress(data, AssetManager.GameInfo, codecMethod, AssetManager.CompressionLevel);
+		return CreatePreparedAsset((uint)data.Length, compressedData, codecMethod);
 	}
 
 	private ChunkAssetModification PrepareAssetForSingleOperation(MemoryStream data, CodecMethod? codec = null)
 	{
-		CodecMethod codec2 = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
-		uint num = checked((uint)data.Length);
-		byte[] compressedData = Sdk.Compression.Compression.CompressParallel(data, AssetManager.GameInfo, codec2, AssetManager.CompressionLevel);
-		return CreatePreparedAsset(num, compressedData, codec2);
+		CodecMethod codecMethod = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
+		uint originalSize = checked((uint)data.Length);
+		byte[] compressedData = Sdk.Compression.Compression.CompressParallel(data, AssetManager.GameInfo, codecMethod, AssetManager.CompressionLevel);
+		return CreatePreparedAsset(originalSize, compressedData, codecMethod);
 	}
 
 	private ChunkAssetModification PrepareAssetForSingleOperation(byte[] data, CodecMethod? codec = null)
 	{
-		CodecMethod codec2 = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
-		byte[] compressedData = Sdk.Compression.Compression.CompressParallel(data, AssetManager.GameInfo, codec2, AssetManager.CompressionLevel);
-		return CreatePreparedAsset((uint)data.Length, compressedData, codec2);
+		CodecMethod codecMethod = codec ?? AssetManager.GameInfo.LegacyCodecMethod;
+		byte[] compressedData = Sdk.Compression.Compression.CompressParallel(data, AssetManager.GameInfo, codecMethod, AssetManager.CompressionLevel);
+		return CreatePreparedAsset((uint)data.Length, compressedData, codecMethod);
 	}
 
 	/// <summary>
@@ -610,8 +607,8 @@ public sealed class LegacyFileManager
 
 	public void ModifyAsset(LegacyFileEntry legacyFileEntry, ChunkAssetModification preparedEntry)
 	{
-		ArgumentNullException.ThrowIfNull(legacyFileEntry, "legacyFileEntry");
-		ArgumentNullException.ThrowIfNull(preparedEntry, "preparedEntry");
+		ArgumentNullException.ThrowIfNull(legacyFileEntry);
+		ArgumentNullException.ThrowIfNull(preparedEntry);
 		ArgumentNullException.ThrowIfNull(preparedEntry.Data, "preparedEntry.Data");
 		if (_legacyEntriesHashes.ContainsKey(legacyFileEntry.NameHash))
 		{
@@ -691,7 +688,7 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public void RemoveAsset(LegacyFileEntry fileEntry)
 	{
-		ArgumentNullException.ThrowIfNull(fileEntry, "fileEntry");
+		ArgumentNullException.ThrowIfNull(fileEntry);
 		if (!_legacyEntriesHashes.Remove(fileEntry.NameHash))
 		{
 			throw new ArgumentException($"An asset with this hash ({fileEntry.NameHash}) does not exist.", "fileEntry");
@@ -712,8 +709,8 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public void DuplicateAsset(string name, LegacyFileEntry originalAsset)
 	{
-		ArgumentNullException.ThrowIfNull(name, "name");
-		ArgumentNullException.ThrowIfNull(originalAsset, "originalAsset");
+		ArgumentNullException.ThrowIfNull(name);
+		ArgumentNullException.ThrowIfNull(originalAsset);
 		if (DoesEntryExist(name, out ulong nameHash))
 		{
 			throw new ArgumentException("An asset with this name already exists.", "name");
@@ -751,7 +748,7 @@ public sealed class LegacyFileManager
 	/// </summary>
 	private MemoryStream GetChunkStream(LegacyFileEntry lfe, bool originalData = false, bool decompress = true)
 	{
-		ArgumentNullException.ThrowIfNull(lfe, "lfe");
+		ArgumentNullException.ThrowIfNull(lfe);
 		ChunkAssetEntry chunkAssetEntry = ((!originalData && lfe.Modification != null) ? lfe.Modification.ChunkEntry : lfe.ChunkEntry);
 		if (chunkAssetEntry != null)
 		{
@@ -767,9 +764,9 @@ public sealed class LegacyFileManager
 	/// </summary>
 	public static Guid GenerateDeterministicGuid(AssetManager assetManager, LegacyFileEntry lfe)
 	{
-		ArgumentNullException.ThrowIfNull(assetManager, "assetManager");
-		ArgumentNullException.ThrowIfNull(lfe, "lfe");
-		int num = 1;
+		ArgumentNullException.ThrowIfNull(assetManager);
+		ArgumentNullException.ThrowIfNull(lfe);
+		int counter = 1;
 		Guid result = Guid.Empty;
 		Span<byte> destination = stackalloc byte[16];
 		ulong value = lfe.NameHash;
@@ -778,12 +775,12 @@ public sealed class LegacyFileManager
 			BinaryPrimitives.WriteUInt64LittleEndian(destination, value);
 			// Example: with NameHash 0x10, the first try writes 0x10 and then 0x11 (0x10 XOR 1),
 			// both little-endian. If that ID is taken, the next try uses 0x12 (0x10 XOR 2).
-			BinaryPrimitives.WriteUInt64LittleEndian(destination.Slice(8), value ^ (ulong)num);
+			BinaryPrimitives.WriteUInt64LittleEndian(destination.Slice(8), value ^ (ulong)counter);
 			// This overwrites the top byte of the second half, so it is fixed at 1 whatever the
 			// XOR produced.
 			destination[15] = 1;
 			result = new Guid(destination);
-			num++;
+			counter++;
 		}
 		while (assetManager.GetChunkEntry(result) != null);
 		return result;
