@@ -122,8 +122,8 @@ public sealed partial class CompiledLuaResource
       // In the other layout the byte at offset 16 is a count, and count * 2 + 2 more bytes are
       // skipped; a count of 3 moves the position from 17 to 25.
       reader.Position = 16;
-      int value2 = reader.ReadByte();
-      reader.Position += (value2 * 2) + 2;
+      int count = reader.ReadByte();
+      reader.Position += (count * 2) + 2;
     }
     // The int32 length includes a trailing terminator, so one fewer character is read as ASCII.
     value = reader.ReadInt32LittleEndian();

@@ -211,10 +211,10 @@ public sealed class EbxPartitionImageReader : BaseEbxPartitionReader
         using var reader = new FileReader(stream, false, leaveOpen: true);
 
         // riff::EbxHeader
-        reader.ReadUInt32LittleEndian(); // magic
-        reader.ReadUInt32LittleEndian(); // field_0x4
-        reader.ReadUInt32LittleEndian(); // field_0x8
-        reader.ReadUInt32LittleEndian(); // field_0xc
+        reader.ReadUInt32LittleEndian(); // "RIFF"
+        reader.ReadUInt32LittleEndian(); // RIFF size
+        reader.ReadUInt32LittleEndian(); // form type ("EBX\0" or "EBXS")
+        reader.ReadUInt32LittleEndian(); // "EBXD" chunk tag
         // This is the size of the data chunk. The fixup chunk comes directly after it.
         var chunkSize = reader.ReadUInt32LittleEndian();
 

@@ -39,8 +39,7 @@ internal static class EbxSharedTypeDescriptorTable
 		{
 			return;
 		}
-		Lock @lock = _lock;
-		Lock.Scope scope = @lock.EnterScope();
+		Lock.Scope scope = _lock.EnterScope();
 		try
 		{
 			if (!_isInitialized)
@@ -70,7 +69,7 @@ internal static class EbxSharedTypeDescriptorTable
 		using FileReader fileReader = new FileReader(memoryStream, false, false);
 		// Rejects the input unless the first tag is the one the exception names; the value after
 		// it is read and ignored.
-		if (fileReader.ReadUInt32LittleEndian() != 1179011410)
+		if (fileReader.ReadUInt32LittleEndian() != RiffStream.RiffFourCc)
 		{
 			throw new InvalidDataException("Not a valid RIFF format");
 		}
@@ -79,17 +78,17 @@ internal static class EbxSharedTypeDescriptorTable
 		{
 			throw new InvalidDataException("Not a valid EBXT chunk");
 		}
-		// flag records which of the two reflection chunk kinds was found; only the second has a
-		// trailing value, read at the end of this method.
-		uint num = fileReader.ReadUInt32LittleEndian();
-		bool flag;
-		switch (num)
+		// hasTrailingValue records which of the two reflection chunk kinds was found; only the second
+		// has a trailing value, read at the end of this method.
+		uint reflectionTag = fileReader.ReadUInt32LittleEndian();
+		bool hasTrailingValue;
+		switch (reflectionTag)
 		{
 		case 1279673682u:
-			flag = false;
+			hasTrailingValue = false;
 			break;
 		case 843859538u:
-			flag = true;
+			hasTrailingValue = true;
 			break;
 		default:
 			throw new InvalidDataException("Expected REFL or RFL2 chunk");
@@ -97,46 +96,46 @@ internal static class EbxSharedTypeDescriptorTable
 		fileReader.ReadUInt32LittleEndian();
 		// These counts are taken before this file's entries are appended; every index the file
 		// stores is local and gets shifted by them.
-		int count = _fieldDescriptors.Count;
-		int count2 = _typeDescriptors.Count;
-		int num2 = fileReader.ReadInt32LittleEndian();
+		int fieldBase = _fieldDescriptors.Count;
+		int typeBase = _typeDescriptors.Count;
+		int keyCount = fileReader.ReadInt32LittleEndian();
 		// Maps a local type index whose key was already known to the global index of the earlier
 		// type. Example: with 100 types loaded, local 3 with a new key becomes 103, while local 3
 		// whose key sits at 7 maps to 7.
-		Dictionary<int, int> dictionary = new Dictionary<int, int>();
-		for (int i = 0; i < num2; i++)
+		Dictionary<int, int> earlierTypeIndex = new Dictionary<int, int>();
+		for (int i = 0; i < keyCount; i++)
 		{
 			Guid guid = fileReader.ReadGuid(Endian.Little);
-			uint num3 = fileReader.ReadUInt32LittleEndian();
-			(Guid, uint) key = (guid, num3);
-			if (!_mapping.TryAdd(key, i + count2))
+			uint signature = fileReader.ReadUInt32LittleEndian();
+			(Guid, uint) key = (guid, signature);
+			if (!_mapping.TryAdd(key, i + typeBase))
 			{
-				dictionary.Add(i, _mapping[key]);
+				earlierTypeIndex.Add(i, _mapping[key]);
 			}
-			_signatureByGuid[guid] = num3;
+			_signatureByGuid[guid] = signature;
 		}
-		int num4 = fileReader.ReadInt32LittleEndian();
-		_typeDescriptors.Capacity = num4 + _typeDescriptors.Count;
-		for (int j = 0; j < num4; j++)
+		int typeCount = fileReader.ReadInt32LittleEndian();
+		_typeDescriptors.Capacity = typeCount + _typeDescriptors.Count;
+		for (int j = 0; j < typeCount; j++)
 		{
-			EbxPartitionTypeDescriptor item = new EbxPartitionTypeDescriptor
+			EbxPartitionTypeDescriptor type = new EbxPartitionTypeDescriptor
 			{
 				NameHash = fileReader.ReadUInt32LittleEndian(),
-				FieldIndex = fileReader.ReadInt32LittleEndian() + count,
+				FieldIndex = fileReader.ReadInt32LittleEndian() + fieldBase,
 				FieldCount = fileReader.ReadUInt16LittleEndian(),
 				Flags = (Sdk.Reflection.MemberInfoFlags)fileReader.ReadUInt16LittleEndian(),
 				InstanceSize = fileReader.ReadUInt16LittleEndian(),
 				Alignment = fileReader.ReadUInt16LittleEndian()
 			};
 			// Every type record is appended, duplicates included, so the position of local type j
-			// stays at j + count2.
-			_typeDescriptors.Add(item);
+			// stays at j + typeBase.
+			_typeDescriptors.Add(type);
 		}
-		int num5 = fileReader.ReadInt32LittleEndian();
-		_fieldDescriptors.Capacity = num5 + _fieldDescriptors.Count;
-		for (int k = 0; k < num5; k++)
+		int fieldCount = fileReader.ReadInt32LittleEndian();
+		_fieldDescriptors.Capacity = fieldCount + _fieldDescriptors.Count;
+		for (int k = 0; k < fieldCount; k++)
 		{
-			EbxPartitionFieldDescriptor item2 = new EbxPartitionFieldDescriptor
+			EbxPartitionFieldDescriptor field = new EbxPartitionFieldDescriptor
 			{
 				NameHash = fileReader.ReadUInt32LittleEndian(),
 				DataOffset = fileReader.ReadUInt32LittleEndian(),
@@ -144,48 +143,48 @@ internal static class EbxSharedTypeDescriptorTable
 				TypeDescriptorRef = fileReader.ReadUInt16LittleEndian()
 			};
 			// ushort.MaxValue means the field has no type reference and is kept unchanged; any
-			// other value goes to the earlier duplicate or is shifted by count2.
-			if (item2.TypeDescriptorRef != ushort.MaxValue)
+			// other value goes to the earlier duplicate or is shifted by typeBase.
+			if (field.TypeDescriptorRef != ushort.MaxValue)
 			{
-				if (dictionary.TryGetValue(item2.TypeDescriptorRef, out var value))
+				if (earlierTypeIndex.TryGetValue(field.TypeDescriptorRef, out var earlierIndex))
 				{
-					item2.TypeDescriptorRef = (ushort)value;
+					field.TypeDescriptorRef = (ushort)earlierIndex;
 				}
 				else
 				{
-					item2.TypeDescriptorRef += (ushort)count2;
+					field.TypeDescriptorRef += (ushort)typeBase;
 				}
 			}
-			_fieldDescriptors.Add(item2);
+			_fieldDescriptors.Add(field);
 		}
 		// Each record names a hash and a run of Count consecutive path steps starting at
 		// RangeStart.
-		int num6 = fileReader.ReadInt32LittleEndian();
-		(uint Hash, int Count, uint RangeStart)[] array = new(uint, int, uint)[num6];
-		for (int l = 0; l < num6; l++)
+		int runCount = fileReader.ReadInt32LittleEndian();
+		(uint Hash, int Count, uint RangeStart)[] runs = new(uint, int, uint)[runCount];
+		for (int l = 0; l < runCount; l++)
 		{
-			uint item3 = fileReader.ReadUInt32LittleEndian();
-			int item4 = fileReader.ReadInt32LittleEndian();
-			uint item5 = fileReader.ReadUInt32LittleEndian();
-			array[l] = (item3, item4, item5);
+			uint hash = fileReader.ReadUInt32LittleEndian();
+			int runLength = fileReader.ReadInt32LittleEndian();
+			uint rangeStart = fileReader.ReadUInt32LittleEndian();
+			runs[l] = (hash, runLength, rangeStart);
 		}
-		int num7 = fileReader.ReadInt32LittleEndian();
-		int num8 = 0;
-		var pathSubpaths = new PathHashStep[num7];
-		for (int m = 0; m < num7; m++)
+		int stepCount = fileReader.ReadInt32LittleEndian();
+		int stepBase = 0;
+		var pathSubpaths = new PathHashStep[stepCount];
+		for (int m = 0; m < stepCount; m++)
 		{
 			uint fieldOrString = fileReader.ReadUInt32LittleEndian();
-			int num9 = fileReader.ReadInt32LittleEndian();
-			int typeIndex = num9;
+			int storedTypeIndex = fileReader.ReadInt32LittleEndian();
+			int typeIndex = storedTypeIndex;
 			// Only values inside this file's type table are remapped; anything else, such as a
 			// negative value, is stored unchanged.
-			if (num9 >= 0 && num9 < num2)
+			if (storedTypeIndex >= 0 && storedTypeIndex < keyCount)
 			{
-				typeIndex = (dictionary.TryGetValue(num9, out var value2) ? value2 : (num9 + count2));
+				typeIndex = (earlierTypeIndex.TryGetValue(storedTypeIndex, out var earlierIndex) ? earlierIndex : (storedTypeIndex + typeBase));
 			}
 			pathSubpaths[m] = new PathHashStep(fieldOrString, typeIndex);
 		}
-		foreach (var record in array)
+		foreach (var record in runs)
 		{
 			uint inHash = record.Hash;
 			int inCount = record.Count;
@@ -196,22 +195,22 @@ internal static class EbxSharedTypeDescriptorTable
 			{
 				continue;
 			}
-			int num11 = (int)inRangeStart + num8;
-			if ((uint)num11 >= (uint)pathSubpaths.Length || (uint)(num11 + inCount) > (uint)pathSubpaths.Length)
+			int start = (int)inRangeStart + stepBase;
+			if ((uint)start >= (uint)pathSubpaths.Length || (uint)(start + inCount) > (uint)pathSubpaths.Length)
 			{
 				continue;
 			}
 			PathHashTrieNode pathHashTrieNode = _pathHashTrieRoot;
 			for (int k = 0; k < inCount; k++)
 			{
-				var num12 = pathSubpaths[num11 + k];
-				var key2 = (num12.FieldOrString, num12.TypeIndex);
-				if (!pathHashTrieNode.Children.TryGetValue(key2, out var value3))
+				var step = pathSubpaths[start + k];
+				var stepKey = (step.FieldOrString, step.TypeIndex);
+				if (!pathHashTrieNode.Children.TryGetValue(stepKey, out var child))
 				{
-					value3 = new PathHashTrieNode();
-					pathHashTrieNode.Children.Add(key2, value3);
+					child = new PathHashTrieNode();
+					pathHashTrieNode.Children.Add(stepKey, child);
 				}
-				pathHashTrieNode = value3;
+				pathHashTrieNode = child;
 			}
 			// When two runs describe the same path, the hash loaded first is kept.
 			if (!pathHashTrieNode.HasValue)
@@ -221,7 +220,7 @@ internal static class EbxSharedTypeDescriptorTable
 			}
 		}
 		_pathHashTrieBuilt = true;
-		if (flag)
+		if (hasTrailingValue)
 		{
 			fileReader.ReadInt32LittleEndian();
 		}
@@ -233,8 +232,7 @@ internal static class EbxSharedTypeDescriptorTable
 	/// </summary>
 	public static void Reset()
 	{
-		Lock @lock = _lock;
-		Lock.Scope scope = @lock.EnterScope();
+		Lock.Scope scope = _lock.EnterScope();
 		try
 		{
 			_mapping.Clear();
