@@ -120,19 +120,11 @@ public sealed class HuffmanEncoder
     /// </summary>
     public EncodeResult EncodeData(string data)
     {
-        // Null and empty strings write only the terminator, so decoding the returned index
-        // yields an empty string.
-        if (string.IsNullOrEmpty(data))
-        {
-            uint emptyIndex = Length;
-            EncodeSymbol(0);
-            return new EncodeResult { BitIndex = emptyIndex };
-        }
-
-        // This is the bit position the decoder must be given to read this string back.
+        // This is the bit position the decoder must be given to read this string back. Null and
+        // empty strings write only the terminator, so decoding it yields an empty string.
         uint bitIndex = Length;
 
-        foreach (char c in data)
+        foreach (char c in data ?? "")
         {
             EncodeSymbol(c);
         }
