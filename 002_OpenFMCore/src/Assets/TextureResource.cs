@@ -300,9 +300,11 @@ public static class TextureResource
                     $"DDS DXGI format {dds.DxgiFormat} is not a known Frostbite RenderFormat.");
 
         bool volume = original.Dimension == TextureDimension.Texture3D;
+        // A DDS array element of a cube holds its six faces (the cube misc flag ToDds writes).
+        int faces = original.Dimension is TextureDimension.Cube or TextureDimension.CubeArray ? 6 : 1;
         // A volume repeats its chain once, whatever the DDS array size says; any other texture
-        // repeats it once per array slice, never fewer than once.
-        int slices = Math.Max(1, volume ? 1 : dds.ArraySize);
+        // repeats it once per array slice (six per cube), never fewer than once.
+        int slices = Math.Max(1, volume ? 1 : dds.ArraySize) * faces;
 
         var sizes = new uint[MipSizeCount];
         long chunk = 0;
@@ -333,7 +335,7 @@ public static class TextureResource
         W16(hs, OffWidth, (ushort)dds.Width);
         W16(hs, OffHeight, (ushort)dds.Height);
         W16(hs, OffDepth, (ushort)Math.Max(1, dds.Depth));
-        W16(hs, OffSlice, (ushort)Math.Max(1, dds.ArraySize));
+        W16(hs, OffSlice, (ushort)(Math.Max(1, dds.ArraySize) * faces));
         hs[OffMipCount] = (byte)mips;
         // The DDS always supplies its chain from level 0, so the first mip is reset to 0.
         hs[OffFirstMip] = 0;

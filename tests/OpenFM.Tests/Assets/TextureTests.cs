@@ -44,6 +44,12 @@ public class TextureTests
         Assert.Equal(back.ChunkSize, (uint)repl.ChunkPixels.Length);
         var top = TextureDecoder.DecodeTopMip(back, repl.ChunkPixels)!;
         Assert.True(MaxError(Gradient(32, 32), top.Bgra) < 24);
+
+        // A cube's DDS (one array element of six faces) comes back with six slices' worth of chunk.
+        var cube = info with { Dimension = TextureDimension.Cube, SliceCount = 6 };
+        var cubeBack = TextureResource.BuildReplacement(cube, TextureResource.ToDds(cube, [.. Enumerable.Repeat(pixels, 6).SelectMany(p => p)]));
+        var cubeInfo = TextureResource.ReadInfo(TextureResource.TextureResType, cubeBack.ResMeta, cubeBack.ResPayload);
+        Assert.Equal((6, (uint)cubeBack.ChunkPixels.Length), (cubeInfo.SliceCount, cubeInfo.ChunkSize));
     }
 
     [Fact]
