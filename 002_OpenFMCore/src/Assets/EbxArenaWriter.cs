@@ -113,7 +113,7 @@ public static class EbxArenaWriter
         => AppendArrayElementVerbose(originalEbxBytes, doc, sdk, arrayProp, newElement).Bytes;
 
     /// <summary>
-    /// Copies the whole array into a new block with one extra 4-byte element; the result counts two
+    /// Copies the whole array into a new block with one extra element; the result counts two
     /// fixups (count and offset word), plus two more when an EBXX entry was rewritten.
     /// </summary>
     public static EbxArenaResult AppendArrayElementVerbose(byte[] originalEbxBytes, EbxDocument doc, EbxTypeSdk sdk, EbxProperty arrayProp, object newElement)
@@ -159,15 +159,23 @@ public static class EbxArenaWriter
         int pad = (4 - (origPayload & 3)) & 3;
         // The count word goes at arena offset origPayload + pad, and the offset word points 4
         // bytes later at the data. Example: 3 elements, arena length 0x200, pad 0 gives count 4 at
-        // 0x200, data at 0x204 and the new element at 0x210, and EBXD grows by 20 bytes.
+        // 0x200, data at 0x204 and the new element at 0x210, and EBXD grows by 20 bytes for Int32.
         int newDataOff = origPayload + pad + 4;
         int newCount = count1 + 1;
-        int oldBytes = count1 * 4;
-        var na = new byte[a.Length + pad + 4 + oldBytes + 4];
+        int width = elemType switch
+        {
+            EbxBaseType.Boolean or EbxBaseType.Int8 or EbxBaseType.UInt8 => 1,
+            EbxBaseType.Int16 or EbxBaseType.UInt16 => 2,
+            EbxBaseType.Guid or EbxBaseType.Sha1 => 16,
+            EbxBaseType.Int64 or EbxBaseType.UInt64 or EbxBaseType.Float64 or EbxBaseType.ResourceRef or EbxBaseType.TypeRef => 8,
+            _ => 4,
+        };
+        int oldBytes = count1 * width;
+        var na = new byte[a.Length + pad + 4 + oldBytes + width];
         a.CopyTo(na, 0);
         BinaryPrimitives.WriteUInt32LittleEndian(na.AsSpan(a.Length + pad), (uint)newCount);
         Array.Copy(a, 12 + target, na, a.Length + pad + 4, oldBytes);
-        EncodePrimitive(elemType, newElement, na.AsSpan(a.Length + pad + 4 + oldBytes, 4));
+        EncodePrimitive(elemType, newElement, na.AsSpan(a.Length + pad + 4 + oldBytes, width));
         int newOff = newDataOff - arenaOff;
         BinaryPrimitives.WriteInt32LittleEndian(na.AsSpan(arenaOff + 12), newOff);
         ebxd.Payload = na;
@@ -191,19 +199,28 @@ public static class EbxArenaWriter
         t is EbxBaseType.String or EbxBaseType.CString or EbxBaseType.FileRef;
 
     /// <summary>
-    /// Always writes exactly 4 little-endian bytes through Convert, which throws for values it
+    /// Writes the element's little-endian bytes through Convert, which throws for values it
     /// cannot convert or that are out of range; Enum and any unlisted base type share the Int32
     /// path.
     /// </summary>
-    static void EncodePrimitive(EbxBaseType t, object v, Span<byte> dst4)
+    static void EncodePrimitive(EbxBaseType t, object v, Span<byte> dst)
     {
         switch (t)
         {
-            case EbxBaseType.Float32: BinaryPrimitives.WriteSingleLittleEndian(dst4, Convert.ToSingle(v)); break;
-            case EbxBaseType.UInt32: BinaryPrimitives.WriteUInt32LittleEndian(dst4, Convert.ToUInt32(v)); break;
+            case EbxBaseType.Boolean: dst[0] = (byte)(Convert.ToBoolean(v) ? 1 : 0); break;
+            case EbxBaseType.Int8: dst[0] = (byte)Convert.ToSByte(v); break;
+            case EbxBaseType.UInt8: dst[0] = Convert.ToByte(v); break;
+            case EbxBaseType.Int16: BinaryPrimitives.WriteInt16LittleEndian(dst, Convert.ToInt16(v)); break;
+            case EbxBaseType.UInt16: BinaryPrimitives.WriteUInt16LittleEndian(dst, Convert.ToUInt16(v)); break;
+            case EbxBaseType.Int64: BinaryPrimitives.WriteInt64LittleEndian(dst, Convert.ToInt64(v)); break;
+            case EbxBaseType.UInt64: case EbxBaseType.ResourceRef: case EbxBaseType.TypeRef: BinaryPrimitives.WriteUInt64LittleEndian(dst, Convert.ToUInt64(v)); break;
+            case EbxBaseType.Float64: BinaryPrimitives.WriteDoubleLittleEndian(dst, Convert.ToDouble(v)); break;
+            case EbxBaseType.Guid: case EbxBaseType.Sha1: ((Guid)v).TryWriteBytes(dst); break;
+            case EbxBaseType.Float32: BinaryPrimitives.WriteSingleLittleEndian(dst, Convert.ToSingle(v)); break;
+            case EbxBaseType.UInt32: BinaryPrimitives.WriteUInt32LittleEndian(dst, Convert.ToUInt32(v)); break;
             case EbxBaseType.Int32:
             case EbxBaseType.Enum:
-            default: BinaryPrimitives.WriteInt32LittleEndian(dst4, Convert.ToInt32(v)); break;
+            default: BinaryPrimitives.WriteInt32LittleEndian(dst, Convert.ToInt32(v)); break;
         }
     }
 

@@ -423,17 +423,27 @@ public static class EbxReader
     }
 
     /// <summary>Element stride of an array: the struct size (or its field extent when the size
-    /// is unknown), 4 for pointers, else 4 with elements read as Int32.</summary>
+    /// is unknown), 4 for pointers, the own width of a primitive that is not 4 bytes wide, else 4
+    /// with elements read as Int32.</summary>
     private static int ArrayStride(EbxType? elemType, out EbxBaseType eBase)
     {
-        // The stride follows the resolved type's own BaseType; unresolved or non-struct,
-        // non-pointer types fall through to 4-byte Int32 elements.
+        // The stride follows the resolved type's own BaseType; unresolved types and the other
+        // 4-byte kinds fall through to Int32 elements.
         if (elemType is not null)
         {
             eBase = elemType.BaseType;
             if (eBase == EbxBaseType.Struct)
                 return elemType.Size <= 0 ? Math.Max(4, MaxFieldExtent(elemType)) : elemType.Size;
             if (eBase == EbxBaseType.Pointer) return 4;
+            int width = eBase switch
+            {
+                EbxBaseType.Boolean or EbxBaseType.Int8 or EbxBaseType.UInt8 => 1,
+                EbxBaseType.Int16 or EbxBaseType.UInt16 => 2,
+                EbxBaseType.Int64 or EbxBaseType.UInt64 or EbxBaseType.Float64 or EbxBaseType.ResourceRef or EbxBaseType.TypeRef => 8,
+                EbxBaseType.Guid or EbxBaseType.Sha1 => 16,
+                _ => 4,
+            };
+            if (width != 4) return width;
         }
         eBase = EbxBaseType.Int32;
         return 4;

@@ -52,6 +52,14 @@ public class EbxTests
         byte[] grown = StadiumRegistry.AppendStadium(ebx, EbxReader.Read(ebx, TypeSdk), TypeSdk, 42, "stadium_new");
         Assert.Equal([(1, "stadium_a"), (2, "stadium_b"), (42, "stadium_new")], StadiumRegistry.ReadEntries(grown, TypeSdk));
         Assert.True(EbxFixup.Parse(grown).AllOffsetsInRange());
+
+        // Typed as an array of one-byte elements, the same array grows by one byte slot.
+        byte[] byteList = (byte[])ebx.Clone();
+        new Guid("88888888-2222-3333-4444-555555555555").TryWriteBytes(byteList.AsSpan(byteList.AsSpan().IndexOf(RegistryType.ToByteArray())));
+        var bytes = EbxReader.Read(byteList, TypeSdk);
+        Assert.Equal([(byte)24, (byte)0], (List<object?>)bytes.Root.Properties[0].Value!);
+        byte[] appended = EbxArenaWriter.AppendArrayElement(byteList, bytes, TypeSdk, bytes.Root.Properties[0], 7);
+        Assert.Equal([(byte)24, (byte)0, (byte)7], (List<object?>)EbxReader.Read(appended, TypeSdk).Root.Properties[0].Value!);
     }
 
     [Fact]
