@@ -370,6 +370,17 @@ public sealed class LegacyFileManager
 		{
 			throw new ArgumentException($"A chunk with this ID ({chunkId}) does not exist.", "chunkId");
 		}
+		// An unmodified game chunk gets a modification that carries its stored bytes unchanged, so
+		// the links made below have somewhere to live.
+		chunkAssetEntry.Modification ??= new ChunkAssetModification
+		{
+			Sha1 = chunkAssetEntry.Sha1,
+			Data = AssetManager.GetCompressedAssetData(chunkAssetEntry),
+			GamePatchVersionAtImport = AssetManager.FileSystem.Head,
+			AssetSha1AtImport = chunkAssetEntry.Sha1,
+			LogicalOffset = chunkAssetEntry.LogicalOffset,
+			LogicalSize = chunkAssetEntry.LogicalSize
+		};
 		return AddAsset(name, chunkAssetEntry, originalSize, size, chunkFileCollectorEbxAssetName, nameHash);
 	}
 

@@ -42,6 +42,10 @@ public class SdkAssetManagerTests
         Assert.True(legacy.HasResolvedName);
         Assert.Equal(Original("legacy"), manager.LegacyFileManager.GetAsset(legacy).ToArray());
         Assert.Equal(Sha1Hash.Create(Original("legacy")), legacy.Sha1);
+        // An unmodified game chunk added under a new legacy name serves its own bytes.
+        ChunkAssetEntry gameChunk = manager.GetChunkEntry(ChunkId);
+        LegacyFileEntry linked = manager.LegacyFileManager.AddAsset("data/linked.bin", ChunkId, gameChunk.OriginalSize, gameChunk.Size, CollectorName);
+        Assert.Equal(Original("chunk"), manager.LegacyFileManager.GetAsset(linked).ToArray());
         Assert.Throws<ArgumentException>(() => manager.AddRes("ui/new", global::Sdk.Resources.ResourceType.Invalid, new byte[3], new MemoryStream()));
         Assert.Null(manager.GetResEntry("ui/new"));
 
