@@ -162,14 +162,7 @@ public static class EbxArenaWriter
         // 0x200, data at 0x204 and the new element at 0x210, and EBXD grows by 20 bytes for Int32.
         int newDataOff = origPayload + pad + 4;
         int newCount = count1 + 1;
-        int width = elemType switch
-        {
-            EbxBaseType.Boolean or EbxBaseType.Int8 or EbxBaseType.UInt8 => 1,
-            EbxBaseType.Int16 or EbxBaseType.UInt16 => 2,
-            EbxBaseType.Guid or EbxBaseType.Sha1 => 16,
-            EbxBaseType.Int64 or EbxBaseType.UInt64 or EbxBaseType.Float64 or EbxBaseType.ResourceRef or EbxBaseType.TypeRef => 8,
-            _ => 4,
-        };
+        int width = EbxWriter.Width(elemType);
         int oldBytes = count1 * width;
         var na = new byte[a.Length + pad + 4 + oldBytes + width];
         a.CopyTo(na, 0);

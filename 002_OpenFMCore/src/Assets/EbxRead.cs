@@ -435,14 +435,7 @@ public static class EbxReader
             if (eBase == EbxBaseType.Struct)
                 return elemType.Size <= 0 ? Math.Max(4, MaxFieldExtent(elemType)) : elemType.Size;
             if (eBase == EbxBaseType.Pointer) return 4;
-            int width = eBase switch
-            {
-                EbxBaseType.Boolean or EbxBaseType.Int8 or EbxBaseType.UInt8 => 1,
-                EbxBaseType.Int16 or EbxBaseType.UInt16 => 2,
-                EbxBaseType.Int64 or EbxBaseType.UInt64 or EbxBaseType.Float64 or EbxBaseType.ResourceRef or EbxBaseType.TypeRef => 8,
-                EbxBaseType.Guid or EbxBaseType.Sha1 => 16,
-                _ => 4,
-            };
+            int width = EbxWriter.Width(eBase);
             if (width != 4) return width;
         }
         eBase = EbxBaseType.Int32;

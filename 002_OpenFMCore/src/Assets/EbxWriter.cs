@@ -256,10 +256,10 @@ public static class EbxWriter
         EbxBaseType.Guid or EbxBaseType.Sha1;
 
     /// <summary>
-    /// Gives the byte count TryEncode writes for each type; anything not listed, such as the 32-bit
-    /// integers and Enum, takes 4.
+    /// Gives the byte count of a value of each type, as TryEncode writes it and as an array
+    /// element takes it; anything not listed, such as the 32-bit integers and Enum, takes 4.
     /// </summary>
-    private static int Width(EbxBaseType t) => t switch
+    internal static int Width(EbxBaseType t) => t switch
     {
         EbxBaseType.Boolean or EbxBaseType.Int8 or EbxBaseType.UInt8 => 1,
         EbxBaseType.Int16 or EbxBaseType.UInt16 => 2,
